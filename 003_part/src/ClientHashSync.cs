@@ -1,0 +1,46 @@
+/// <summary>
+/// Sends up to MaxHashes song hashes of 16 bytes each.
+/// </summary>
+public class ClientHashSync : IMessage
+{
+    public const int MaxHashes = 50;
+
+    public byte HashCount;
+    public SongHash[] Hashes = new SongHash[MaxHashes];
+
+    public MessageType ClientHashes
+    {
+        get { return MessageType.ClientHashes; }
+    }
+
+    public void SerializeState(NetworkWriter writer)
+    {
+        writer.Write(HashCount);
+        // Writes every array slot, not HashCount entries; the reader reads only HashCount entries,
+        // so the counts must agree.
+        foreach (var hash in Hashes)
+        {
+            var array = hash.ToArray();
+            for (int j = 0; j < 16; j++)
+            {
+                writer.Write(array[j]);
+            }
+        }
+    }
+
+    public void DeserializeState(NetReader reader)
+    {
+        HashCount = reader.ReadByte();
+        // Array is resized to the received count, so it may be shorter than MaxHashes afterwards.
+        Hashes = new SongHash[HashCount];
+
+        int index = 0;
+        while (index < Hashes.Length)
+        {
+            byte[] byteArray = new byte[16];
+            reader.ReadBytes(byteArray, 16);
+            Hashes[index].SetData(byteArray);
+            index++;
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using StrikeCore;
+
+/// <summary>
+/// Shares one player's ready flag; version byte is written first.
+/// </summary>
+public class ReadyStatusSync : IMessage
+{
+    public byte Version;
+    public bool IsReady;
+
+    #region Methods
+
+    public void SerializeState(NetworkWriter writer)
+    {
+        writer.Write(Version);
+        writer.Write(IsReady);
+    }
+
+    public void DeserializeState(NetReader reader)
+    {
+        // Field order must mirror SerializeState.
+        Version = reader.ReadByte();
+        IsReady = reader.ReadBoolean();
+    }
+
+    public MessageType ReadyStatus
+    {
+        get { return MessageType.ReadyStatus; }
+    }
+
+    #endregion
+}

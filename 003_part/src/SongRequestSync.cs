@@ -1,0 +1,29 @@
+/// <summary>
+/// Song request: a 4-byte id followed by a 2-byte priority.
+/// </summary>
+public class SongRequestSync : IMessage
+{
+    public int RequestId;
+    public ushort Priority;
+
+    #region Methods
+
+    public void SerializeState(NetworkWriter writer)
+    {
+        writer.Write(RequestId);
+        writer.Write(Priority);
+    }
+
+    public void DeserializeState(NetReader reader)
+    {
+        RequestId = reader.ReadInt32();
+        Priority = reader.ReadUInt16();
+    }
+
+    public MessageType SongRequest
+    {
+        get { return MessageType.SongRequest; }
+    }
+
+    #endregion
+}
