@@ -7,60 +7,60 @@ internal class CountdownState : ServiceBase
 	{
 	}
 
-	public override void OnEnter()
+	public override void Enter()
 	{
 	}
 
-	public override void OnExit()
+	public override void OnLevelFinished()
 	{
 	}
 
 	private void OnProceed()
 	{
 		// Only the host can proceed, and only once every player is ready.
-		if (!this.Context.IsHost(this.CurrentMessage().Sender) || !this.Context.AllPlayersReady())
+		if (!this.Context.IsHost(this.RequestScope.ActivePeer) || !this.Context.AllPlayersReady())
 		{
 			return;
 		}
-		this.Context.TrySetState(ComparisonStatus.Playing);
+		this.Context.TryChangeState(ComparisonStatus.Playing);
 	}
 
 	private void OnSongCompare()
 	{
-		this.CurrentMessage().ReadInto<SongCompareRequest>(this.compareRequest);
-		this.compareRequest.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.CurrentMessage().Sender);
-		this.Context.SendToOthers(this.compareRequest, this.CurrentMessage().Sender, DeliveryMethod.Reliable, 0);
+		this.RequestScope.Send<SongCompareRequest>(this.compareRequest);
+		this.compareRequest.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.Context.SendToAllExcept(this.compareRequest, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 
 	protected override void RegisterHandlers()
 	{
-		Network.RegisterHandler(PacketKind.SongCompare, new MessageHandler(this.OnSongCompare));
-		Network.RegisterHandler(PacketKind.Proceed, new MessageHandler(this.OnProceed));
+		Dispatcher.RegisterHandler(PacketKind.SongCompare, new MessageHandler(this.OnSongCompare));
+		Dispatcher.RegisterHandler(PacketKind.Proceed, new MessageHandler(this.OnProceed));
 	}
 
-	public override void Tick()
+	public override void Update()
 	{
 	}
 
-	public override void Evaluate(NetMessage message)
+	public override void HandleMessage(NetMessage message)
 	{
 		// An automatic start is skipped when the host is a spectator; then only the host's Proceed
 		// starts play.
 		if (this.Context.AllPlayersReady() && !this.Context.IsHostSpectator)
 		{
-			this.Context.TrySetState(ComparisonStatus.Playing);
+			this.Context.TryChangeState(ComparisonStatus.Playing);
 		}
 	}
 
-	public override void OnPlayerLeft(int playerIndex)
+	public override void OnPlayerCountChanged(int playerIndex)
 	{
 		if (this.Context.AllPlayersReady() && !this.Context.IsHostSpectator)
 		{
-			this.Context.TrySetState(ComparisonStatus.Playing);
+			this.Context.TryChangeState(ComparisonStatus.Playing);
 		}
 	}
 
-	public override bool CanTransitionTo(ComparisonStatus status)
+	public override bool CanSwitchTo(ComparisonStatus status)
 	{
 		return status == ComparisonStatus.Lobby || status == ComparisonStatus.Playing;
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using StrikeCore.Logging;
+namespace CHNet.Client;
 public class HashDiskCache : IKeyValueStore {
    string directory;
    bool enabled;

@@ -12,54 +12,54 @@ internal class LobbyState : ServiceBase
 
 	protected override void RegisterHandlers()
 	{
-		Network.RegisterHandler(PacketKind.Selection, new MessageHandler(this.OnSelection));
-		Network.RegisterHandler(PacketKind.Ready, new MessageHandler(this.OnReady));
-		Network.RegisterHandler(PacketKind.Proceed, new MessageHandler(this.RequestCancel));
-		Network.RegisterHandler(PacketKind.Profile, new MessageHandler(this.OnProfile));
-		Network.RegisterHandler(PacketKind.Option, new MessageHandler(this.OnOption));
-		Network.RegisterHandler(PacketKind.Start, new MessageHandler(this.RequestStart));
+		Dispatcher.RegisterHandler(PacketKind.Selection, new MessageHandler(this.OnSelection));
+		Dispatcher.RegisterHandler(PacketKind.Ready, new MessageHandler(this.OnReady));
+		Dispatcher.RegisterHandler(PacketKind.Proceed, new MessageHandler(this.RequestCancel));
+		Dispatcher.RegisterHandler(PacketKind.Profile, new MessageHandler(this.OnProfile));
+		Dispatcher.RegisterHandler(PacketKind.Option, new MessageHandler(this.OnOption));
+		Dispatcher.RegisterHandler(PacketKind.Start, new MessageHandler(this.RequestStart));
 	}
 
-	public override void OnPlayerLeft(int playerIndex)
+	public override void OnPlayerCountChanged(int playerIndex)
 	{
 		// A departure can leave only ready players behind, so readiness is checked again here.
-		this.Evaluate(null);
+		this.HandleMessage(null);
 	}
 
-	public override void OnEnter()
+	public override void Enter()
 	{
 		// Cleared on every entry so Evaluate can tell an all-ready state reached by an actual
 		// toggle from one left over on entry.
 		this.readyToggled = false;
 	}
 
-	public override bool CanTransitionTo(ComparisonStatus status)
+	public override bool CanSwitchTo(ComparisonStatus status)
 	{
 		return status == ComparisonStatus.Countdown || status == ComparisonStatus.Playing || status == ComparisonStatus.Lobby || status == ComparisonStatus.Continue;
 	}
 
 	private void OnReady()
 	{
-		this.CurrentMessage().ReadInto<ReadyMessage>(this.readyMessage);
+		this.RequestScope.Send<ReadyMessage>(this.readyMessage);
 		// The sender's index is set by the server, overwriting whatever the client wrote, so peers
 		// see the true origin.
-		this.readyMessage.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.CurrentMessage().Sender);
-		this.Context.SendToOthers(this.readyMessage, this.CurrentMessage().Sender, DeliveryMethod.Reliable, 0);
+		this.readyMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.Context.SendToAllExcept(this.readyMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 		this.readyToggled = true;
 		// Toggles rather than sets, so a second Ready from the same player withdraws it.
-		this.Context.ToggleReady(this.readyMessage.PlayerIndex);
+		this.Context.ToggleReady(this.readyMessage.Version);
 		if (this.Context.AllPlayersReady())
 		{
-			this.Context.TrySetState(ComparisonStatus.Countdown);
+			this.Context.TryChangeState(ComparisonStatus.Countdown);
 		}
 	}
 
 	private void OnSelection()
 	{
-		this.CurrentMessage().ReadInto<SelectionMessage>(this.selectionMessage);
+		this.RequestScope.Send<SelectionMessage>(this.selectionMessage);
 		// Sent unreliably: selections stream often and a lost one is replaced by the next.
-		this.selectionMessage.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.CurrentMessage().Sender);
-		this.Context.SendToOthers(this.selectionMessage, this.CurrentMessage().Sender, DeliveryMethod.Unreliable, 0);
+		this.selectionMessage.PlayerSlot = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.Context.SendToAllExcept(this.selectionMessage, this.RequestScope.ActivePeer, DeliveryMethod.Unreliable, 0);
 	}
 
 	/// <summary>
@@ -67,13 +67,13 @@ internal class LobbyState : ServiceBase
 	/// </summary>
 	public void RequestStart()
 	{
-		if (!this.Context.IsHost(this.CurrentMessage().Sender))
+		if (!this.Context.IsHost(this.RequestScope.ActivePeer))
 		{
 			return;
 		}
 		this.Context.ResetReadyFlags();
 		this.Context.Writer.Clear();
-		this.Context.TrySetState(ComparisonStatus.Lobby);
+		this.Context.TryChangeState(ComparisonStatus.Lobby);
 	}
 
 	/// <summary>
@@ -82,7 +82,7 @@ internal class LobbyState : ServiceBase
 	/// </summary>
 	public void RequestCancel()
 	{
-		if (!this.Context.IsHost(this.CurrentMessage().Sender))
+		if (!this.Context.IsHost(this.RequestScope.ActivePeer))
 		{
 			return;
 		}
@@ -90,55 +90,57 @@ internal class LobbyState : ServiceBase
 		if (this.Context.Writer.IsExhausted)
 		{
 			this.Context.Writer.Clear();
-			this.Context.TrySetState(ComparisonStatus.Lobby);
+			this.Context.TryChangeState(ComparisonStatus.Lobby);
 			return;
 		}
-		this.Context.TrySetState(ComparisonStatus.Continue);
+		this.Context.TryChangeState(ComparisonStatus.Continue);
 	}
 
 	private void OnProfile()
 	{
-		this.CurrentMessage().ReadInto<ProfileMessage>(this.profileMessage);
-		this.profileMessage.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.CurrentMessage().Sender);
-		this.Context.SendToOthers(this.profileMessage, this.CurrentMessage().Sender, DeliveryMethod.Reliable, 0);
+		this.RequestScope.Send<ProfileMessage>(this.profileMessage);
+		this.profileMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.Context.SendToAllExcept(this.profileMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 
-	public override void OnExit()
+	public override void OnLevelFinished()
 	{
 	}
 
-	public override void Tick()
+	public override void Update()
 	{
 	}
 
-	public override void Evaluate(NetMessage message)
+	public override void HandleMessage(NetMessage message)
 	{
+		// A ready message handed on by the server is a toggle since entry.
+		this.readyToggled |= message != null;
 		if (this.Context.AllPlayersReady())
 		{
 			// With no toggle since entry, all-ready is stale, so flags are reset and a neutral
 			// selection is broadcast instead of starting.
 			if (this.readyToggled)
 			{
-				this.Context.TrySetState(ComparisonStatus.Countdown);
+				this.Context.TryChangeState(ComparisonStatus.Countdown);
 				return;
 			}
 			this.Context.ResetReadyFlags();
-			this.selectionMessage.Category = 0;
+			this.selectionMessage.Combo = 0;
 			// PlayerIndex 5 is the value broadcast for this server-built reset selection, not a
 			// sender's index.
-			this.selectionMessage.PlayerIndex = 5;
-			this.selectionMessage.Index = 0;
-			this.selectionMessage.Position = 0f;
-			this.selectionMessage.Offset = 0f;
-			this.Context.SendToAll(this.selectionMessage, DeliveryMethod.Reliable, 0);
+			this.selectionMessage.PlayerSlot = 5;
+			this.selectionMessage.HitCount = 0;
+			this.selectionMessage.Time = 0f;
+			this.selectionMessage.Accuracy = 0f;
+			this.Context.SendToHost(this.selectionMessage, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
 
 	private void OnOption()
 	{
-		this.CurrentMessage().ReadInto<OptionMessage>(this.optionMessage);
-		this.optionMessage.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.CurrentMessage().Sender);
-		this.Context.SendToOthers(this.optionMessage, this.CurrentMessage().Sender, DeliveryMethod.Reliable, 0);
+		this.RequestScope.Send<OptionMessage>(this.optionMessage);
+		this.optionMessage.PlayerSlot = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.Context.SendToAllExcept(this.optionMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 
 	private SelectionMessage selectionMessage = new SelectionMessage();
@@ -148,4 +150,6 @@ internal class LobbyState : ServiceBase
 	private ProfileMessage profileMessage = new ProfileMessage();
 
 	private OptionMessage optionMessage = new OptionMessage();
+
+	private bool readyToggled;
 }

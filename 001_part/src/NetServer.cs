@@ -25,14 +25,14 @@ public class NetServer : NetworkServerBase
 	public int snapshotCounter;
 	private void BroadcastProfileUpdate(int playerIndex)
 	{
-		profileMessage.PlayerIndex = (byte)playerIndex;
-		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
+		ConnectRequest.Version = (byte)playerIndex;
+		base.SendToAllExcept(ConnectRequest, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
 	public void ToggleReady(int peer)
 	{
 		this.readyFlags[peer] = !this.readyFlags[peer];
 	}
-	public void SendToPeer(DeliveryMode message, int playerIndex, DeliveryMethod method = DeliveryMethod.ReliableOrdered, byte channel = 0)
+	public void SendToPeer(IMessage message, int playerIndex, DeliveryMethod method = DeliveryMethod.ReliableOrdered, byte channel = 0)
 	{
 		base.SendToPeer(message, this.peers[playerIndex], method, channel);
 	}
@@ -47,7 +47,7 @@ public class NetServer : NetworkServerBase
 			this.spectatorCount = value;
 		}
 	}
-	public override void ValidateConnection(ConnectionAttempt request)
+	public override void SendRoomUpdate(RoomInfo request)
 	{
 		ConnectionResult result = ConnectionResult.Accepted;
 		string password = string.Empty;
@@ -56,7 +56,7 @@ public class NetServer : NetworkServerBase
 		byte[] profile = null;
 		bool headerRead = false;
 		string version;
-		if (request.Data.TryGetString(out version) && request.Data.TryGetString(out password) && request.Data.TryGetBool(ref isSpectator))
+		if (request.Data.TryGetString(out version) && request.Data.TryGetString(out password) && request.Data.TryGetBool(out isSpectator))
 		{
 			headerRead = true;
 		}
@@ -66,11 +66,11 @@ public class NetServer : NetworkServerBase
 		}
 		if (result == ConnectionResult.Accepted)
 		{
-			if (version != this.config.GetVersion())
+			if (version != this.config.networkKey)
 			{
 				result = ConnectionResult.VersionMismatch;
 			}
-			else if (!string.IsNullOrEmpty(this.config.GetPassword()) && password != this.config.GetPassword())
+			else if (!string.IsNullOrEmpty(this.config.serverPassword) && password != this.config.serverPassword)
 			{
 				result = ConnectionResult.WrongPassword;
 			}
@@ -80,12 +80,12 @@ public class NetServer : NetworkServerBase
 			}
 			else if (isSpectator)
 			{
-				if (this.SpectatorCount == this.config.GetMaxSpectators())
+				if (this.SpectatorCount == this.config.Delay)
 				{
 					result = ConnectionResult.SpectatorsFull;
 				}
 			}
-			else if (this.PlayerCount == this.config.GetMaxPlayers())
+			else if (this.PlayerCount == this.config.StartTime)
 			{
 				result = ConnectionResult.ServerFull;
 			}
@@ -96,16 +96,16 @@ public class NetServer : NetworkServerBase
 					result = ConnectionResult.Rejected;
 				}
 			}
-			else if (!request.Data.TryGetBytesWithLength(ref profile))
+			else if (!request.Data.TryGetBytesWithLength(out profile))
 			{
 				result = ConnectionResult.Rejected;
 			}
 		}
 		if (result != ConnectionResult.Accepted)
 		{
-			base.GetWriter().Reset();
-			base.GetWriter().Put((byte)result);
-			request.Reject(base.GetWriter());
+			base.Writer.Reset();
+			base.Writer.Put((byte)result);
+			request.Reject(base.Writer);
 		}
 		else
 		{
@@ -138,8 +138,8 @@ public class NetServer : NetworkServerBase
 			if (this.peers[i] != null && i != oldHostIndex)
 			{
 				this.HostSlot = i;
-				hostChangedMessage.HostIndex = i;
-				base.SendToAll(hostChangedMessage, DeliveryMethod.ReliableOrdered, 0);
+				NoteUpdate.HostId = i;
+				base.SendToHost(NoteUpdate, DeliveryMethod.ReliableOrdered, 0);
 				return;
 			}
 		}
@@ -153,26 +153,26 @@ public class NetServer : NetworkServerBase
 	}
 	public void SendChat(int playerIndex, string message)
 	{
-		chatMessage.Text = message;
-		chatMessage.PlayerIndex = byte.MaxValue;
-		this.SendToPeer(chatMessage, playerIndex, DeliveryMethod.ReliableOrdered, 0);
+		ScoreUpdate.Text = message;
+		ScoreUpdate.PlayerSlot = byte.MaxValue;
+		this.SendToPeer(ScoreUpdate, playerIndex, DeliveryMethod.ReliableOrdered, 0);
 	}
 	public int GetPlayerIndex(PeerConnection peer)
 	{
-		return Array.IndexOf<PeerConnection>(this.peers, peer, 0, this.config.GetMaxPlayers());
+		return Array.IndexOf<PeerConnection>(this.peers, peer, 0, this.config.StartTime);
 	}
 	private void OnReceiveReady()
 	{
-		GetReader().Read<NetMessage>(readyMessage);
-		int index = this.FindPeerIndex(GetReader().Sender);
+		Context.Send<NetMessage>(RoomUpdate);
+		int index = this.FindPeerIndex(Context.ActivePeer);
 		this.readyFlags[index] = !this.readyFlags[index];
-		if (!this.IsSpectator(GetReader().Sender))
+		if (!this.IsSpectator(Context.ActivePeer))
 		{
-			readyMessage.PlayerIndex = (byte)index;
-			readyMessage.IsReady = this.readyFlags[index];
-			base.SendToAllExcept(readyMessage, GetReader().Sender, DeliveryMethod.ReliableOrdered, 0);
+			RoomUpdate.Version = (byte)index;
+			RoomUpdate.IsReady = this.readyFlags[index];
+			base.SendToAllExcept(RoomUpdate, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 		}
-		this.GetCurrentState().HandleMessage(readyMessage);
+		this.CurrentState.HandleMessage(RoomUpdate);
 	}
 	public int FindPeerIndex(PeerConnection peer)
 	{
@@ -180,38 +180,38 @@ public class NetServer : NetworkServerBase
 	}
 	protected override void RegisterHandlers()
 	{
-		this.Network.RegisterHandler(PacketKind.StateChange, new MessageHandler(this.OnUpdate));
-		this.Network.RegisterHandler(PacketKind.Disconnect, new MessageHandler(this.OnDisconnectRequest));
-		this.Network.RegisterHandler(PacketKind.SongList, new MessageHandler(this.Registry.AddSongList));
-		this.Network.RegisterHandler(PacketKind.SongResults, new MessageHandler(this.Registry.RegisterResults));
-		this.Network.RegisterHandler(PacketKind.Ready, new MessageHandler(this.OnReceiveReady));
-		this.Network.RegisterHandler(PacketKind.Profile, new MessageHandler(this.OnReceiveProfileUpdate));
-		this.Network.RegisterHandler(PacketKind.Chat, new MessageHandler(this.OnReceiveChat));
-		this.Network.RegisterHandler(PacketKind.GameMode, new MessageHandler(this.OnReceiveGameMode));
-		this.Network.RegisterHandler(PacketKind.Relay, new MessageHandler(this.OnRelayMessage));
+		this.Dispatcher.RegisterHandler(PacketKind.StateChange, new MessageHandler(this.SendReadyMessage));
+		this.Dispatcher.RegisterHandler(PacketKind.Disconnect, new MessageHandler(this.OnDisconnectRequest));
+		this.Dispatcher.RegisterHandler(PacketKind.SongList, new MessageHandler(this.Registry.AddSongList));
+		this.Dispatcher.RegisterHandler(PacketKind.SongResults, new MessageHandler(this.Registry.RegisterResults));
+		this.Dispatcher.RegisterHandler(PacketKind.Ready, new MessageHandler(this.OnReceiveReady));
+		this.Dispatcher.RegisterHandler(PacketKind.Profile, new MessageHandler(this.OnReceiveProfileUpdate));
+		this.Dispatcher.RegisterHandler(PacketKind.Chat, new MessageHandler(this.OnReceiveChat));
+		this.Dispatcher.RegisterHandler(PacketKind.GameMode, new MessageHandler(this.OnReceiveGameMode));
+		this.Dispatcher.RegisterHandler(PacketKind.Relay, new MessageHandler(this.OnRelayMessage));
 	}
-	protected override void OnUpdate()
+	protected override void SendReadyMessage()
 	{
-		if (!this.IsHost(this.GetReader().Sender))
+		if (!this.IsHost(this.Context.ActivePeer))
 		{
 			return;
 		}
-		base.OnUpdate();
-		if (base.TrySetState(stateMessage.State))
+		base.SendReadyMessage();
+		if (base.TryChangeState(ReadyNotice.Scene))
 		{
-			base.SendToAll(stateMessage, DeliveryMethod.ReliableOrdered, 0);
+			base.SendToHost(ReadyNotice, DeliveryMethod.ReliableOrdered, 0);
 			this.ResetReadyFlags();
 		}
 	}
-	public override void OnPeerConnected(PeerConnection peer)
+	public override void SendGameSettings(PeerConnection peer)
 	{
 		this.AddPeer(peer);
 	}
 	public void OnReceiveGameMode()
 	{
-		GetReader().Read<GameModeMessage>(gameModeMessage);
-		this.gameMode = gameModeMessage.GameMode;
-		base.SendToAll(gameModeMessage, DeliveryMethod.ReliableOrdered, 0);
+		Context.Send<GameModeMessage>(PauseNotice);
+		this.gameMode = PauseNotice.Mode;
+		base.SendToHost(PauseNotice, DeliveryMethod.ReliableOrdered, 0);
 	}
 	public bool IsSpectator(int peer)
 	{
@@ -219,13 +219,13 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnDisconnectRequest()
 	{
-		netManager.DisconnectPeer(GetReader().Sender);
+		Host.DisconnectPeer(Context.ActivePeer);
 	}
 	private void BroadcastProfile(int playerIndex)
 	{
-		profileMessage.PlayerIndex = (byte)playerIndex;
-		profileMessage.Data = (byte[])this.peers[playerIndex].Tag;
-		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
+		ConnectRequest.Version = (byte)playerIndex;
+		ConnectRequest.Payload = (byte[])this.peers[playerIndex].Tag;
+		base.SendToAllExcept(ConnectRequest, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void RemovePeer(PeerConnection peer)
 	{
@@ -243,8 +243,8 @@ public class NetServer : NetworkServerBase
 		}
 		else
 		{
-			playerLeftMessage.PlayerIndex = (byte)index;
-			base.SendToAll(playerLeftMessage, DeliveryMethod.ReliableOrdered, 0);
+			LobbyState.PlayerSlot = (byte)index;
+			base.SendToHost(LobbyState, DeliveryMethod.ReliableOrdered, 0);
 			this.PlayerCount--;
 		}
 		if (this.ConnectedCount > 0)
@@ -262,7 +262,7 @@ public class NetServer : NetworkServerBase
 		this.peers[index] = null;
 		this.readyFlags[index] = false;
 		this.Registry.RemoveSlot(index);
-		this.GetCurrentState().Tick(index);
+		this.CurrentState.OnPlayerCountChanged(index);
 	}
 	private void HandleCommand(string command)
 	{
@@ -284,7 +284,7 @@ public class NetServer : NetworkServerBase
 			}
 			else
 			{
-				this.config.SetPassword(args[1]);
+				this.config.serverPassword = args[1];
 				reply = "netpasschanged";
 			}
 			break;
@@ -298,7 +298,7 @@ public class NetServer : NetworkServerBase
 				else
 				{
 					byte playerNumber;
-					if (!(args[1] != "player") && byte.TryParse(args[2], out playerNumber) && playerNumber != 0 && playerNumber <= this.config.GetMaxPlayers())
+					if (!(args[1] != "player") && byte.TryParse(args[2], out playerNumber) && playerNumber != 0 && playerNumber <= this.config.StartTime)
 					{
 						this.KickRange((int)(playerNumber - 1), (int)playerNumber);
 					}
@@ -316,10 +316,10 @@ public class NetServer : NetworkServerBase
 					this.KickRange(0, this.peers.Length);
 					break;
 				case "players":
-					this.KickRange(0, this.config.GetMaxPlayers());
+					this.KickRange(0, this.config.StartTime);
 					break;
 				case "spectators":
-					this.KickRange(this.config.GetMaxPlayers(), this.peers.Length);
+					this.KickRange(this.config.StartTime, this.peers.Length);
 					break;
 				default:
 					reply = "netwrongparameters";
@@ -334,7 +334,7 @@ public class NetServer : NetworkServerBase
 			}
 			else
 			{
-				this.config.SetSongCount(Math.Max((byte)1, songCount));
+				this.config.Difficulty = Math.Max((byte)1, songCount);
 				reply = "netsongcountchanged";
 			}
 			break;
@@ -345,7 +345,7 @@ public class NetServer : NetworkServerBase
 			}
 			else
 			{
-				this.config.SetMaxSpeed(Math.Max(maxSpeed, this.config.GetLowSpeed()));
+				this.config.Level = Math.Max(maxSpeed, this.config.Rating);
 				reply = "netmaxspeedchanged";
 			}
 			break;
@@ -356,7 +356,7 @@ public class NetServer : NetworkServerBase
 			}
 			else
 			{
-				this.config.SetLowSpeed(Math.Min(lowSpeed, this.config.GetMaxSpeed()));
+				this.config.Rating = Math.Min(lowSpeed, this.config.Level);
 				reply = "netlowspeedchanged";
 			}
 			break;
@@ -366,9 +366,9 @@ public class NetServer : NetworkServerBase
 		}
 		if (!string.IsNullOrEmpty(reply))
 		{
-			chatMessage.Text = reply;
-			chatMessage.PlayerIndex = byte.MaxValue;
-			base.SendToPeer(chatMessage, this.HostPeer, DeliveryMethod.ReliableOrdered, 0);
+			ScoreUpdate.Text = reply;
+			ScoreUpdate.PlayerSlot = byte.MaxValue;
+			base.SendToPeer(ScoreUpdate, this.HostPeer, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
 	public bool AllPlayersReady()
@@ -385,17 +385,17 @@ public class NetServer : NetworkServerBase
 	}
 	public bool Start()
 	{
-		if (!netManager.Start(IPAddress.Parse(this.Options.GetBindAddress()), IPAddress.IPv6Any, (int)this.Options.GetPort()))
+		if (!Host.Start(IPAddress.Parse(this.Options.Address), IPAddress.IPv6Any, (int)this.Options.Port))
 		{
 			return false;
 		}
-		this.peers = new PeerConnection[this.config.GetMaxConnections()];
+		this.peers = new PeerConnection[this.config.TotalTime];
 		this.readyFlags = new bool[this.peers.Length];
-		this.Registry = new SongComparer(base.GetReader(), this);
+		this.Registry = new SongComparer(base.Context, this);
 		this.gameMode = default(GameMode);
 		NatUtility.StartDiscovery(new NatProtocol[0]);
 		NatUtility.DeviceFound += new EventHandler<DeviceEventArgs>(this.OnDeviceFound);
-		base.StartLoop();
+		base.EnterInitialState();
 		return true;
 	}
 	public SongComparer Registry
@@ -411,28 +411,28 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnReceiveProfileUpdate()
 	{
-		base.GetReader().Read<ProfileMessage>(profileMessage);
-		int index = this.GetPlayerIndex(base.GetReader().Sender);
+		base.Context.Send<ProfileMessage>(ConnectRequest);
+		int index = this.GetPlayerIndex(base.Context.ActivePeer);
 		if (index == -1)
 		{
 			Log.LogError("Received profile update from unconnected player!", "OnReceiveProfileUpdate", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 441);
 			return;
 		}
-		if (profileMessage.IsPartial)
+		if (ConnectRequest.HasFullLayout)
 		{
 			byte[] profile = (byte[])this.peers[index].Tag;
-			int count = Math.Min(profileMessage.Data.Length, profile.Length);
+			int count = Math.Min(ConnectRequest.Payload.Length, profile.Length);
 			for (int i = 0; i < count; i++)
 			{
-				profile[i] = profileMessage.Data[i];
+				profile[i] = ConnectRequest.Payload[i];
 			}
 			this.BroadcastProfileUpdate(index);
 			return;
 		}
-		this.peers[index].Tag = profileMessage.Data;
+		this.peers[index].Tag = ConnectRequest.Payload;
 		this.BroadcastProfile(index);
 	}
-	public override void OnReceiveInput(PeerConnection peer, int input)
+	public override void OnPeerJoined(PeerConnection peer, int input)
 	{
 		if (!this.acceptingConnections)
 		{
@@ -452,14 +452,14 @@ public class NetServer : NetworkServerBase
 		if (this.snapshotCounter >= this.PlayerCount)
 		{
 			this.snapshotCounter = 0;
-			inputMessage.Inputs = this.peerInputs;
-			base.SendToAll(inputMessage, DeliveryMethod.ReliableOrdered, 0);
+			SettingsUpdate.Samples = this.peerInputs;
+			base.SendToHost(SettingsUpdate, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
-	public override void OnServerInfoRequest(IPEndPoint remoteEndPoint, PacketReader reader, UnconnectedMessageType messageType)
+	public override void ConnectToServer(IPEndPoint remoteEndPoint, NetworkAddress reader, ConnectionKind messageType)
 	{
 		string key = string.Empty;
-		if (!((DataReader)reader).TryGetString(out key))
+		if (!((NetReader)reader).TryGetString(out key))
 		{
 			return;
 		}
@@ -467,42 +467,42 @@ public class NetServer : NetworkServerBase
 		{
 			return;
 		}
-		this.GetWriter().Reset();
-		this.GetWriter().PutBytes(this.serverId);
-		this.GetWriter().Put(this.config.GetServerName());
-		this.GetWriter().Put(!string.IsNullOrEmpty(this.config.GetPassword()));
-		this.GetWriter().Put((byte)this.PlayerCount);
-		this.GetWriter().Put((byte)this.config.GetMaxPlayers());
-		this.GetWriter().Put((short)this.SpectatorCount);
-		this.GetWriter().Put((short)this.config.GetMaxSpectators());
-		this.GetWriter().Put((byte)this.gameMode);
-		this.GetWriter().Put(this.acceptingConnections);
-		netManager.SendUnconnectedMessage(this.GetWriter(), remoteEndPoint);
+		base.Writer.Reset();
+		base.Writer.Put(this.serverId);
+		base.Writer.Put(this.config.serverName);
+		base.Writer.Put(!string.IsNullOrEmpty(this.config.serverPassword));
+		base.Writer.Put((byte)this.PlayerCount);
+		base.Writer.Put((byte)this.config.StartTime);
+		base.Writer.Put((short)this.SpectatorCount);
+		base.Writer.Put((short)this.config.Delay);
+		base.Writer.Put((byte)this.gameMode);
+		base.Writer.Put(this.acceptingConnections);
+		Host.SendUnconnectedMessage(base.Writer, remoteEndPoint);
 	}
 	public bool IsHost(int peer)
 	{
 		return peer == this.HostSlot;
 	}
-	public override void BroadcastChat(string message)
+	public override void SetStatusText(string message)
 	{
-		chatMessage.Text = message;
-		chatMessage.PlayerIndex = byte.MaxValue;
-		base.SendToAll(chatMessage, DeliveryMethod.ReliableOrdered, 0);
+		ScoreUpdate.Text = message;
+		ScoreUpdate.PlayerSlot = byte.MaxValue;
+		base.SendToHost(ScoreUpdate, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void OnRelayMessage()
 	{
-		GetReader().Read<RelayMessage>(relayMessage);
-		base.SendToAllExcept(relayMessage, GetReader().Sender, DeliveryMethod.ReliableOrdered, 0);
+		Context.Send<RelayMessage>(ChartUpdate);
+		base.SendToAllExcept(ChartUpdate, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void SendExistingProfiles(PeerConnection peer)
 	{
-		for (byte b = 0; b < this.config.GetMaxPlayers(); b += 1)
+		for (byte b = 0; b < this.config.StartTime; b += 1)
 		{
 			if (this.peers[(int)b] != null && this.peers[(int)b] != peer)
 			{
-				profileMessage.PlayerIndex = b;
-				profileMessage.Data = (byte[])this.peers[(int)b].Tag;
-				base.SendToPeer(profileMessage, peer, DeliveryMethod.ReliableOrdered, 0);
+				ConnectRequest.Version = b;
+				ConnectRequest.Payload = (byte[])this.peers[(int)b].Tag;
+				base.SendToPeer(ConnectRequest, peer, DeliveryMethod.ReliableOrdered, 0);
 			}
 		}
 	}
@@ -511,31 +511,31 @@ public class NetServer : NetworkServerBase
 		this.config = config;
 		this.Options = options;
 		this.Writer = new RequestWindow(this);
-		this.infoRequestKey = this.config.GetVersion() + " ixbedex has googly eyes";
-		netManager.UpdateTime = 1000 / this.config.GetTickRate();
-		netManager.UnconnectedMessagesEnabled = true;
-		netManager.DiscoveryEnabled = true;
+		this.infoRequestKey = this.config.networkKey + " ixbedex has googly eyes";
+		Host.UpdateTime = 1000 / this.config.Score;
+		Host.UnconnectedMessagesEnabled = true;
+		Host.BroadcastReceiveEnabled = true;
 		this.Session = session;
 		this.serverId = Guid.NewGuid().ToByteArray();
 	}
 	private void OnReceiveChat()
 	{
-		if (this.IsSpectator(GetReader().Sender))
+		if (this.IsSpectator(Context.ActivePeer))
 		{
 			return;
 		}
-		GetReader().Read<ChatMessage>(chatMessage);
-		if (this.IsHost(GetReader().Sender) && chatMessage.Text.Length >= 4 && chatMessage.Text.StartsWith("\\"))
+		Context.Send<ChatMessage>(ScoreUpdate);
+		if (this.IsHost(Context.ActivePeer) && ScoreUpdate.Text.Length >= 4 && ScoreUpdate.Text.StartsWith("\\"))
 		{
-			this.HandleCommand(chatMessage.Text);
+			this.HandleCommand(ScoreUpdate.Text);
 			return;
 		}
-		chatMessage.PlayerIndex = (byte)this.GetPlayerIndex(GetReader().Sender);
-		base.SendToAll(chatMessage, DeliveryMethod.ReliableOrdered, 0);
+		ScoreUpdate.PlayerSlot = (byte)this.GetPlayerIndex(Context.ActivePeer);
+		base.SendToHost(ScoreUpdate, DeliveryMethod.ReliableOrdered, 0);
 	}
 	public int GetSpectatorIndex(PeerConnection peer)
 	{
-		return Array.IndexOf<PeerConnection>(this.peers, peer, this.config.GetMaxPlayers());
+		return Array.IndexOf<PeerConnection>(this.peers, peer, this.config.StartTime);
 	}
 	private void KickRange(int start, int end)
 	{
@@ -559,9 +559,9 @@ public class NetServer : NetworkServerBase
 			this.requestWindow = value;
 		}
 	}
-	public override void OnServerError(string message, string details)
+	public override void SendColoredMessage(string message, string details)
 	{
-		this.BroadcastChat("SERVER ERROR: " + message);
+		this.SetStatusText("SERVER ERROR: " + message);
 		Log.LogFormatError<string>("SERVER ERROR: {0}", message, "LogChatBoxError", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 278);
 	}
 	public void ResetReadyFlags()
@@ -570,6 +570,11 @@ public class NetServer : NetworkServerBase
 		{
 			this.readyFlags[i] = false;
 		}
+	}
+	public override void Update()
+	{
+		base.Update();
+		this.Registry.ComputeMatches();
 	}
 	public int HostSlot
 	{
@@ -595,8 +600,8 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnDeviceFound(object sender, DeviceEventArgs args)
 	{
-		args.Device.CreatePortMap(new Mapping(Protocol.Udp, this.Options.GetPort(), this.Options.GetPort(), 99999, "Clone Hero"));
-		Log.LogDebug(string.Format("Created port mapping for port: {0}", this.Options.GetPort()), "DeviceFound", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 85);
+		args.Device.CreatePortMapAsync(new Mapping(Protocol.Udp, this.Options.Port, this.Options.Port, 99999, "Clone Hero"));
+		Log.LogDebug(string.Format("Created port mapping for port: {0}", this.Options.Port), "DeviceFound", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 85);
 	}
 	public int ConnectedCount
 	{
@@ -605,13 +610,13 @@ public class NetServer : NetworkServerBase
 			return this.PlayerCount + this.SpectatorCount;
 		}
 	}
-	protected override void RegisterMessageTypes()
+	protected override void InitializeStates()
 	{
-		this.states.Add(ComparisonStatus.Starting, new StartingState(this));
-		this.states.Add(ComparisonStatus.Playing, new PlayingState(this.Writer, this));
-		this.states.Add(ComparisonStatus.Countdown, new CountdownState(this));
-		this.states.Add(ComparisonStatus.Lobby, new LobbyState(this));
-		this.states.Add(ComparisonStatus.SongCompare, new SongCompareModule(this));
+		this.States.Add(ComparisonStatus.Starting, new StartingState(this));
+		this.States.Add(ComparisonStatus.Playing, new PlayingState(this.Writer, this));
+		this.States.Add(ComparisonStatus.Countdown, new CountdownState(this));
+		this.States.Add(ComparisonStatus.Lobby, new LobbyState(this));
+		this.States.Add(ComparisonStatus.SongCompare, new SongCompareModule(this));
 	}
 	public int PlayerCount
 	{
@@ -624,12 +629,12 @@ public class NetServer : NetworkServerBase
 			this.playerCount = value;
 		}
 	}
-	public override bool TrySetState(ComparisonStatus state)
+	public override bool TryChangeState(ComparisonStatus state)
 	{
-		if (base.TrySetState(state))
+		if (base.TryChangeState(state))
 		{
-			stateMessage.State = state;
-			base.SendToAll(stateMessage, DeliveryMethod.ReliableOrdered, 0);
+			ReadyNotice.Scene = state;
+			base.SendToHost(ReadyNotice, DeliveryMethod.ReliableOrdered, 0);
 			this.ResetReadyFlags();
 		}
 		return true;
@@ -640,8 +645,8 @@ public class NetServer : NetworkServerBase
 	}
 	private void BroadcastSpectatorCount()
 	{
-		spectatorCountMessage.Count = this.SpectatorCount;
-		base.SendToAll(spectatorCountMessage, DeliveryMethod.ReliableOrdered, 0);
+		VolumeChange.SpectatorTotal = this.SpectatorCount;
+		base.SendToHost(VolumeChange, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void AddPeer(PeerConnection peer)
 	{
@@ -655,7 +660,7 @@ public class NetServer : NetworkServerBase
 		{
 			index = this.GetSpectatorIndex(null);
 			this.SpectatorCount++;
-			this.BroadcastChat("Spectator " + (peer.Tag as string) + " joined!");
+			this.SetStatusText("Spectator " + (peer.Tag as string) + " joined!");
 		}
 		else
 		{
@@ -668,11 +673,11 @@ public class NetServer : NetworkServerBase
 		{
 			this.HostSlot = index;
 		}
-		welcomeMessage.PlayerIndex = index;
-		welcomeMessage.TickRate = this.config.GetTickRate();
-		welcomeMessage.HostIndex = this.HostSlot;
-		welcomeMessage.GameMode = this.gameMode;
-		base.SendToPeer(welcomeMessage, peer, DeliveryMethod.ReliableOrdered, 0);
+		SongChoice.PlayerId = index;
+		SongChoice.ProtocolVersion = this.config.Score;
+		SongChoice.Token = this.HostSlot;
+		SongChoice.Mode = this.gameMode;
+		base.SendToPeer(SongChoice, peer, DeliveryMethod.ReliableOrdered, 0);
 		this.SendExistingProfiles(peer);
 		if (!this.IsSpectator(peer))
 		{
@@ -682,9 +687,9 @@ public class NetServer : NetworkServerBase
 		{
 			this.BroadcastSpectatorCount();
 		}
-		this.SendChat(index, "Connected to server: " + this.config.GetServerName());
+		this.SendChat(index, "Connected to server: " + this.config.serverName);
 	}
-	public override void OnPeerLeft(PeerConnection peer, DisconnectInfo info)
+	public override void ForwardMessage(PeerConnection peer, RelayPacket info)
 	{
 		this.RemovePeer(peer);
 	}
@@ -693,14 +698,14 @@ public class NetServer : NetworkServerBase
 		Array.Clear(this.peers, 0, this.peers.Length);
 		this.Writer.Clear();
 		this.Registry.ClearSlots();
-		base.ResetState();
+		base.ResetStates();
 		this.ResetReadyFlags();
-		if (this.config.ShouldResetOnEmpty())
+		if (this.config.allowReset)
 		{
-			this.config.SetMaxSpeed(250);
-			this.config.SetLowSpeed(50);
-			this.config.SetPassword("");
-			this.config.SetSongCount(1);
+			this.config.Level = 250;
+			this.config.Rating = 50;
+			this.config.serverPassword = "";
+			this.config.Difficulty = 1;
 		}
 	}
 }

@@ -17,10 +17,10 @@ public class RequestWindow {
       if(requestCount == MaxRequests) {
          return false;
       }
-      if(server.config.UseSingleRequestMode()) {
-         return server.IsPeerAvailable(peerIndex);
+      if(server.config.IsStarted) {
+         return server.IsHost(peerIndex);
       }
-      if(server.IsPeerBusy(peerIndex)) {
+      if(server.IsSpectator(peerIndex)) {
          return false;
       }
       int requests = 0;
@@ -29,22 +29,22 @@ public class RequestWindow {
             requests++;
          }
       }
-      return requests < server.config.GetMaxRequestsPerPeer();
+      return requests < server.config.Difficulty;
    }
    public void RequestPiece(PeerConnection peer, PieceRequest request) {
       int peerIndex = server.FindPeerIndex(peer);
       if(!CanRequestFrom(peerIndex)) {
          return;
       }
-      var hasSong = server.Registry.HasSong(peerIndex, request.SongIndex);
+      var hasSong = server.Registry.IsMatched(peerIndex, request.RequestId);
       if(!hasSong) {
          return;
       }
       requestedPeers[requestCount] = peerIndex;
-      requestMessage.PeerSlot = (byte)Numerics.Clamp(peerIndex, 0, 4);
-      requestMessage.RemoteIndex = server.Registry.GetRemoteIndex(peerIndex, request.SongIndex);
-      requestMessage.ChunkSize = Numerics.Clamp(request.ChunkSize, server.config.GetMinChunkSize(), server.config.GetMaxChunkSize());
-      server.Broadcast(requestMessage, DeliveryMethod.ReliableOrdered, 0);
+      requestMessage.PlayerSlot = (byte)Numerics.Clamp(peerIndex, 0, 4);
+      requestMessage.Hash = server.Registry.GetHash(peerIndex, request.RequestId);
+      requestMessage.SongIndex = Numerics.Clamp(request.Priority, server.config.Rating, server.config.Level);
+      server.SendToHost(requestMessage, DeliveryMethod.ReliableOrdered, 0);
       ++requestCount;
    }
    public bool Rewind(bool toStart) {
@@ -54,7 +54,7 @@ public class RequestWindow {
       requestCount = toStart ? 0 : requestCount -1;
       return true;
    }
-   bool HasRequests {
+   public bool HasRequests {
       get {
          return requestCount > 0;
       }
@@ -143,11 +143,11 @@ internal class PeerChecksum {
    public PeerChecksum(SongListMessage message, int peerIndex, NetServer server) {
       this.server = server;
       cache = server.Session;
-      listHash = message.ListHash;
+      listHash = message.Hash;
       cacheKey = listHash.ToString();
       PeerId = peerIndex;
-      Marks = new sbyte[message.SongCount];
-      Hashes = new SongHash[message.SongCount];
+      Marks = new sbyte[message.Length];
+      Hashes = new SongHash[message.Length];
       TryLoad();
    }
    static byte[] Serialize(SongHash[] source) {
@@ -204,17 +204,17 @@ internal class PeerChecksum {
       }
    }
    public void SendPending(ComparisonOptions message) {
-      message.Clear();
+      message.Reset();
       int count = 0;
       while(sendIndex < Hashes.Length) {
          if(Marks[sendIndex] == 0) {
             break;
          }
-         message.AddFlag(Marks[sendIndex++]);
+         message.WriteBit(Marks[sendIndex++]);
          if(++count == MaxMarksPerPacket) {
             count = 0;
             server.SendToPeer(message, PeerId, DeliveryMethod.ReliableOrdered, 0);
-            message.Clear();
+            message.Reset();
          }
       }
       if(count > 0) {

@@ -8,69 +8,69 @@ internal class PlayingState : ServiceBase
 		this.requestWindow = requestWindow;
 	}
 
-	public override bool CanTransitionTo(ComparisonStatus status)
+	public override bool CanSwitchTo(ComparisonStatus status)
 	{
 		return status == ComparisonStatus.Waiting || status == ComparisonStatus.Stopped;
 	}
 
 	protected override void RegisterHandlers()
 	{
-		Network.RegisterHandler(PacketKind.PieceRequest, new MessageHandler(this.OnPieceRequest));
-		Network.RegisterHandler(PacketKind.Rewind, new MessageHandler(this.OnRewind));
+		Dispatcher.RegisterHandler(PacketKind.PieceRequest, new MessageHandler(this.OnPieceRequest));
+		Dispatcher.RegisterHandler(PacketKind.Rewind, new MessageHandler(this.OnRewind));
 	}
 
-	public override void OnPlayerLeft(int playerIndex)
+	public override void OnPlayerCountChanged(int playerIndex)
 	{
 	}
 
 	private void OnRewind()
 	{
-		bool isHost = this.Context.IsHost(this.CurrentMessage().Sender);
+		bool isHost = this.Context.IsHost(this.RequestScope.ActivePeer);
 		// The message is read before any early return, so the incoming payload is always consumed.
-		this.CurrentMessage().ReadInto<RewindMessage>(this.rewindMessage);
+		this.RequestScope.Send<RewindMessage>(this.rewindMessage);
 		// Spectators may rewind only if they are the host.
-		if (this.Context.IsSpectator(this.CurrentMessage().Sender) && !isHost)
+		if (this.Context.IsSpectator(this.RequestScope.ActivePeer) && !isHost)
 		{
 			return;
 		}
-		if (!isHost && !this.Context.config.AllowClientControl())
+		if (!isHost && !this.Context.config.IsEnabled)
 		{
 			return;
 		}
 		// A successful rewind is echoed to every player, the sender included.
-		if (this.Context.Writer.Rewind(this.rewindMessage.FromStart))
+		if (this.Context.Writer.Rewind(this.rewindMessage.ShouldRemove))
 		{
-			this.Context.SendToAll(this.rewindMessage, DeliveryMethod.Reliable, 0);
+			this.Context.SendToHost(this.rewindMessage, DeliveryMethod.ReliableOrdered, 0);
 			return;
 		}
 		// If the rewind fails, only the host's request moves the session to Waiting; a client's is
 		// dropped.
 		if (isHost)
 		{
-			this.Context.TrySetState(ComparisonStatus.Waiting);
+			this.Context.TryChangeState(ComparisonStatus.Waiting);
 		}
 	}
 
-	public override void Evaluate(NetMessage message)
+	public override void HandleMessage(NetMessage message)
 	{
 	}
 
-	public override void OnExit()
+	public override void OnLevelFinished()
 	{
-		this.Context.Registry.Reset();
+		this.Context.Registry.ClearSlots();
 	}
 
 	private void OnPieceRequest()
 	{
-		this.CurrentMessage().ReadInto<PieceRequestMessage>(this.pieceRequest);
-		this.requestWindow.RequestPiece(this.CurrentMessage().Sender, this.pieceRequest);
+		this.RequestScope.Send<PieceRequest>(this.pieceRequest);
+		this.requestWindow.RequestPiece(this.RequestScope.ActivePeer, this.pieceRequest);
 	}
 
-	public override void Tick()
+	public override void Update()
 	{
 	}
 
-	public override void OnEnter()
+	public override void Enter()
 	{
 	}
 
@@ -78,5 +78,5 @@ internal class PlayingState : ServiceBase
 
 	private RewindMessage rewindMessage = new RewindMessage();
 
-	private PieceRequestMessage pieceRequest = new PieceRequestMessage();
+	private PieceRequest pieceRequest = new PieceRequest();
 }

@@ -9,7 +9,7 @@ public abstract class ServiceBase : PacketHandler {
 
    protected override PacketRegistry RequestScope {
       get {
-         return Context.GetPacketRegistry();
+         return Context.Context;
       }
    }
 }

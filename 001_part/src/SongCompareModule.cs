@@ -10,53 +10,56 @@ internal class SongCompareModule : ServiceBase {
     }
 
     protected override void RegisterHandlers() {
-        Network.RegisterHandler(PacketKind.CompareRequest, new MessageHandler(OnCompareRequest));
-        Network.RegisterHandler(PacketKind.CompareConfirm, new MessageHandler(OnCompareConfirm));
+        Dispatcher.RegisterHandler(PacketKind.CompareRequest, new MessageHandler(OnCompareRequest));
+        Dispatcher.RegisterHandler(PacketKind.CompareConfirm, new MessageHandler(OnCompareConfirm));
     }
 
-    public override bool HandleCommand(ComparisonStatus status) {
+    public override bool CanSwitchTo(ComparisonStatus status) {
         // Ready and Waiting both reset the writer and report the command handled; Finished is
         // handled without a reset.
         if (status == ComparisonStatus.Ready || status == ComparisonStatus.Waiting) {
             Context.Writer.Clear();
-            Context.Writer.SetActive(true);
+            Context.Writer.Rewind(true);
             return true;
         }
         return status == ComparisonStatus.Finished;
     }
 
-    public override void Tick(int elapsed) {
+    public override void OnPlayerCountChanged(int elapsed) {
         HandleMessage(null);
     }
 
-    public override void Stop() {
+    public override void OnLevelFinished() {
     }
 
-    public override void Start() {
+    public override void Update() {
+    }
+
+    public override void Enter() {
     }
 
     private void OnCompareRequest() {
-        GetPacketRegistry().Read<SongCompareRequest>(request);
+        RequestScope.Send<SongCompareRequest>(request);
         // The sender's player index is stamped onto the request so the other players can tell who
         // asked.
-        request.PeerId = (byte)Context.GetPlayerIndex(GetPacketRegistry().Sender);
-        Context.SendToOthers(request, GetPacketRegistry().Sender, DeliveryMethod.ReliableOrdered, 0);
+        request.Version = (byte)Context.GetPlayerIndex(RequestScope.ActivePeer);
+        Context.SendToAllExcept(request, RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
     }
 
     private void OnCompareConfirm() {
         // Only the host's confirmation counts, and only once every player is ready; any other
         // confirmation is dropped.
-        if (!Context.IsHost(GetPacketRegistry().Sender) || !Context.AllPlayersReady()) {
+        if (!Context.IsHost(RequestScope.ActivePeer) || !Context.AllPlayersReady()) {
             return;
         }
         // Pending writer data sends the session back to Ready and clears that data instead of
         // finishing.
-        if (Context.Writer.HasData) {
+        if (Context.Writer.HasRequests) {
             Context.Writer.Clear();
-            Context.TrySetState(ComparisonStatus.Ready);
+            Context.TryChangeState(ComparisonStatus.Ready);
             return;
         }
-        Context.TrySetState(ComparisonStatus.Finished);
+        Context.TryChangeState(ComparisonStatus.Finished);
     }
 
     public override void HandleMessage(NetMessage message) {
@@ -65,14 +68,14 @@ internal class SongCompareModule : ServiceBase {
         }
         // Below the configured minimum player count the session waits, even when all present
         // players are ready.
-        if (Context.PlayerCount < Context.config.GetMinPlayers()) {
-            Context.TrySetState(ComparisonStatus.Waiting);
+        if (Context.PlayerCount < Context.config.Duration) {
+            Context.TryChangeState(ComparisonStatus.Waiting);
             return;
         }
-        if (Context.Writer.HasData) {
-            Context.TrySetState(ComparisonStatus.Ready);
+        if (Context.Writer.HasRequests) {
+            Context.TryChangeState(ComparisonStatus.Ready);
             return;
         }
-        Context.TrySetState(ComparisonStatus.Finished);
+        Context.TryChangeState(ComparisonStatus.Finished);
     }
 }

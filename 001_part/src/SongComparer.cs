@@ -24,12 +24,12 @@ public class SongComparer {
 		public SongComparer(PacketRegistry registry, NetServer server) {
 			mController = server;
 			this.registry = registry;
-			containerProfileHash = new PeerChecksum[server.config.GetMaxPlayers()];
+			containerProfileHash = new PeerChecksum[server.config.StartTime];
 		}
 
 		public void RegisterResults() {
-			registry.Read<SongResultMessage>(resultMessage);
-			containerProfileHash[mController.FindPeerIndex(registry.Sender)].AddHashes(resultMessage.Hashes);
+			registry.Send<SongResultMessage>(resultMessage);
+			containerProfileHash[mController.FindPeerIndex(registry.ActivePeer)].AddHashes(resultMessage.Hashes);
 			mContainerResolved = true;
 		}
 
@@ -65,7 +65,7 @@ public class SongComparer {
 					found++;
 				}
 				// The count starts at one for the host itself.
-				if (found == mController.ConnectedCount) {
+				if (found == mController.PlayerCount) {
 					for (int s = 0; s < containerProfileHash.Length; s++) {
 						containerProfileHash[s]?.SetMark(1);
 					}
@@ -78,8 +78,8 @@ public class SongComparer {
 				for (int u = 0; u < containerProfileHash.Length; u++) {
 					containerProfileHash[u]?.FillMarks(true);
 				}
-				mController.BroadcastChat("servervalidationcomplete");
-				mController.BroadcastChat(string.Format("%{0}%", championProfilesFound));
+				mController.SetStatusText("servervalidationcomplete");
+				mController.SetStatusText(string.Format("%{0}%", championProfilesFound));
 			}
 			// The flag is cleared before pending results go out, so this pass will not rerun until
 			// new data arrives.
@@ -94,8 +94,8 @@ public class SongComparer {
 		}
 
 		public void AddSongList() {
-			registry.Read<SongListMessage>(songList);
-			int index = mController.FindPeerIndex(registry.Sender);
+			registry.Send<SongListMessage>(songList);
+			int index = mController.FindPeerIndex(registry.ActivePeer);
 			// Any new song list invalidates earlier matches, so the count restarts at zero.
 			championProfilesFound = 0;
 			containerProfileHash[index] = new PeerChecksum(songList, index, mController);
@@ -107,11 +107,11 @@ public class SongComparer {
 				}
 			}
 			if (!containerProfileHash[index].IsComplete) {
-				mController.SendToPeer(songList, registry.Sender, DeliveryMethod.ReliableOrdered, 0);
+				mController.SendToPeer(songList, registry.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 			} else {
 				mContainerResolved = true;
 			}
-			mController.BroadcastChat("servercomparingsongs");
+			mController.SetStatusText("servercomparingsongs");
 		}
 
 		public void ClearSlots() {
@@ -126,7 +126,7 @@ public class SongComparer {
 			containerProfileHash[playerIndex] = null;
 			// The flag is set so the next pass compares the remaining players again.
 			mContainerResolved = true;
-			mController.BroadcastChat("servercomparingsongs");
+			mController.SetStatusText("servercomparingsongs");
 			championProfilesFound = 0;
 			for (int i = 0; i < containerProfileHash.Length; i++) {
 				containerProfileHash[i]?.Reset();

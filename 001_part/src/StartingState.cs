@@ -7,7 +7,7 @@ internal class StartingState : ServiceBase
 	{
 	}
 
-	public override void Evaluate(NetMessage message)
+	public override void HandleMessage(NetMessage message)
 	{
 	}
 
@@ -15,28 +15,28 @@ internal class StartingState : ServiceBase
 	{
 	}
 
-	public override void Tick()
+	public override void Update()
 	{
 	}
 
-	public override void OnExit()
+	public override void OnLevelFinished()
 	{
 		// Registry state is cleared before the lobby begins.
-		this.Context.Registry.Reset();
+		this.Context.Registry.ClearSlots();
 	}
 
-	public override void OnEnter()
+	public override void Enter()
 	{
 		this.Context.acceptingConnections = true;
 	}
 
-	public override bool CanTransitionTo(ComparisonStatus status)
+	public override bool CanSwitchTo(ComparisonStatus status)
 	{
 		// Refused while too few players are connected, with a chat notice; no other target is
 		// permitted.
-		if (this.Context.PlayerCount < this.Context.config.MinimumPlayers())
+		if (this.Context.PlayerCount < this.Context.config.Duration)
 		{
-			this.Context.BroadcastChat("noplayersnostart");
+			this.Context.SetStatusText("noplayersnostart");
 			return false;
 		}
 		if (status == ComparisonStatus.Lobby)
@@ -50,7 +50,7 @@ internal class StartingState : ServiceBase
 		return false;
 	}
 
-	public override void OnPlayerLeft(int playerIndex)
+	public override void OnPlayerCountChanged(int playerIndex)
 	{
 	}
 }

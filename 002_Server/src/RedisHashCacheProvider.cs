@@ -82,7 +82,7 @@ namespace Server
             }
         }
 
-        public void SetValue(string key, byte[] value)
+        public void SetBytes(string key, byte[] value)
         {
             try
             {
@@ -102,7 +102,7 @@ namespace Server
             }
         }
 
-        public bool TryGetKey(string key, out byte[] value)
+        public bool TryGetBytes(string key, out byte[] value)
         {
 
             try

@@ -38,7 +38,7 @@ namespace Server
         public void StartServer(string name, string password, bool allowReset, ushort port = 0, string bindIP = "")
         {            
             //make temp lobby settings
-            var lobbySettings = NetworkCoreSettings.ToLobbySettings();
+            var lobbySettings = OnlineSettings.CreateSnapshot();
 
             lobbySettings.networkKey = VersionInfo.OnlineKey;
 
@@ -91,7 +91,7 @@ namespace Server
             StrikeCore.Settings.Commit(false);
 
             //do after settings are loaded
-            if (!newServer.StartServer())
+            if (!newServer.Start())
             {
                 throw new Exception("\nCouldn't start server, maybe one is already running on the same port?\n\nPress any key to exit...");
             }

@@ -6,7 +6,7 @@ abstract public class GameState
 {
 	protected MessageDispatcher Dispatcher;
 	
-	abstract protected NetworkContext Context { get; }
+	abstract protected NetworkContext RequestScope { get; }
 
 	abstract public void Enter();
 	abstract public void Update();

@@ -8,12 +8,12 @@ public class ClientHashSync : IMessage
     public byte HashCount;
     public SongHash[] Hashes = new SongHash[MaxHashes];
 
-    public MessageType ClientHashes
+    public MessageType Kind
     {
         get { return MessageType.ClientHashes; }
     }
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(HashCount);
         // Writes every array slot, not HashCount entries; the reader reads only HashCount entries,
@@ -28,7 +28,7 @@ public class ClientHashSync : IMessage
         }
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         HashCount = reader.ReadByte();
         // Array is resized to the received count, so it may be shorter than MaxHashes afterwards.

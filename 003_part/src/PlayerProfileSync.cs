@@ -15,7 +15,7 @@ public class PlayerProfileSync : IMessage
 
     #region Methods
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(Version);
         writer.WriteByteArray(Payload);
@@ -59,7 +59,7 @@ public class PlayerProfileSync : IMessage
         }
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         Version = reader.ReadByte();
         Payload = reader.ReadByteArray();
@@ -67,7 +67,7 @@ public class PlayerProfileSync : IMessage
         HasFullLayout = (reader.Size == FullLayoutSize);
     }
 
-    public MessageType Profile
+    public MessageType Kind
     {
         get { return MessageType.Profile; }
     }

@@ -10,20 +10,20 @@ public class ReadyStatusSync : IMessage
 
     #region Methods
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(Version);
         writer.Write(IsReady);
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         // Field order must mirror SerializeState.
         Version = reader.ReadByte();
         IsReady = reader.ReadBoolean();
     }
 
-    public MessageType ReadyStatus
+    public MessageType Kind
     {
         get { return MessageType.ReadyStatus; }
     }

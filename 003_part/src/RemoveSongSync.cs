@@ -9,17 +9,17 @@ public class RemoveSongSync : IMessage
 
     #region Methods
 
-    public MessageType RemoveSong
+    public MessageType Kind
     {
         get { return MessageType.RemoveSong; }
     }
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(ShouldRemove);
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         ShouldRemove = reader.ReadBoolean();
     }

@@ -9,17 +9,17 @@ public class SceneChangeSync : IMessage
 
     #region Methods
 
-    public MessageType SceneChange
+    public MessageType Kind
     {
         get { return MessageType.SceneChange; }
     }
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write((byte)Scene);
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         // The byte is cast back without range checks.
         Scene = (SceneId)reader.ReadByte();

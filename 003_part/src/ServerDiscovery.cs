@@ -76,7 +76,7 @@ public class ServerDiscovery
 		// twice.
 		socket.ʲʴʻˁʵʳʽʾʹʻʹ += this.OnReceive;
 		writer = new NetworkWriter();
-		writer.ʴʶˀʾʶʾʵʻˁʾʼ(appIdentifier + " quorvex has googly eyes");
+		writer.ʴʶˀʾʶʾʵʻˁʾʼ(appIdentifier + " ixbedex has googly eyes");
 		// Calling Initialize again clears every server found so far.
 		Servers = new List<ServerInfo>();
 		return peer.ʸʺʹʷˀʶʿʿʵˀʵ();

@@ -32,8 +32,8 @@ public class ServerInfo
 		ServerName = reader.ʳʵʻʾˁʷʲˀˀʻʶ();
 		IsFull = reader.ʸʺˁʳʹʹˁʶˁʸʵ();
 		PlayerCount = reader.ʺʷˁʹʴʼʾʽʴʴˀ();
-		SpectatorCount = reader.ʺʷˁʹʴʼʾʽʴʴˀ();
-		MaxPlayers = reader.ʾʼˁʸʸʷʸʿʷˁʳ();
+		MaxPlayers = reader.ʺʷˁʹʴʼʾʽʴʴˀ();
+		SpectatorCount = reader.ʾʼˁʸʸʷʸʿʷˁʳ();
 		MaxSpectators = reader.ʾʼˁʸʸʷʸʿʷˁʳ();
 		Mode = (StrikeCore.GameMode)reader.ʺʷˁʹʴʼʾʽʴʴˀ();
 		IsLocal = reader.ʸʺˁʳʹʹˁʶˁʸʵ();

@@ -14,12 +14,12 @@ public class SoloSync : IMessage
 
     #region Methods
 
-    public MessageType Solo
+    public MessageType Kind
     {
         get { return MessageType.Solo; }
     }
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(SoloType);
         writer.Write(SoloSource);
@@ -34,7 +34,7 @@ public class SoloSync : IMessage
         }
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         SoloType = reader.ReadByte();
         SoloSource = reader.ReadByte();

@@ -1,5 +1,10 @@
 public class SongData
 {
+	public string networkKey;
+	public string serverName;
+	public string serverPassword;
+	public bool allowReset;
+
 	private string artist;
 	private string album;
 	private ushort level;

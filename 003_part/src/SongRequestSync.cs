@@ -8,19 +8,19 @@ public class SongRequestSync : IMessage
 
     #region Methods
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(RequestId);
         writer.Write(Priority);
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         RequestId = reader.ReadInt32();
         Priority = reader.ReadUInt16();
     }
 
-    public MessageType SongRequest
+    public MessageType Kind
     {
         get { return MessageType.SongRequest; }
     }

@@ -9,17 +9,17 @@ public class SpectatorCountSync : IMessage
 
     #region Methods
 
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(SpectatorTotal);
     }
 
-    public MessageType SpectatorCount
+    public MessageType Kind
     {
         get { return MessageType.SpectatorCount; }
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         SpectatorTotal = reader.ReadInt32();
     }

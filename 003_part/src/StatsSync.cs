@@ -12,7 +12,7 @@ public class StatsSync : IMessage
 
     #region Methods
 
-    public MessageType Stats
+    public MessageType Kind
     {
         get { return MessageType.Stats; }
     }
@@ -20,7 +20,7 @@ public class StatsSync : IMessage
     /// <summary>
     /// Field order here defines the wire layout; DeserializeState must read in exactly this order.
     /// </summary>
-    public void SerializeState(NetworkWriter writer)
+    public void Write(NetworkWriter writer)
     {
         writer.Write(Version);
         writer.Write(StatsSnapshot.score);
@@ -52,7 +52,7 @@ public class StatsSync : IMessage
         }
     }
 
-    public void DeserializeState(NetReader reader)
+    public void Read(NetReader reader)
     {
         Version = reader.ReadByte();
         // Initializer members are evaluated in the order written, which keeps the reads in wire
