@@ -21,8 +21,13 @@ namespace StrikeCore
     {
     }
 
-    /// <summary>Identifies one section of one config file.</summary>
-    public sealed record SectionKey(string ConfigName, string SectionName);
+    /// <summary>Identifies one section of one config file. Get it from Settings.RegisterSection.</summary>
+    public sealed class SectionKey(string configName, string sectionName)
+    {
+        public string ConfigName { get; } = configName;
+
+        public string SectionName { get; } = sectionName;
+    }
 
     /// <summary>A number kept within [min, max]. Built with a null section it is a local value in no file.</summary>
     public class NumericGameSetting<T> where T : struct, INumber<T>
@@ -99,7 +104,8 @@ namespace StrikeCore
             }
         }
 
-        private protected override string WriteText() => !isBool ? base.WriteText() : CurrentValue != 0 ? "true" : "false";
+        private protected override string WriteText() =>
+            isBool ? (CurrentValue != 0 ? "true" : "false") : base.WriteText();
     }
 
     /// <summary>A text setting. Built with a null section it is a local value in no file.</summary>
@@ -116,10 +122,7 @@ namespace StrikeCore
         public string CurrentValue { get => currentValue; set => currentValue = value ?? string.Empty; }
     }
 
-    /// <summary>
-    /// Each config name maps to one ini file beside the program, holding sections of settings.
-    /// Meant to be set up by one thread at startup.
-    /// </summary>
+    /// <summary>Each config name maps to one ini file of sections of settings. Set up by one thread at startup.</summary>
     public static class Settings
     {
         private sealed record Entry(SectionKey Section, string Key, Action<string> Read, Func<string> Write);
@@ -170,17 +173,12 @@ namespace StrikeCore
             }
         }
 
-        /// <summary>Reads the ini file into its config's settings; anything missing or unparsable keeps its value.</summary>
+        /// <summary>Reads the ini file into its config's settings. Anything missing or unparsable keeps its value.</summary>
         public static void Load(string path)
         {
             string fullPath = Path.GetFullPath(path);
             string configName = files.FirstOrDefault(f => f.Value == fullPath).Key;
-            Dictionary<string, string> ini = configName == null ? null : TryReadIni(fullPath);
-            if (ini == null)
-            {
-                return;
-            }
-
+            Dictionary<string, string> ini = ReadIni(fullPath);
             foreach (Entry entry in EntriesOf(configName))
             {
                 if (ini.TryGetValue(IniKey(entry), out string text))
@@ -197,17 +195,15 @@ namespace StrikeCore
             {
                 try
                 {
-                    // An existing file that cannot be read is left alone.
-                    bool exists = File.Exists(file.Value);
-                    Dictionary<string, string> ini = exists ? TryReadIni(file.Value) : null;
-                    if (force || !exists || (ini != null && EntriesOf(file.Key).Exists(e => !ini.ContainsKey(IniKey(e)))))
+                    Dictionary<string, string> ini = ReadIni(file.Value);
+                    if (force || !File.Exists(file.Value) || EntriesOf(file.Key).Exists(e => !ini.ContainsKey(IniKey(e))))
                     {
                         File.WriteAllText(file.Value, Format(file.Key));
                     }
                 }
                 catch (Exception)
                 {
-                    // A settings file that cannot be written must not stop the program.
+                    // A settings file that cannot be read or written must not stop the program.
                 }
             }
         }
@@ -254,22 +250,12 @@ namespace StrikeCore
             }
         }
 
-        /// <summary>Returns "section\nkey" to value (case-insensitive), or null if the file is missing or unreadable.</summary>
-        private static Dictionary<string, string> TryReadIni(string path)
+        /// <summary>Returns "section\nkey" to value (case-insensitive); empty when the file is missing.</summary>
+        private static Dictionary<string, string> ReadIni(string path)
         {
             var ini = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            string[] lines;
-            try
-            {
-                lines = File.ReadAllLines(path);
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                return null;
-            }
-
             string section = null;
-            foreach (string line in lines.Select(l => l.Trim()))
+            foreach (string line in File.Exists(path) ? File.ReadAllLines(path).Select(l => l.Trim()) : [])
             {
                 int equals = line.IndexOf('=');
                 if (line.StartsWith('[') && line.EndsWith(']'))
@@ -298,7 +284,7 @@ namespace StrikeCore
                 text.AppendLine($"[{section.SectionName}]");
                 foreach (Entry entry in entries.Where(e => e.Section == section))
                 {
-                    text.AppendLine($"{entry.Key} = {entry.Write()}");
+                    text.AppendLine($"{entry.Key} = {entry.Write()}".TrimEnd());
                 }
             }
 

@@ -1,0 +1,154 @@
+// The example client plays the game's part: the game links the client library and is not rebuilt.
+// Join:     ExampleClient HOST PORT KEY [PASSWORD] [SPECTATOR_NAME]   (each line typed is sent as chat)
+// Discover: ExampleClient discover KEY HOST:PORT...
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using LiteNetLib;
+using LiteNetLib.Utils;
+using StrikeCore;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        if (args[0] == "discover")
+        {
+            Discover(args);
+            return;
+        }
+        ExampleManager manager = new ExampleManager();
+        manager.Join(args[0], int.Parse(args[1]), args[2], args.Length > 3 ? args[3] : "", args.Length > 4 ? args[4] : null);
+        ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
+        new Thread(() => { string line; while ((line = Console.ReadLine()) != null) lines.Enqueue(line); }) { IsBackground = true }.Start();
+        while (true)
+        {
+            manager.Update();
+            while (lines.TryDequeue(out string line))
+            {
+                manager.SendReliable(new ChatMessage { Text = line });
+            }
+            Thread.Sleep(15);
+        }
+    }
+
+    private static void Discover(string[] args)
+    {
+        ServerDiscovery discovery = new ServerDiscovery();
+        discovery.Initialize(args[1]);
+        discovery.AddBroadcastAddresses(args[2..]);
+        discovery.Start();
+        for (int i = 0; i < 2; i++)
+        {
+            discovery.SendBroadcasts();
+            Thread.Sleep(500);
+        }
+        discovery.Stop();
+        foreach (ServerInfo server in discovery.Servers)
+        {
+            Console.WriteLine($"{server.Endpoint} \"{server.ServerName}\" password: {server.IsFull} players: {server.PlayerCount}/{server.MaxPlayers} spectators: {server.SpectatorCount}/{server.MaxSpectators} mode: {server.Mode}");
+        }
+    }
+}
+
+public class ExampleManager : GameManager
+{
+    private readonly BasePlayerProfile profile = new BasePlayerProfile { instrument = Instrument.Bass, difficulty = Difficulty.Expert };
+
+    public void Join(string host, int port, string key, string password, string spectatorName)
+    {
+        NetDataWriter request = new NetDataWriter();
+        request.Put(key);
+        request.Put(password);
+        request.Put(spectatorName != null);
+        if (spectatorName != null)
+        {
+            request.Put(spectatorName);
+        }
+        else
+        {
+            ConnectRequest.SaveRemoteState(profile);
+            request.PutBytesWithLength(ConnectRequest.Payload);
+        }
+        EnterInitialState();
+        Host.Start();
+        Host.Connect(host, port, request);
+    }
+
+    protected override void InitializeStates()
+    {
+        foreach (SceneId scene in Enum.GetValues<SceneId>())
+        {
+            States[scene] = new ExampleState(this);
+        }
+    }
+
+    protected override void RegisterHandlers()
+    {
+        Dispatcher.RegisterHandler(MessageType.Connect, () => Print(SongChoice, () => $"welcome: index {SongChoice.PlayerId}, tick rate {SongChoice.ProtocolVersion}, host {SongChoice.Token}, mode {SongChoice.Mode}"));
+        Dispatcher.RegisterHandler(MessageType.Chat, () => Print(ScoreUpdate, () => $"chat [{ScoreUpdate.PlayerSlot}] {ScoreUpdate.Text}"));
+        Dispatcher.RegisterHandler(MessageType.Profile, OnProfile);
+        Dispatcher.RegisterHandler(MessageType.ReadyStatus, () => Print(RoomUpdate, () => $"ready [{RoomUpdate.Version}] {RoomUpdate.IsReady}"));
+        Dispatcher.RegisterHandler(MessageType.SceneChange, () => Print(ReadyNotice, () => $"state {ReadyNotice.Scene}: changed {TryChangeState(ReadyNotice.Scene)}"));
+        Dispatcher.RegisterHandler(MessageType.GameMode, () => Print(PauseNotice, () => $"game mode {PauseNotice.Mode}"));
+        Dispatcher.RegisterHandler(MessageType.PeerDisconnect, () => Print(LobbyState, () => $"player left [{LobbyState.PlayerSlot}]"));
+        Dispatcher.RegisterHandler(MessageType.HostMigration, () => Print(NoteUpdate, () => $"new host [{NoteUpdate.HostId}]"));
+        Dispatcher.RegisterHandler(MessageType.Latency, () => Print(SettingsUpdate, () => "latency " + string.Join(", ", SettingsUpdate.Samples)));
+        Dispatcher.RegisterHandler(MessageType.SpectatorCount, () => Print(VolumeChange, () => $"spectators {VolumeChange.SpectatorTotal}"));
+        Dispatcher.RegisterHandler(MessageType.INISync, () => Print(ChartUpdate, () => $"relay from [{ChartUpdate.PlayerSlot}]"));
+    }
+
+    private void Print(IMessage message, Func<string> text)
+    {
+        Context.Send(message);
+        Console.WriteLine(text());
+    }
+
+    private void OnProfile()
+    {
+        Context.Send(ConnectRequest);
+        BasePlayerProfile other = new BasePlayerProfile();
+        ConnectRequest.ApplyProfile(other, false);
+        Console.WriteLine($"profile [{ConnectRequest.Version}] {other.instrument} {other.difficulty}");
+    }
+
+    public override void SetStatusText(string message) { Console.WriteLine(message); }
+    public override void SendColoredMessage(string message, string color) { Console.WriteLine(message); }
+    public override void SendRoomUpdate(ConnectionRequest room) { room.Reject(); }
+    public override void ConnectToServer(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind) { }
+    public override void SendGameSettings(LiteNetLib.NetPeer peer) { Console.WriteLine("connected to " + peer); }
+
+    public override void ForwardMessage(LiteNetLib.NetPeer peer, DisconnectInfo packet)
+    {
+        string result = packet.AdditionalData.AvailableBytes > 0 ? ((CHNet.Core.ConnectionResult)packet.AdditionalData.GetByte()).ToString() : "";
+        Console.WriteLine($"disconnected: {packet.Reason} {result}");
+    }
+}
+
+public class ExampleState : GameState
+{
+    private readonly ExampleManager manager;
+    private readonly AddSongMessage addSong = new AddSongMessage();
+
+    public ExampleState(ExampleManager manager) { this.manager = manager; }
+
+    protected override NetworkContext RequestScope { get { return manager.Context; } }
+
+    protected override void RegisterHandlers()
+    {
+        Dispatcher.RegisterHandler(MessageType.AddSong, () =>
+        {
+            RequestScope.Send(addSong);
+            Console.WriteLine($"add song [{addSong.PlayerSlot}] {addSong.Hash} speed {addSong.SongIndex}");
+        });
+    }
+
+    public override void Enter() { Console.WriteLine("entered " + GetType().Name); }
+    public override void Update() { }
+    public override bool CanSwitchTo(SceneId scene) { return true; }
+    public override void OnPlayerCountChanged(int playerCount) { }
+    public override void HandleMessage(ReadyStatusSync message) { }
+    public override void OnLevelFinished() { }
+}
