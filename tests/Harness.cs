@@ -18,6 +18,7 @@ public class TestClient : GameManager
 {
     public readonly List<(MessageType Kind, byte[] Data)> Received = new List<(MessageType, byte[])>();
     public DisconnectInfo? Disconnected;
+    public byte? RejectReason;
 
     public TestClient(int port, string password = "", string spectatorName = null, byte[] profile = null, string key = TestServer.Key)
     {
@@ -38,10 +39,6 @@ public class TestClient : GameManager
         Host.Connect("127.0.0.1", port, request);
     }
 
-    /// <summary>The reject reason, once the server refused the connection.</summary>
-    public byte? RejectReason =>
-        Disconnected?.Reason == DisconnectReason.ConnectionRejected && Disconnected.Value.AdditionalData.AvailableBytes > 0 ? Disconnected.Value.AdditionalData.PeekByte() : null;
-
     public void Send(IMessage message, DeliveryMethod delivery = DeliveryMethod.ReliableOrdered) => SendReliable(message, delivery);
 
     public IEnumerable<T> All<T>() where T : IMessage, new()
@@ -54,6 +51,7 @@ public class TestClient : GameManager
                 T message = new T();
                 NetReader reader = new NetReader();
                 reader.SetSource(data);
+                reader.GetByte();
                 message.Read(reader);
                 yield return message;
             }
@@ -93,8 +91,11 @@ public class TestClient : GameManager
     public override void SendGameSettings(LiteNetLib.NetPeer peer) { }
     public override void ForwardMessage(LiteNetLib.NetPeer peer, DisconnectInfo info)
     {
-        info.AdditionalData.SetSource(info.AdditionalData.GetRemainingBytes());
         Disconnected = info;
+        if (info.Reason == DisconnectReason.ConnectionRejected && info.AdditionalData.AvailableBytes > 0)
+        {
+            RejectReason = info.AdditionalData.GetByte();
+        }
     }
 }
 

@@ -68,7 +68,7 @@ namespace Server
 
             // Ctrl+C and process exit both call the same handler. Cleanup runs only on the second
             // call, because the first call only sets HasShutdown.
-            Console.CancelKeyPress += new ConsoleCancelEventHandler(CurrentDomain_ProcessExit);
+            Console.CancelKeyPress += (sender, e) => { CurrentDomain_ProcessExit(sender, e); e.Cancel = true; Environment.Exit(0); };
 
             tempPath = Path.Combine(Path.GetTempPath(), "CloneHeroServer");
 
