@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using CHNet.Core;
@@ -13,17 +12,6 @@ using Xunit;
 public class ProgramTests
 {
     static readonly string Key = Server.VersionInfo.OnlineKey;
-
-    class Refused : TestClient
-    {
-        public byte? Reason;
-        public Refused(int port) : base(port, key: Key) { }
-        public override void ForwardMessage(LiteNetLib.NetPeer p, LiteNetLib.DisconnectInfo i)
-        {
-            Reason = i.AdditionalData.AvailableBytes > 0 ? i.AdditionalData.PeekByte() : (byte)0;
-            base.ForwardMessage(p, i);
-        }
-    }
 
     static void Poll(Func<bool> until, GameManager c)
     {
@@ -39,13 +27,11 @@ public class ProgramTests
     static TestClient Join(int port)
     {
         TestClient c = new TestClient(port, key: Key);
-        Poll(() => Tick(c) > 0 && Chats(c).Any(), c);
+        Poll(() => Tick(c) > 0 && c.Chats.Any(), c);
         return c;
     }
 
-    static int Tick(TestClient c) => c.Received.Where(r => r.Kind == MessageType.Connect).Select(r => BitConverter.ToUInt16(r.Data, r.Data.Length - 11)).LastOrDefault();
-
-    static string[] Chats(TestClient c) => c.Received.Where(r => r.Kind == MessageType.Chat).Select(r => Encoding.UTF8.GetString(r.Data)).ToArray();
+    static int Tick(TestClient c) => c.Last<ConnectMessage>()?.ProtocolVersion ?? 0;
 
     static string[] FileLines(ServerProcess p)
     {
@@ -86,7 +72,7 @@ public class ProgramTests
         Assert.Equal(con.Take(file.Length), file);
         Assert.DoesNotContain(file, l => l.Contains('\u001b'));
         TestClient c = Join(14242);
-        Assert.Contains(Chats(c), x => x.EndsWith("Connected to server: Dflt"));
+        Assert.Contains("Connected to server: Dflt", c.Chats);
         Assert.Equal(30, Tick(c));
     }
 
@@ -125,7 +111,7 @@ public class ProgramTests
         Assert.Equal(1, N("You have entered an invalid port."));
         foreach (string s in new[] { "Name: Prompted", "Password: none", "Address: 0.0.0.0", "Port: 16102" })
             Assert.Contains("[Info] " + s + "\n", t);
-        Assert.Contains(Chats(Join(16102)), x => x.EndsWith("Connected to server: Prompted"));
+        Assert.Contains("Connected to server: Prompted", Join(16102).Chats);
     }
 
     [Fact] // job 4
@@ -136,7 +122,7 @@ public class ProgramTests
         for (int k = 1; k <= 3; k++)
         {
             Assert.Contains("[Info] Name: Multi " + k + "\n", p.Text);
-            Assert.Contains(Chats(Join(16103 + k)), x => x.EndsWith("Connected to server: Multi " + k));
+            Assert.Contains("Connected to server: Multi " + k, Join(16103 + k).Chats);
         }
         Assert.DoesNotContain("Multi 4", p.Text);
     }
@@ -149,9 +135,9 @@ public class ProgramTests
         File.WriteAllText(f, File.ReadAllText(f).Replace("maxplayers = 4", "maxplayers = 1").Replace("servertickrate = 30", "servertickrate = 20"));
         p.Run("-n Cfg -np -a 127.0.0.1 -p 16107");
         Assert.Equal(20, Tick(Join(16107)));
-        var c2 = new Refused(16107);
-        Poll(() => c2.Reason != null, c2);
-        Assert.Equal((byte)ConnectionResult.ServerFull, c2.Reason);
+        var c2 = new TestClient(16107, key: Key);
+        Poll(() => c2.RejectReason != null, c2);
+        Assert.Equal((byte)ConnectionResult.ServerFull, c2.RejectReason);
     }
 
     [Fact] // job 2: a port in use stops the program
