@@ -146,7 +146,12 @@ public static class TestServer
         configure?.Invoke(config);
         string cacheFolder = Path.Combine(Path.GetTempPath(), "hashcache-" + Guid.NewGuid());
         NetServer server = new NetServer(config, new ConnectionSettings { Address = "127.0.0.1", Port = port }, cache ?? new HashDiskCache(cacheFolder));
-        if (!server.Start())
+        // Router discovery starts in Start: outside the test's context it is not awaited as the test's work.
+        SynchronizationContext context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        bool started = server.Start();
+        SynchronizationContext.SetSynchronizationContext(context);
+        if (!started)
         {
             throw new InvalidOperationException("port in use");
         }

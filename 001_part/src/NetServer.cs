@@ -261,7 +261,10 @@ public class NetServer : NetworkServerBase
 		}
 		this.peers[index] = null;
 		this.readyFlags[index] = false;
-		this.Registry.RemoveSlot(index);
+		if (index < this.config.StartTime)
+		{
+			this.Registry.RemoveSlot(index);
+		}
 		this.CurrentState.OnPlayerCountChanged(index);
 	}
 	private void HandleCommand(string command)
