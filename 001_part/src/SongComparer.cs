@@ -44,7 +44,7 @@ public class SongComparer {
 			}
 			// Scanning resumes at the host's mark index, so songs before it are not compared
 			// again.
-			for (int i = hostChecksum.MarkIndex; i < hostChecksum.Hashes.Length; i++) {
+			for (int i = hostChecksum.MarkIndex; i < hostChecksum.ReceivedCount; i++) {
 				if (hostChecksum.Marks[i] != 0) {
 					continue;
 				}
@@ -57,7 +57,7 @@ public class SongComparer {
 						continue;
 					}
 					PeerChecksum peer = containerProfileHash[o];
-					int index = Array.FindIndex<SongHash>(peer.Hashes, peer.MarkIndex, t => t.Equals(hostChecksum.Hashes[i]));
+					int index = Array.FindIndex<SongHash>(peer.Hashes, peer.MarkIndex, peer.ReceivedCount - peer.MarkIndex, t => t.Equals(hostChecksum.Hashes[i]));
 					if (index == -1) {
 						break;
 					}
