@@ -9,11 +9,13 @@ using System.Threading;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using StrikeCore;
+using StrikeCore.Logging;
 
 public static class Program
 {
     public static void Main(string[] args)
     {
+        Log.AddLogProvider(new LevelFilter(LogLevel.Info), new DefaultLogFormatter(), new DefaultLogProvider());
         if (args[0] == "discover")
         {
             Discover(args);

@@ -235,4 +235,23 @@ public class SessionTests : IDisposable
         var n = J().Last<ConnectMessage>();
         Assert.Equal((0, 0), (n.PlayerId, n.Token));
     }
+
+    public class Device : System.Reflection.DispatchProxy
+    {
+        public static Mono.Nat.Mapping Mapped;
+        protected override object Invoke(System.Reflection.MethodInfo m, object[] a)
+        {
+            Mapped = (Mono.Nat.Mapping)a[0];
+            return System.Threading.Tasks.Task.FromResult(Mapped);
+        }
+    }
+
+    [Fact] // job 16: a router found gets a UDP mapping of the server's port
+    public void FoundRouterGetsPortMapping()
+    {
+        Go();
+        var d = System.Reflection.DispatchProxy.Create<Mono.Nat.INatDevice, Device>();
+        typeof(NetServer).GetMethod("OnDeviceFound", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(s, new object[] { null, new Mono.Nat.DeviceEventArgs(d) });
+        Assert.Equal((Mono.Nat.Protocol.Udp, (int)p, (int)p), (Device.Mapped.Protocol, Device.Mapped.PrivatePort, Device.Mapped.PublicPort));
+    }
 }
