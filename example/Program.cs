@@ -59,7 +59,10 @@ public class ExampleManager : GameManager
 {
     private readonly BasePlayerProfile profile = new BasePlayerProfile { instrument = Instrument.Bass, difficulty = Difficulty.Expert };
 
-    public void Join(string host, int port, string key, string password, string spectatorName)
+    /// <summary>
+    /// Joins as a spectator with a name, or as a player with a profile payload (by default this profile's).
+    /// </summary>
+    public void Join(string host, int port, string key, string password, string spectatorName, byte[] payload = null)
     {
         NetDataWriter request = new NetDataWriter();
         request.Put(key);
@@ -72,7 +75,7 @@ public class ExampleManager : GameManager
         else
         {
             ConnectRequest.SaveRemoteState(profile);
-            request.PutBytesWithLength(ConnectRequest.Payload);
+            request.PutBytesWithLength(payload ?? ConnectRequest.Payload);
         }
         EnterInitialState();
         Host.Start();

@@ -3,18 +3,16 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using CHNet.Client;
 using CHNet.Server;
 using LiteNetLib;
-using LiteNetLib.Utils;
 using StrikeCore;
 
 /// <summary>
-/// A game client on the client library: it joins a server and records every message it receives.
+/// The example client, joined as the game joins, recording every message it receives.
 /// </summary>
-public class TestClient : GameManager
+public class TestClient : ExampleManager
 {
     public readonly List<(MessageType Kind, byte[] Data)> Received = new List<(MessageType, byte[])>();
     public DisconnectInfo? Disconnected;
@@ -22,21 +20,7 @@ public class TestClient : GameManager
 
     public TestClient(int port, string password = "", string spectatorName = null, byte[] profile = null, string key = TestServer.Key)
     {
-        NetDataWriter request = new NetDataWriter();
-        request.Put(key);
-        request.Put(password);
-        request.Put(spectatorName != null);
-        if (spectatorName != null)
-        {
-            request.Put(spectatorName);
-        }
-        else
-        {
-            request.PutBytesWithLength(profile ?? new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
-        }
-        EnterInitialState();
-        Host.Start();
-        Host.Connect("127.0.0.1", port, request);
+        Join("127.0.0.1", port, key, password, spectatorName, profile);
     }
 
     public void Send(IMessage message, DeliveryMethod delivery = DeliveryMethod.ReliableOrdered) => SendReliable(message, delivery);
@@ -84,11 +68,6 @@ public class TestClient : GameManager
         }
     }
 
-    public override void SetStatusText(string message) { }
-    public override void SendColoredMessage(string message, string color) { }
-    public override void SendRoomUpdate(ConnectionRequest room) { room.Reject(); }
-    public override void ConnectToServer(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind) { }
-    public override void SendGameSettings(LiteNetLib.NetPeer peer) { }
     public override void ForwardMessage(LiteNetLib.NetPeer peer, DisconnectInfo info)
     {
         Disconnected = info;

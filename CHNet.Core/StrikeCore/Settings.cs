@@ -38,18 +38,14 @@ namespace StrikeCore
         {
             Min = min;
             Max = max;
-            Step = step;
-            DefaultValue = T.Clamp(defaultValue, min, max); // throws if min > max
-            currentValue = DefaultValue;
+            currentValue = T.Clamp(defaultValue, min, max);
             Settings.Register(section, key, ReadText, WriteText);
         }
 
         public T CurrentValue { get => currentValue; set => currentValue = T.Clamp(value, Min, Max); }
 
-        protected T DefaultValue { get; }
         protected T Min { get; }
         protected T Max { get; }
-        protected T Step { get; }
 
         /// <summary>Takes the value from ini text; text that does not parse is ignored.</summary>
         private protected virtual void ReadText(string text)
@@ -161,8 +157,7 @@ namespace StrikeCore
             List<MethodInfo> methods = (
                 from assembly in AppDomain.CurrentDomain.GetAssemblies()
                 where assembly == own || assembly.GetReferencedAssemblies().Any(n => n.Name == own.GetName().Name)
-                from type in GetLoadableTypes(assembly)
-                where !type.ContainsGenericParameters
+                from type in assembly.GetTypes()
                 from method in type.GetMethods(flags)
                 where method.IsDefined(typeof(SettingsInitAttribute), false) && method.GetParameters().Length == 0
                 select method).ToList();
@@ -216,7 +211,6 @@ namespace StrikeCore
                 return;
             }
 
-            ArgumentException.ThrowIfNullOrWhiteSpace(key);
             var entry = new Entry(RegisterSection(section.ConfigName, section.SectionName), key, read, write);
             int index = entries.FindIndex(e => e.Section == entry.Section && Same(e.Key, key));
             if (index >= 0)
@@ -237,18 +231,6 @@ namespace StrikeCore
         private static string IniKey(string section, string key) => section + "\n" + key;
 
         private static string IniKey(Entry entry) => IniKey(entry.Section.SectionName, entry.Key);
-
-        private static Type[] GetLoadableTypes(Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                return e.Types.Where(t => t != null).ToArray();
-            }
-        }
 
         /// <summary>Returns "section\nkey" to value (case-insensitive); empty when the file is missing.</summary>
         private static Dictionary<string, string> ReadIni(string path)
