@@ -28,7 +28,7 @@ internal class LobbyState : ServiceBase
 
 	public override void Enter()
 	{
-		// Cleared on every entry so Evaluate can tell an all-ready state reached by an actual
+		// Cleared on every entry so HandleMessage can tell an all-ready state reached by an actual
 		// toggle from one left over on entry.
 		this.readyToggled = false;
 	}
@@ -126,7 +126,7 @@ internal class LobbyState : ServiceBase
 			}
 			this.Context.ResetReadyFlags();
 			this.selectionMessage.Combo = 0;
-			// PlayerIndex 5 is the value broadcast for this server-built reset selection, not a
+			// PlayerSlot 5 is the value broadcast for this server-built reset selection, not a
 			// sender's index.
 			this.selectionMessage.PlayerSlot = 5;
 			this.selectionMessage.HitCount = 0;

@@ -51,7 +51,7 @@ public class SongComparer {
 				int found = 1;
 				hostChecksum.ExpectedCount = i;
 				// The search stops at the first player missing this song, so found equals the
-				// connected count only when every non-empty slot has it.
+				// player count only when every non-empty slot has it; spectators send no song list.
 				for (int o = 0; o < containerProfileHash.Length; o++) {
 					if (o == hostChecksum.PeerId || containerProfileHash[o] == null) {
 						continue;

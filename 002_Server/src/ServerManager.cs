@@ -86,7 +86,7 @@ namespace Server
 
             servers.Add(newServer);
 
-            // Settings are committed before StartServer, which expects the loaded settings to be
+            // Settings are committed before Start, which expects the loaded settings to be
             // in place.
             StrikeCore.Settings.Commit(false);
 

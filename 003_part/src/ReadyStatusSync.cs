@@ -18,7 +18,7 @@ public class ReadyStatusSync : IMessage
 
     public void Read(NetReader reader)
     {
-        // Field order must mirror SerializeState.
+        // Field order must mirror Write.
         Version = reader.ReadByte();
         IsReady = reader.ReadBoolean();
     }

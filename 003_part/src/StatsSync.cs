@@ -18,7 +18,7 @@ public class StatsSync : IMessage
     }
 
     /// <summary>
-    /// Field order here defines the wire layout; DeserializeState must read in exactly this order.
+    /// Field order here defines the wire layout; Read must read in exactly this order.
     /// </summary>
     public void Write(NetworkWriter writer)
     {
