@@ -63,6 +63,7 @@ public class CoreTests
 		RT(new PeerDisconnectMessage { PlayerSlot = 5 });
 		RT(new LatencyMessage { Samples = new short[] { 10, -1, 300 } });
 		RT(new ClientHashSync { HashCount = 2, Hashes = new[] { H(1), H(40) } });
+		Rd<ClientHashSync>(W(new ClientHashSync { HashCount = 1 }));
 		RT(new PlayerProfileSync { Version = 2, Payload = new byte[] { 1, 2, 3 } });
 		RT(new ReadyStatusSync { Version = 3, IsReady = true });
 		RT(new RemoveSongSync { ShouldRemove = true });

@@ -82,14 +82,14 @@ public class SessionTests : IDisposable
         Assert.Equal(1, h.All<ChatMessage>().Last(c => c.Text == "hi").PlayerSlot);
         Say(b, "\\setpass y");
         P(() => h.Chats.Contains("\\setpass y"));
-        foreach (var (c, a) in new[] { ("\\setpass x", "netpasschanged"), ("\\setsongcount 3", "netsongcountchanged"), ("\\setmaxspeed 300", "netmaxspeedchanged"), ("\\setlowspeed 40", "netlowspeedchanged"), ("\\setmaxspeed 2", "netwrongparameters") })
+        foreach (var (c, a) in new[] { ("\\setpass X", "netpasschanged"), ("\\setsongcount 3", "netsongcountchanged"), ("\\setmaxspeed 300", "netmaxspeedchanged"), ("\\setlowspeed 40", "netlowspeedchanged"), ("\\setmaxspeed 2", "netwrongparameters") })
         {
             Say(h, c);
             P(() => h.Chats.Contains(a));
         }
         Say(h, "\\kick player 9");
         P(() => h.Chats.Count(t => t == "netwrongparameters") == 2);
-        Assert.Equal(("x", (byte)3, (ushort)300, (ushort)40), (s.config.serverPassword, s.config.Difficulty, s.config.Level, s.config.Rating));
+        Assert.Equal(("X", (byte)3, (ushort)300, (ushort)40), (s.config.serverPassword, s.config.Difficulty, s.config.Level, s.config.Rating));
         Assert.All(h.All<ChatMessage>().Where(m => m.Text.StartsWith("net")), m => Assert.Equal(255, m.PlayerSlot));
         Assert.DoesNotContain(b.Chats.Concat(v.Chats), t => t.StartsWith("net"));
         Assert.DoesNotContain("spec", cs.SelectMany(c => c.Chats));

@@ -287,7 +287,7 @@ public class NetServer : NetworkServerBase
 			}
 			else
 			{
-				this.config.serverPassword = args[1];
+				this.config.serverPassword = command.Substring(1, command.Length - 1).Trim().Split(' ')[1];
 				reply = "netpasschanged";
 			}
 			break;
@@ -639,8 +639,9 @@ public class NetServer : NetworkServerBase
 			ReadyNotice.Scene = state;
 			base.SendToHost(ReadyNotice, DeliveryMethod.ReliableOrdered, 0);
 			this.ResetReadyFlags();
+			return true;
 		}
-		return true;
+		return false;
 	}
 	public bool IsSpectator(PeerConnection peer)
 	{

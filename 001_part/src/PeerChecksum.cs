@@ -177,6 +177,7 @@ internal class PeerChecksum {
             return false;
          }
          ReceivedCount = Hashes.Length;
+         return true;
       }
       return false;
    }

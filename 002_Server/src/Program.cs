@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using CHNet.Client;
 using StrikeCore.Logging;
@@ -112,7 +113,7 @@ namespace Server
                 // The loop starts one server per port, bounded by both the instance count and
                 // portEnd. For example, port 14242, range end 14244 and -i 5 give three servers,
                 // named "name 1" to "name 3".
-                for (ushort i = port; i < port + instanceCount && i <= portEnd; i++)
+                for (int i = port; i < port + instanceCount && i <= portEnd; i++)
                 {
                     var finalName = string.Format("{0} {1}",name, (i - port + 1));
 
@@ -122,7 +123,7 @@ namespace Server
                         finalName = name;
                     }
                         
-                    manager.StartServer(finalName,password, allowReset, i,ipAddress);
+                    manager.StartServer(finalName,password, allowReset, (ushort)i,ipAddress);
                 }
                 
 
@@ -165,8 +166,7 @@ namespace Server
 
         private static bool FinishSetup()
         {
-            // The name must be 1 to 80 characters. A whitespace-only name is rejected here only on
-            // first entry, not on re-entry.
+            // The name must be 1 to 80 characters, and not whitespace only.
             if (string.IsNullOrWhiteSpace(name))
             {
                 while (true)
@@ -175,7 +175,7 @@ namespace Server
 
                     name = Console.ReadLine();
 
-                    if (name.Length <= 80 && !string.IsNullOrEmpty(name))
+                    if (name.Length <= 80 && !string.IsNullOrWhiteSpace(name))
                         break;
 
                     Console.WriteLine("You have entered an invalid name. Please enter a name under the character limit.\n");
@@ -273,9 +273,9 @@ namespace Server
                     case "--instanceCount":
                     case "-i":
                         // Each value-taking option advances past its value. A missing trailing
-                        // value throws IndexOutOfRangeException rather than returning false.
+                        // value reads as empty, and is refused like a bad value.
                         i++;
-                        if (!uint.TryParse(args[i].Trim(),out instanceCount))
+                        if (!uint.TryParse((args.ElementAtOrDefault(i) ?? "").Trim(),out instanceCount))
                         {
                             Console.WriteLine("Invalid instance count");
                             return false;
@@ -288,7 +288,7 @@ namespace Server
                         ushort loglevel;
                         // The valid range is the numeric span from LogLevel.Exception up to
                         // LogLevel.Debug. Anything outside it is rejected.
-                        if (!ushort.TryParse(args[i].Trim(),out loglevel) || loglevel < (ushort)LogLevel.Exception || loglevel > (ushort)LogLevel.Debug)
+                        if (!ushort.TryParse((args.ElementAtOrDefault(i) ?? "").Trim(),out loglevel) || loglevel < (ushort)LogLevel.Exception || loglevel > (ushort)LogLevel.Debug)
                         {
                             Console.WriteLine($"Invalid loglevel, log level is {(ushort)LogLevel.Exception} - {(ushort)LogLevel.Debug}");
                             return false;
@@ -299,7 +299,7 @@ namespace Server
                     case "--port":
                     case "-p":
                         i++;
-                        if (!ushort.TryParse(args[i].Trim(),out portStart))
+                        if (!ushort.TryParse((args.ElementAtOrDefault(i) ?? "").Trim(),out portStart))
                         {
                             Console.WriteLine("Invalid port");
                             return false;
@@ -309,9 +309,8 @@ namespace Server
                     case "--portRange":
                     case "-pr":
                         i++;
-                        // The range is written "start-end". Without a "-", ports[1] is out of
-                        // range and throws.
-                        string[] ports = args[i].Trim().Split("-");
+                        // The range is written "start-end". Without a "-", the end port is invalid.
+                        string[] ports = (args.ElementAtOrDefault(i) ?? "").Trim().Split("-");
                         
                         if (!ushort.TryParse(ports[0], out portStart))
                         {
@@ -319,7 +318,7 @@ namespace Server
                             return false;
                         }
 
-                        if (!ushort.TryParse(ports[1], out portEnd))
+                        if (ports.Length < 2 || !ushort.TryParse(ports[1], out portEnd))
                         {
                             Console.WriteLine("Invalid end port");
                             return false;
@@ -329,7 +328,7 @@ namespace Server
                     case "--address":
                     case "-a":
                         i++;
-                        string addressString = args[i].Trim();
+                        string addressString = (args.ElementAtOrDefault(i) ?? "").Trim();
 
                         if (!IPAddress.TryParse(addressString, out _))
                         {
@@ -374,7 +373,7 @@ namespace Server
                     case "--name":
                     case "-n":
                         i++;
-                        name = args[i].Trim();
+                        name = (args.ElementAtOrDefault(i) ?? "").Trim();
                         break;
                     case "--defaults":
                     case "-d":
@@ -387,7 +386,7 @@ namespace Server
                     case "--password":
                     case "-ps":
                         i++;
-                        password = args[i].Trim();
+                        password = (args.ElementAtOrDefault(i) ?? "").Trim();
                         break;
                     case "--allowreset":
                     case "-r":

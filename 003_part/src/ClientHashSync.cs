@@ -16,11 +16,10 @@ public class ClientHashSync : IMessage
     public void Write(NetworkWriter writer)
     {
         writer.Write(HashCount);
-        // Writes every array slot, not HashCount entries; the reader reads only HashCount entries,
-        // so the counts must agree.
-        foreach (var hash in Hashes)
+        // Writes HashCount entries, as many as the reader reads.
+        for (int i = 0; i < HashCount; i++)
         {
-            var array = hash.ToArray();
+            var array = Hashes[i].ToArray();
             for (int j = 0; j < 16; j++)
             {
                 writer.Write(array[j]);
