@@ -1,18 +1,11 @@
 // The session server (001) and the shared core (003) were written apart and name the same types
 // differently; these aliases join the server's names to the one declaration of each type.
+global using LiteNetLib;
 global using NetworkServerBase = GameManager;
 global using PacketHandler = GameState;
 global using PacketRegistry = NetworkContext;
 global using PacketKind = MessageType;
 global using ComparisonStatus = SceneId;
-global using DeliveryMode = LiteNetLib.DeliveryMethod;
-global using DeliveryMethod = LiteNetLib.DeliveryMethod;
-global using Peer = LiteNetLib.NetPeer;
-global using PeerConnection = LiteNetLib.NetPeer;
-global using RoomInfo = LiteNetLib.ConnectionRequest;
-global using RelayPacket = LiteNetLib.DisconnectInfo;
-global using ConnectionKind = LiteNetLib.UnconnectedMessageType;
-global using ˀʻʴʹˁʺʵˀʺʶʹ = LiteNetLib.UnconnectedMessageType;
 global using ServerConfig = SongData;
 global using ServerOptions = CHNet.Server.ConnectionSettings;
 global using ProfileMessage = PlayerProfileSync;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using LiteNetLib;
 
 abstract public class GameState
 {
@@ -41,7 +42,7 @@ abstract public class GameManager : NetworkBehaviour
 
     private NetworkWriter writer;
     protected MessageDispatcher Dispatcher;
-    protected NetPeer Host;
+    protected NetManager Host;
     protected short CurrentStep;
     private GameState currentState;
     protected Dictionary<SceneId, GameState> States;
@@ -50,14 +51,14 @@ abstract public class GameManager : NetworkBehaviour
     abstract protected void InitializeStates();
     abstract public void SetStatusText( string message );
     abstract public void SendColoredMessage( string message, string color );
-    abstract public void SendRoomUpdate( RoomInfo room );
-    abstract public void ConnectToServer( IPEndPoint endPoint, NetworkAddress source, ConnectionKind kind );
-    abstract public void SendGameSettings( Peer peer );
-    abstract public void ForwardMessage( Peer peer, RelayPacket packet );
+    abstract public void SendRoomUpdate( ConnectionRequest room );
+    abstract public void ConnectToServer( IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind );
+    abstract public void SendGameSettings( NetPeer peer );
+    abstract public void ForwardMessage( NetPeer peer, DisconnectInfo packet );
 
     public NetworkWriter Writer { get { return writer; } private set { writer = value; } }
     public NetworkContext Context { get { return context; } }
-    public bool IsConnected { get { return Host.IsConnected; } }
+    public bool IsConnected { get { return Host.IsRunning; } }
     public GameState CurrentState { get { return currentState; } private set { currentState = value; } }
     
     #endregion
@@ -124,13 +125,13 @@ abstract public class GameManager : NetworkBehaviour
 
     protected GameManager()
     {
-        Host = new NetPeer(this, new NetworkConfig());
+        Host = new NetManager(new NetworkListener(this));
         Writer = new NetworkWriter();
         States = new Dictionary<SceneId, GameState>(5);
         Dispatcher = new MessageDispatcher();
         // Messaging methods default to channel 0, so 2 channels leaves channel 1 free for explicit
         // use.
-        Host.ChannelCount = 2;
+        Host.ChannelsCount = 2;
         Host.AutoRecycle = true;
     }
 	
@@ -186,7 +187,7 @@ abstract public class GameManager : NetworkBehaviour
         {
             CurrentState = null;
             States = null;
-            Host.Dispose();
+            Host.Stop();
         }
     }
     
@@ -194,7 +195,7 @@ abstract public class GameManager : NetworkBehaviour
 
     #region MESSAGING
 
-    public void SendToPeer( IMessage message, Peer peer, DeliveryMode deliveryMode = DeliveryMode.ReliableOrdered, byte channel = 0 )
+    public void SendToPeer( IMessage message, NetPeer peer, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
     {
         // Writer is shared by all send methods. Reset before writing keeps earlier message bytes
         // out, and the kind byte must come first for the receiving side's routing.
@@ -204,7 +205,7 @@ abstract public class GameManager : NetworkBehaviour
         peer.Send(Writer, channel, deliveryMode);
     }
 
-    public void SendReliable( IMessage message, DeliveryMode deliveryMode = DeliveryMode.ReliableOrdered, byte channel = 0 )
+    public void SendReliable( IMessage message, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
     {
         SendToPeer(message, Host.FirstPeer, deliveryMode, channel);
     }
@@ -212,7 +213,7 @@ abstract public class GameManager : NetworkBehaviour
     /// <summary>
     /// This sends to every peer Host is connected to. For a client, that is just the host.
     /// </summary>
-    public void SendToHost( IMessage message, DeliveryMode deliveryMode = DeliveryMode.ReliableOrdered, byte channel = 0 )
+    public void SendToHost( IMessage message, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
     {
         Writer.Reset();
         Writer.Put((byte) message.Kind);
@@ -224,12 +225,12 @@ abstract public class GameManager : NetworkBehaviour
     /// The message is serialized once, and the same buffer goes to every connected peer except the
     /// excluded one. If excludedPeer is null, every peer gets it.
     /// </summary>
-    public void SendToAllExcept( IMessage message, Peer excludedPeer, DeliveryMode deliveryMode = DeliveryMode.ReliableOrdered, byte channel = 0 )
+    public void SendToAllExcept( IMessage message, NetPeer excludedPeer, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
     {
         Writer.Reset();
         Writer.Put((byte) message.Kind);
         message.Write(Writer);
-        foreach (Peer peer in Host.ConnectedPeers)
+        foreach (NetPeer peer in Host)
         {
             if (peer != excludedPeer)
             {
@@ -243,11 +244,11 @@ abstract public class GameManager : NetworkBehaviour
         SendColoredMessage("ERROR: " + socketError.ToString(), "FF0000");
     }
 
-    public virtual void OnPeerJoined( Peer peer, int latency )
+    public virtual void OnPeerJoined( NetPeer peer, int latency )
     {
     }
 
-    public virtual void HandleIncomingMessage( Peer peer, NetworkAddress source, DeliveryMode deliveryMode )
+    public virtual void HandleIncomingMessage( NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode )
     {
         // Handlers take no arguments and read the sender and payload from Context, so both must be
         // set before the handler runs.

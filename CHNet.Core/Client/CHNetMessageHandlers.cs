@@ -38,7 +38,7 @@ public class MessageDispatcher
 public class NetworkContext
 {
     public NetReader Source;
-    public Peer ActivePeer;
+    public NetPeer ActivePeer;
 
     /// <summary>
     /// The message is filled from Source, the payload of the message currently being handled. It is

@@ -2,11 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using LiteNetLib;
 using StrikeCore.Logging;
 
 public class ServerDiscovery
 {
-	private NetPeer peer;
+	private NetManager peer;
 	private PeerSocket socket;
 	private NetworkWriter writer;
 	private List<ServerInfo> servers;
@@ -15,22 +16,22 @@ public class ServerDiscovery
 
 	public void Start()
 	{
-		peer.ʸʳʽʵʼʶʸˁˀʼʷ();
-		socket.ʿʻʲʷʸʵʼʹʷˀʺ();
+		peer.UnsyncedEvents = true;
+		socket.StartListening();
 	}
 
 	public void Stop()
 	{
-		peer.ʲʸʵˀʹʴʼʵʳʼˁ();
+		peer.Stop();
 	}
 
 	/// <summary>
 	/// A server is kept only the first time its identifier is seen, so repeated replies to later
 	/// broadcasts add no duplicates.
 	/// </summary>
-	private void OnReceive(IPEndPoint sender, NetworkAddress reader, ˀʻʴʹˁʺʵˀʺʶʹ message)
+	private void OnReceive(IPEndPoint sender, NetworkAddress reader, UnconnectedMessageType message)
 	{
-		byte[] guid = reader.ʾʹʴʹʻʽʻʷˀʸʿ();
+		byte[] guid = reader.GetGuid().ToByteArray();
 
 		if (Servers.Exists(server => server.MatchesIdentifier(guid)))
 			return;
@@ -69,22 +70,22 @@ public class ServerDiscovery
 		if (peer == null)
 		{
 			socket = new PeerSocket();
-			peer = new NetPeer(socket,new NetworkConfig());
-			peer.ʶˀʸʾʾˀˁʻʸʺˁ = true;
+			peer = new NetManager(new NetworkListener(socket));
+			peer.UnconnectedMessagesEnabled = true;
 		}
 		// Each call adds another handler, so calling Initialize twice makes each reply processed
 		// twice.
-		socket.ʲʴʻˁʵʳʽʾʹʻʹ += this.OnReceive;
+		socket.NetworkReceiveUnconnectedEvent += this.OnReceive;
 		writer = new NetworkWriter();
-		writer.ʴʶˀʾʶʾʵʻˁʾʼ(appIdentifier + " ixbedex has googly eyes");
+		writer.Put(appIdentifier + " ixbedex has googly eyes");
 		// Calling Initialize again clears every server found so far.
 		Servers = new List<ServerInfo>();
-		return peer.ʸʺʹʷˀʶʿʿʵˀʵ();
+		return peer.Start();
 	}
 
 	public void SendBroadcasts()
 	{
-		peer.ˀʾʸʼʿʹʸʼʻʶˁ(writer, ServerDiscovery.DiscoveryPort);
+		peer.SendBroadcast(writer, ServerDiscovery.DiscoveryPort);
 		foreach (string current in this.broadcastAddresses)
 		{
 			if (!string.IsNullOrWhiteSpace(current))
@@ -92,11 +93,11 @@ public class ServerDiscovery
 				try
 				{
 					int colonIndex = current.LastIndexOf(':');
-					IPEndPoint endpoint = AddressResolver.ʹʲʸʶʳʳʲʶˁʷʴ(current.Substring(0, colonIndex), int.Parse(current.Substring(colonIndex + 1, current.Length - colonIndex - 1)));
+					IPEndPoint endpoint = NetUtils.MakeEndPoint(current.Substring(0, colonIndex), int.Parse(current.Substring(colonIndex + 1, current.Length - colonIndex - 1)));
 					// Servers that have already answered are not asked again.
 					if (Servers.FindIndex(server => server.Endpoint.Equals(endpoint)) != -1)
 						continue;
-					peer.ʹˀʴʻʵʴʿʶˁʵʼ(writer, endpoint);
+					peer.SendUnconnectedMessage(writer, endpoint);
 				}
 				catch
 				{

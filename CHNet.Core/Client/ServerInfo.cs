@@ -29,14 +29,14 @@ public class ServerInfo
 	public ServerInfo(NetReader reader, System.Net.IPEndPoint endpoint, byte[] identifier)
 	{
 		this.Endpoint = endpoint;
-		ServerName = reader.ʳʵʻʾˁʷʲˀˀʻʶ();
-		IsFull = reader.ʸʺˁʳʹʹˁʶˁʸʵ();
-		PlayerCount = reader.ʺʷˁʹʴʼʾʽʴʴˀ();
-		MaxPlayers = reader.ʺʷˁʹʴʼʾʽʴʴˀ();
-		SpectatorCount = reader.ʾʼˁʸʸʷʸʿʷˁʳ();
-		MaxSpectators = reader.ʾʼˁʸʸʷʸʿʷˁʳ();
-		Mode = (StrikeCore.GameMode)reader.ʺʷˁʹʴʼʾʽʴʴˀ();
-		IsLocal = reader.ʸʺˁʳʹʹˁʶˁʸʵ();
+		ServerName = reader.GetString();
+		IsFull = reader.GetBool();
+		PlayerCount = reader.GetByte();
+		MaxPlayers = reader.GetByte();
+		SpectatorCount = reader.GetShort();
+		MaxSpectators = reader.GetShort();
+		Mode = (StrikeCore.GameMode)reader.GetByte();
+		IsLocal = reader.GetBool();
 		this.identifier = identifier;
 	}
 

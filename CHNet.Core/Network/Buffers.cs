@@ -29,8 +29,6 @@ public class NetworkWriter : NetDataWriter
         Put(value.Length);
         Put(value);
     }
-
-    public void ʴʶˀʾʶʾʵʻˁʾʼ(string value) { Put(value); }
 }
 
 /// <summary>
@@ -60,21 +58,6 @@ public class NetReader : NetDataReader
         GetBytes(value, value.Length);
         return value;
     }
-
-    /// <summary>
-    /// A 16-byte identifier.
-    /// </summary>
-    public byte[] ʾʹʴʹʻʽʻʷˀʸʿ()
-    {
-        byte[] value = new byte[16];
-        GetBytes(value, value.Length);
-        return value;
-    }
-
-    public string ʳʵʻʾˁʷʲˀˀʻʶ() { return GetString(); }
-    public bool ʸʺˁʳʹʹˁʶˁʸʵ() { return GetBool(); }
-    public byte ʺʷˁʹʴʼʾʽʴʴˀ() { return GetByte(); }
-    public short ʾʼˁʸʸʷʸʿʷˁʳ() { return GetShort(); }
 }
 
 /// <summary>

@@ -9,7 +9,7 @@ public class NetServer : NetworkServerBase
 {
 	public bool acceptingConnections = true;
 	private RequestWindow requestWindow;
-	private PeerConnection[] peers;
+	private NetPeer[] peers;
 	public short[] peerInputs = new short[4];
 	private int playerCount;
 	private int spectatorCount;
@@ -47,7 +47,7 @@ public class NetServer : NetworkServerBase
 			this.spectatorCount = value;
 		}
 	}
-	public override void SendRoomUpdate(RoomInfo request)
+	public override void SendRoomUpdate(ConnectionRequest request)
 	{
 		ConnectionResult result = ConnectionResult.Accepted;
 		string password = string.Empty;
@@ -109,7 +109,7 @@ public class NetServer : NetworkServerBase
 		}
 		else
 		{
-			PeerConnection peer = request.Accept();
+			NetPeer peer = request.Accept();
 			if (isSpectator)
 			{
 				peer.Tag = spectatorName;
@@ -157,9 +157,9 @@ public class NetServer : NetworkServerBase
 		ScoreUpdate.PlayerSlot = byte.MaxValue;
 		this.SendToPeer(ScoreUpdate, playerIndex, DeliveryMethod.ReliableOrdered, 0);
 	}
-	public int GetPlayerIndex(PeerConnection peer)
+	public int GetPlayerIndex(NetPeer peer)
 	{
-		return Array.IndexOf<PeerConnection>(this.peers, peer, 0, this.config.StartTime);
+		return Array.IndexOf<NetPeer>(this.peers, peer, 0, this.config.StartTime);
 	}
 	private void OnReceiveReady()
 	{
@@ -174,9 +174,9 @@ public class NetServer : NetworkServerBase
 		}
 		this.CurrentState.HandleMessage(RoomUpdate);
 	}
-	public int FindPeerIndex(PeerConnection peer)
+	public int FindPeerIndex(NetPeer peer)
 	{
-		return Array.IndexOf<PeerConnection>(this.peers, peer);
+		return Array.IndexOf<NetPeer>(this.peers, peer);
 	}
 	protected override void RegisterHandlers()
 	{
@@ -203,7 +203,7 @@ public class NetServer : NetworkServerBase
 			this.ResetReadyFlags();
 		}
 	}
-	public override void SendGameSettings(PeerConnection peer)
+	public override void SendGameSettings(NetPeer peer)
 	{
 		this.AddPeer(peer);
 	}
@@ -227,7 +227,7 @@ public class NetServer : NetworkServerBase
 		ConnectRequest.Payload = (byte[])this.peers[playerIndex].Tag;
 		base.SendToAllExcept(ConnectRequest, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
-	private void RemovePeer(PeerConnection peer)
+	private void RemovePeer(NetPeer peer)
 	{
 		int index = this.FindPeerIndex(peer);
 		bool wasHost = this.IsHost(peer);
@@ -392,7 +392,7 @@ public class NetServer : NetworkServerBase
 		{
 			return false;
 		}
-		this.peers = new PeerConnection[this.config.TotalTime];
+		this.peers = new NetPeer[this.config.TotalTime];
 		this.readyFlags = new bool[this.peers.Length];
 		this.Registry = new SongComparer(base.Context, this);
 		this.gameMode = default(GameMode);
@@ -435,7 +435,7 @@ public class NetServer : NetworkServerBase
 		this.peers[index].Tag = ConnectRequest.Payload;
 		this.BroadcastProfile(index);
 	}
-	public override void OnPeerJoined(PeerConnection peer, int input)
+	public override void OnPeerJoined(NetPeer peer, int input)
 	{
 		if (!this.acceptingConnections)
 		{
@@ -459,10 +459,10 @@ public class NetServer : NetworkServerBase
 			base.SendToHost(SettingsUpdate, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
-	public override void ConnectToServer(IPEndPoint remoteEndPoint, NetworkAddress reader, ConnectionKind messageType)
+	public override void ConnectToServer(IPEndPoint remoteEndPoint, NetworkAddress reader, UnconnectedMessageType messageType)
 	{
 		string key = string.Empty;
-		if (!((NetReader)reader).TryGetString(out key))
+		if (!reader.TryGetString(out key))
 		{
 			return;
 		}
@@ -497,7 +497,7 @@ public class NetServer : NetworkServerBase
 		Context.Send<RelayMessage>(ChartUpdate);
 		base.SendToAllExcept(ChartUpdate, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
-	private void SendExistingProfiles(PeerConnection peer)
+	private void SendExistingProfiles(NetPeer peer)
 	{
 		for (byte b = 0; b < this.config.StartTime; b += 1)
 		{
@@ -536,9 +536,9 @@ public class NetServer : NetworkServerBase
 		ScoreUpdate.PlayerSlot = (byte)this.GetPlayerIndex(Context.ActivePeer);
 		base.SendToHost(ScoreUpdate, DeliveryMethod.ReliableOrdered, 0);
 	}
-	public int GetSpectatorIndex(PeerConnection peer)
+	public int GetSpectatorIndex(NetPeer peer)
 	{
-		return Array.IndexOf<PeerConnection>(this.peers, peer, this.config.StartTime);
+		return Array.IndexOf<NetPeer>(this.peers, peer, this.config.StartTime);
 	}
 	private void KickRange(int start, int end)
 	{
@@ -590,11 +590,11 @@ public class NetServer : NetworkServerBase
 			this.hostSlot = value;
 		}
 	}
-	public bool IsHost(PeerConnection peer)
+	public bool IsHost(NetPeer peer)
 	{
 		return this.HostPeer == peer;
 	}
-	private PeerConnection HostPeer
+	private NetPeer HostPeer
 	{
 		get
 		{
@@ -643,7 +643,7 @@ public class NetServer : NetworkServerBase
 		}
 		return false;
 	}
-	public bool IsSpectator(PeerConnection peer)
+	public bool IsSpectator(NetPeer peer)
 	{
 		return peer.Tag is string;
 	}
@@ -652,7 +652,7 @@ public class NetServer : NetworkServerBase
 		VolumeChange.SpectatorTotal = this.SpectatorCount;
 		base.SendToHost(VolumeChange, DeliveryMethod.ReliableOrdered, 0);
 	}
-	private void AddPeer(PeerConnection peer)
+	private void AddPeer(NetPeer peer)
 	{
 		if (this.FindPeerIndex(peer) != -1)
 		{
@@ -693,7 +693,7 @@ public class NetServer : NetworkServerBase
 		}
 		this.SendChat(index, "Connected to server: " + this.config.serverName);
 	}
-	public override void ForwardMessage(PeerConnection peer, RelayPacket info)
+	public override void ForwardMessage(NetPeer peer, DisconnectInfo info)
 	{
 		this.RemovePeer(peer);
 	}

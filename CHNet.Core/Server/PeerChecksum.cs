@@ -31,7 +31,7 @@ public class RequestWindow {
       }
       return requests < server.config.Difficulty;
    }
-   public void RequestPiece(PeerConnection peer, PieceRequest request) {
+   public void RequestPiece(NetPeer peer, PieceRequest request) {
       int peerIndex = server.FindPeerIndex(peer);
       if(!CanRequestFrom(peerIndex)) {
          return;
