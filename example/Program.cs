@@ -74,8 +74,8 @@ public class ExampleManager : GameManager
         }
         else
         {
-            ConnectRequest.SaveRemoteState(profile);
-            request.PutBytesWithLength(payload ?? ConnectRequest.Payload);
+            profileMessage.SaveRemoteState(profile);
+            request.PutBytesWithLength(payload ?? profileMessage.Payload);
         }
         EnterInitialState();
         Host.Start();
@@ -92,43 +92,43 @@ public class ExampleManager : GameManager
 
     protected override void RegisterHandlers()
     {
-        Dispatcher.RegisterHandler(MessageType.Connect, () => Print(SongChoice, () => $"welcome: index {SongChoice.PlayerId}, tick rate {SongChoice.ProtocolVersion}, host {SongChoice.Token}, mode {SongChoice.Mode}"));
-        Dispatcher.RegisterHandler(MessageType.Chat, () => Print(ScoreUpdate, () => $"chat [{ScoreUpdate.PlayerSlot}] {ScoreUpdate.Text}"));
+        Dispatcher.RegisterHandler(MessageType.Connect, () => Print(welcomeMessage, () => $"welcome: index {welcomeMessage.PlayerId}, tick rate {welcomeMessage.ProtocolVersion}, host {welcomeMessage.Token}, mode {welcomeMessage.Mode}"));
+        Dispatcher.RegisterHandler(MessageType.Chat, () => Print(chatMessage, () => $"chat [{chatMessage.PlayerSlot}] {chatMessage.Text}"));
         Dispatcher.RegisterHandler(MessageType.Profile, OnProfile);
-        Dispatcher.RegisterHandler(MessageType.ReadyStatus, () => Print(RoomUpdate, () => $"ready [{RoomUpdate.Version}] {RoomUpdate.IsReady}"));
-        Dispatcher.RegisterHandler(MessageType.SceneChange, () => Print(ReadyNotice, () => $"state {ReadyNotice.Scene}: changed {TryChangeState(ReadyNotice.Scene)}"));
-        Dispatcher.RegisterHandler(MessageType.GameMode, () => Print(PauseNotice, () => $"game mode {PauseNotice.Mode}"));
-        Dispatcher.RegisterHandler(MessageType.PeerDisconnect, () => Print(LobbyState, () => $"player left [{LobbyState.PlayerSlot}]"));
-        Dispatcher.RegisterHandler(MessageType.HostMigration, () => Print(NoteUpdate, () => $"new host [{NoteUpdate.HostId}]"));
-        Dispatcher.RegisterHandler(MessageType.Latency, () => Print(SettingsUpdate, () => "latency " + string.Join(", ", SettingsUpdate.Samples)));
-        Dispatcher.RegisterHandler(MessageType.SpectatorCount, () => Print(VolumeChange, () => $"spectators {VolumeChange.SpectatorTotal}"));
-        Dispatcher.RegisterHandler(MessageType.INISync, () => Print(ChartUpdate, () => $"relay from [{ChartUpdate.PlayerSlot}]"));
+        Dispatcher.RegisterHandler(MessageType.ReadyStatus, () => Print(readyMessage, () => $"ready [{readyMessage.Version}] {readyMessage.IsReady}"));
+        Dispatcher.RegisterHandler(MessageType.SceneChange, () => Print(stateMessage, () => $"state {stateMessage.Scene}: changed {TryChangeState(stateMessage.Scene)}"));
+        Dispatcher.RegisterHandler(MessageType.GameMode, () => Print(gameModeMessage, () => $"game mode {gameModeMessage.Mode}"));
+        Dispatcher.RegisterHandler(MessageType.PeerDisconnect, () => Print(playerLeftMessage, () => $"player left [{playerLeftMessage.PlayerSlot}]"));
+        Dispatcher.RegisterHandler(MessageType.HostMigration, () => Print(hostChangedMessage, () => $"new host [{hostChangedMessage.HostId}]"));
+        Dispatcher.RegisterHandler(MessageType.Latency, () => Print(latencyMessage, () => "latency " + string.Join(", ", latencyMessage.Samples)));
+        Dispatcher.RegisterHandler(MessageType.SpectatorCount, () => Print(spectatorCountMessage, () => $"spectators {spectatorCountMessage.SpectatorTotal}"));
+        Dispatcher.RegisterHandler(MessageType.INISync, () => Print(relayMessage, () => $"relay from [{relayMessage.PlayerSlot}]"));
     }
 
     private void Print(IMessage message, Func<string> text)
     {
-        Context.Send(message);
+        Context.Read(message);
         Console.WriteLine(text());
     }
 
     private void OnProfile()
     {
-        Context.Send(ConnectRequest);
+        Context.Read(profileMessage);
         BasePlayerProfile other = new BasePlayerProfile();
-        ConnectRequest.ApplyProfile(other, false);
-        Console.WriteLine($"profile [{ConnectRequest.Version}] {other.instrument} {other.difficulty}");
+        profileMessage.ApplyProfile(other, false);
+        Console.WriteLine($"profile [{profileMessage.Version}] {other.instrument} {other.difficulty}");
     }
 
-    public override void SetStatusText(string message) { Console.WriteLine(message); }
-    public override void SendColoredMessage(string message, string color) { Console.WriteLine(message); }
-    public override void SendRoomUpdate(ConnectionRequest room) { room.Reject(); }
-    public override void ConnectToServer(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind) { }
-    public override void SendGameSettings(LiteNetLib.NetPeer peer) { Console.WriteLine("connected to " + peer); }
+    public override void BroadcastChat(string message) { Console.WriteLine(message); }
+    public override void LogChatBoxError(string message, string color) { Console.WriteLine(message); }
+    public override void OnConnectionRequest(ConnectionRequest request) { request.Reject(); }
+    public override void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind) { }
+    public override void OnPeerConnected(LiteNetLib.NetPeer peer) { Console.WriteLine("connected to " + peer); }
 
-    public override void ForwardMessage(LiteNetLib.NetPeer peer, DisconnectInfo packet)
+    public override void OnPeerDisconnected(LiteNetLib.NetPeer peer, DisconnectInfo info)
     {
-        string result = packet.AdditionalData.AvailableBytes > 0 ? ((CHNet.Core.ConnectionResult)packet.AdditionalData.GetByte()).ToString() : "";
-        Console.WriteLine($"disconnected: {packet.Reason} {result}");
+        string result = info.AdditionalData.AvailableBytes > 0 ? ((CHNet.Core.ConnectionResult)info.AdditionalData.GetByte()).ToString() : "";
+        Console.WriteLine($"disconnected: {info.Reason} {result}");
     }
 }
 
@@ -145,7 +145,7 @@ public class ExampleState : GameState
     {
         Dispatcher.RegisterHandler(MessageType.AddSong, () =>
         {
-            RequestScope.Send(addSong);
+            RequestScope.Read(addSong);
             Console.WriteLine($"add song [{addSong.PlayerSlot}] {addSong.Hash} speed {addSong.SongIndex}");
         });
     }
@@ -153,7 +153,7 @@ public class ExampleState : GameState
     public override void Enter() { Console.WriteLine("entered " + GetType().Name); }
     public override void Update() { }
     public override bool CanSwitchTo(SceneId scene) { return true; }
-    public override void OnPlayerCountChanged(int playerCount) { }
+    public override void OnPlayerLeft(int playerIndex) { }
     public override void HandleMessage(ReadyStatusSync message) { }
     public override void OnLevelFinished() { }
 }

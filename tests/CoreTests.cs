@@ -115,15 +115,15 @@ public class CoreTests
 	{
 		public List<string> L = new();
 		public M() => EnterInitialState();
-		public void In(byte k) { var a = new NetworkAddress(); a.SetSource(new[] { k, (byte)42 }); HandleIncomingMessage(null, a, 0); }
+		public void In(byte k) { var a = new NetworkAddress(); a.SetSource(new[] { k, (byte)42 }); OnNetworkReceive(null, a, 0); }
 		protected override void RegisterHandlers() => Reg(Dispatcher, this, "m");
 		protected override void InitializeStates() { for (var s = SceneId.StartScreen; s < SceneId.NextSong; s++) States[s] = new S(this, s); }
-		public override void SetStatusText(string t) { }
-		public override void SendColoredMessage(string t, string c) { }
-		public override void SendRoomUpdate(ConnectionRequest r) { }
-		public override void ConnectToServer(System.Net.IPEndPoint e, NetworkAddress s, UnconnectedMessageType k) { }
-		public override void SendGameSettings(LiteNetLib.NetPeer p) { }
-		public override void ForwardMessage(LiteNetLib.NetPeer p, DisconnectInfo i) { }
+		public override void BroadcastChat(string t) { }
+		public override void LogChatBoxError(string t, string c) { }
+		public override void OnConnectionRequest(ConnectionRequest r) { }
+		public override void OnNetworkReceiveUnconnected(System.Net.IPEndPoint e, NetworkAddress s, UnconnectedMessageType k) { }
+		public override void OnPeerConnected(LiteNetLib.NetPeer p) { }
+		public override void OnPeerDisconnected(LiteNetLib.NetPeer p, DisconnectInfo i) { }
 	}
 	class S(M m, SceneId id) : GameState
 	{
@@ -134,7 +134,7 @@ public class CoreTests
 		public override void Enter() => E++;
 		public override void Update() { }
 		public override bool CanSwitchTo(SceneId s) => !No;
-		public override void OnPlayerCountChanged(int c) { }
+		public override void OnPlayerLeft(int c) { }
 		public override void HandleMessage(ReadyStatusSync r) { }
 		public override void OnLevelFinished() { }
 	}

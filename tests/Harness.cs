@@ -68,7 +68,7 @@ public class TestClient : ExampleManager
         }
     }
 
-    public override void ForwardMessage(LiteNetLib.NetPeer peer, DisconnectInfo info)
+    public override void OnPeerDisconnected(LiteNetLib.NetPeer peer, DisconnectInfo info)
     {
         Disconnected = info;
         if (info.Reason == DisconnectReason.ConnectionRejected && info.AdditionalData.AvailableBytes > 0)
@@ -97,7 +97,7 @@ public class RecordingState : GameState
     public override void Enter() { }
     public override void Update() { }
     public override bool CanSwitchTo(SceneId scene) => true;
-    public override void OnPlayerCountChanged(int playerCount) { }
+    public override void OnPlayerLeft(int playerIndex) { }
     public override void HandleMessage(ReadyStatusSync message) { }
     public override void OnLevelFinished() { }
 }

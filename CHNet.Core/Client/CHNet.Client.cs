@@ -13,7 +13,7 @@ abstract public class GameState
 	abstract public void Update();
 	abstract protected void RegisterHandlers();
 	abstract public bool CanSwitchTo( SceneId scene );
-    abstract public void OnPlayerCountChanged( int playerCount );
+    abstract public void OnPlayerLeft( int playerIndex );
     abstract public void HandleMessage( ReadyStatusSync message );
     abstract public void OnLevelFinished();
     
@@ -49,12 +49,12 @@ abstract public class GameManager : NetworkBehaviour
 
     abstract protected void RegisterHandlers();
     abstract protected void InitializeStates();
-    abstract public void SetStatusText( string message );
-    abstract public void SendColoredMessage( string message, string color );
-    abstract public void SendRoomUpdate( ConnectionRequest room );
-    abstract public void ConnectToServer( IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind );
-    abstract public void SendGameSettings( NetPeer peer );
-    abstract public void ForwardMessage( NetPeer peer, DisconnectInfo packet );
+    abstract public void BroadcastChat( string message );
+    abstract public void LogChatBoxError( string message, string color );
+    abstract public void OnConnectionRequest( ConnectionRequest request );
+    abstract public void OnNetworkReceiveUnconnected( IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind );
+    abstract public void OnPeerConnected( NetPeer peer );
+    abstract public void OnPeerDisconnected( NetPeer peer, DisconnectInfo info );
 
     public NetworkWriter Writer { get { return writer; } private set { writer = value; } }
     public NetworkContext Context { get { return context; } }
@@ -82,43 +82,43 @@ abstract public class GameManager : NetworkBehaviour
             scene = SceneId.Gameplay;
         }
         
-        GameState state2 = null;
+        GameState state = null;
         // If no state is registered, or it is null, the current state stays unchanged and Enter is
         // not called.
-        if ( !States.TryGetValue(scene, out state2 ))
+        if ( !States.TryGetValue(scene, out state ))
         {
             return false;
         }
 
-        if (state2 == null)
+        if (state == null)
         {
             return false;
         }
 
-        CurrentState = state2;
+        CurrentState = state;
         CurrentState.Enter();
         
         return true;
     }
 
-    protected virtual void SendReadyMessage()
+    protected virtual void OnSceneChange()
     {
-        Context.Send(ReadyNotice);
+        Context.Read(stateMessage);
     }
 
     private NetworkContext context = new NetworkContext();
-    protected PlayerProfileSync ConnectRequest = new PlayerProfileSync();
-    protected ReadyStatusSync RoomUpdate = new ReadyStatusSync();
-    protected SceneChangeSync ReadyNotice = new SceneChangeSync();
-    protected ConnectMessage SongChoice = new ConnectMessage();
-    protected ChatMessage ScoreUpdate = new ChatMessage();
-    protected PeerDisconnectMessage LobbyState = new PeerDisconnectMessage();
-    protected DisconnectRequestMessage ResultSummary = new DisconnectRequestMessage();
-    protected GameModeMessage PauseNotice = new GameModeMessage();
-    protected LatencyMessage SettingsUpdate = new LatencyMessage();
-    protected SpectatorCountSync VolumeChange = new SpectatorCountSync();
-    protected IniSyncMessage ChartUpdate = new IniSyncMessage();
-    protected HostMigrationMessage NoteUpdate = new HostMigrationMessage();
+    protected PlayerProfileSync profileMessage = new PlayerProfileSync();
+    protected ReadyStatusSync readyMessage = new ReadyStatusSync();
+    protected SceneChangeSync stateMessage = new SceneChangeSync();
+    protected ConnectMessage welcomeMessage = new ConnectMessage();
+    protected ChatMessage chatMessage = new ChatMessage();
+    protected PeerDisconnectMessage playerLeftMessage = new PeerDisconnectMessage();
+    protected DisconnectRequestMessage disconnectMessage = new DisconnectRequestMessage();
+    protected GameModeMessage gameModeMessage = new GameModeMessage();
+    protected LatencyMessage latencyMessage = new LatencyMessage();
+    protected SpectatorCountSync spectatorCountMessage = new SpectatorCountSync();
+    protected IniSyncMessage relayMessage = new IniSyncMessage();
+    protected HostMigrationMessage hostChangedMessage = new HostMigrationMessage();
     #endregion
 
     #region MONOBEHAVIOUR_LIFETIME
@@ -213,7 +213,7 @@ abstract public class GameManager : NetworkBehaviour
     /// <summary>
     /// This sends to every peer Host is connected to. For a client, that is just the host.
     /// </summary>
-    public void SendToHost( IMessage message, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
+    public void SendToAll( IMessage message, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
     {
         Writer.Reset();
         Writer.Put((byte) message.Kind);
@@ -241,14 +241,14 @@ abstract public class GameManager : NetworkBehaviour
 
     public virtual void OnNetworkError( IPEndPoint endPoint, SocketError socketError )
     {
-        SendColoredMessage("ERROR: " + socketError.ToString(), "FF0000");
+        LogChatBoxError("ERROR: " + socketError.ToString(), "FF0000");
     }
 
-    public virtual void OnPeerJoined( NetPeer peer, int latency )
+    public virtual void OnNetworkLatencyUpdate( NetPeer peer, int latency )
     {
     }
 
-    public virtual void HandleIncomingMessage( NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode )
+    public virtual void OnNetworkReceive( NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode )
     {
         // Handlers take no arguments and read the sender and payload from Context, so both must be
         // set before the handler runs.

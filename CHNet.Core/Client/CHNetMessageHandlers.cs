@@ -44,7 +44,7 @@ public class NetworkContext
     /// The message is filled from Source, the payload of the message currently being handled. It is
     /// only meaningful inside a handler.
     /// </summary>
-    public void Send<Message>(Message message) where Message : IMessage
+    public void Read<Message>(Message message) where Message : IMessage
     {
         message.Read(Source);
     }

@@ -9,13 +9,13 @@ using LiteNetLib.Utils;
 /// </summary>
 public interface NetworkBehaviour
 {
-    void SendRoomUpdate(ConnectionRequest room);
-    void SendGameSettings(NetPeer peer);
-    void ForwardMessage(NetPeer peer, DisconnectInfo packet);
-    void ConnectToServer(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind);
-    void OnPeerJoined(NetPeer peer, int latency);
+    void OnConnectionRequest(ConnectionRequest request);
+    void OnPeerConnected(NetPeer peer);
+    void OnPeerDisconnected(NetPeer peer, DisconnectInfo info);
+    void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind);
+    void OnNetworkLatencyUpdate(NetPeer peer, int latency);
     void OnNetworkError(IPEndPoint endPoint, SocketError socketError);
-    void HandleIncomingMessage(NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode);
+    void OnNetworkReceive(NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode);
 }
 
 /// <summary>
@@ -28,22 +28,22 @@ public class NetworkListener : INetEventListener
 
     public NetworkListener(NetworkBehaviour behaviour) { this.behaviour = behaviour; }
 
-    public void OnConnectionRequest(ConnectionRequest request) { behaviour.SendRoomUpdate(request); }
-    public void OnPeerConnected(NetPeer peer) { behaviour.SendGameSettings(peer); }
-    public void OnPeerDisconnected(NetPeer peer, DisconnectInfo info) { behaviour.ForwardMessage(peer, info); }
+    public void OnConnectionRequest(ConnectionRequest request) { behaviour.OnConnectionRequest(request); }
+    public void OnPeerConnected(NetPeer peer) { behaviour.OnPeerConnected(peer); }
+    public void OnPeerDisconnected(NetPeer peer, DisconnectInfo info) { behaviour.OnPeerDisconnected(peer, info); }
     public void OnNetworkError(IPEndPoint endPoint, SocketError socketError) { behaviour.OnNetworkError(endPoint, socketError); }
-    public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { behaviour.OnPeerJoined(peer, latency); }
+    public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { behaviour.OnNetworkLatencyUpdate(peer, latency); }
 
     public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod deliveryMethod)
     {
         source.SetPacket(reader);
-        behaviour.HandleIncomingMessage(peer, source, deliveryMethod);
+        behaviour.OnNetworkReceive(peer, source, deliveryMethod);
     }
 
     public void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetPacketReader reader, UnconnectedMessageType kind)
     {
         source.SetPacket(reader);
-        behaviour.ConnectToServer(endPoint, source, kind);
+        behaviour.OnNetworkReceiveUnconnected(endPoint, source, kind);
     }
 
     public void OnMessageDelivered(NetPeer peer, object userData) { }
@@ -62,7 +62,7 @@ public class PeerSocket : NetworkBehaviour
 
     public void StartListening() { listening = true; }
 
-    public void ConnectToServer(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind)
+    public void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind)
     {
         if (listening)
         {
@@ -70,10 +70,10 @@ public class PeerSocket : NetworkBehaviour
         }
     }
 
-    public void SendRoomUpdate(ConnectionRequest room) { room.Reject(); }
-    public void SendGameSettings(NetPeer peer) { }
-    public void ForwardMessage(NetPeer peer, DisconnectInfo packet) { }
-    public void OnPeerJoined(NetPeer peer, int latency) { }
+    public void OnConnectionRequest(ConnectionRequest request) { request.Reject(); }
+    public void OnPeerConnected(NetPeer peer) { }
+    public void OnPeerDisconnected(NetPeer peer, DisconnectInfo info) { }
+    public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { }
     public void OnNetworkError(IPEndPoint endPoint, SocketError socketError) { }
-    public void HandleIncomingMessage(NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode) { }
+    public void OnNetworkReceive(NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode) { }
 }

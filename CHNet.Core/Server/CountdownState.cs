@@ -27,7 +27,7 @@ internal class CountdownState : ServiceBase
 
 	private void OnSongCompare()
 	{
-		this.RequestScope.Send<SongCompareRequest>(this.compareRequest);
+		this.RequestScope.Read<SongCompareRequest>(this.compareRequest);
 		this.compareRequest.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.compareRequest, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
@@ -52,7 +52,7 @@ internal class CountdownState : ServiceBase
 		}
 	}
 
-	public override void OnPlayerCountChanged(int playerIndex)
+	public override void OnPlayerLeft(int playerIndex)
 	{
 		if (this.Context.AllPlayersReady() && !this.Context.IsHostSpectator)
 		{

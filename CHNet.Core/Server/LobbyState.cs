@@ -20,7 +20,7 @@ internal class LobbyState : ServiceBase
 		Dispatcher.RegisterHandler(PacketKind.Start, new MessageHandler(this.RequestStart));
 	}
 
-	public override void OnPlayerCountChanged(int playerIndex)
+	public override void OnPlayerLeft(int playerIndex)
 	{
 		// A departure can leave only ready players behind, so readiness is checked again here.
 		this.HandleMessage(null);
@@ -40,7 +40,7 @@ internal class LobbyState : ServiceBase
 
 	private void OnReady()
 	{
-		this.RequestScope.Send<ReadyMessage>(this.readyMessage);
+		this.RequestScope.Read<ReadyMessage>(this.readyMessage);
 		// The sender's index is set by the server, overwriting whatever the client wrote, so peers
 		// see the true origin.
 		this.readyMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
@@ -56,7 +56,7 @@ internal class LobbyState : ServiceBase
 
 	private void OnSelection()
 	{
-		this.RequestScope.Send<SelectionMessage>(this.selectionMessage);
+		this.RequestScope.Read<SelectionMessage>(this.selectionMessage);
 		// Sent unreliably: selections stream often and a lost one is replaced by the next.
 		this.selectionMessage.PlayerSlot = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.selectionMessage, this.RequestScope.ActivePeer, DeliveryMethod.Unreliable, 0);
@@ -98,7 +98,7 @@ internal class LobbyState : ServiceBase
 
 	private void OnProfile()
 	{
-		this.RequestScope.Send<ProfileMessage>(this.profileMessage);
+		this.RequestScope.Read<ProfileMessage>(this.profileMessage);
 		this.profileMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.profileMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
@@ -132,13 +132,13 @@ internal class LobbyState : ServiceBase
 			this.selectionMessage.HitCount = 0;
 			this.selectionMessage.Time = 0f;
 			this.selectionMessage.Accuracy = 0f;
-			this.Context.SendToHost(this.selectionMessage, DeliveryMethod.ReliableOrdered, 0);
+			this.Context.SendToAll(this.selectionMessage, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
 
 	private void OnOption()
 	{
-		this.RequestScope.Send<OptionMessage>(this.optionMessage);
+		this.RequestScope.Read<OptionMessage>(this.optionMessage);
 		this.optionMessage.PlayerSlot = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.optionMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}

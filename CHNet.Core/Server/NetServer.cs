@@ -10,7 +10,7 @@ public class NetServer : NetworkServerBase
 	public bool acceptingConnections = true;
 	private RequestWindow requestWindow;
 	private NetPeer[] peers;
-	public short[] peerInputs = new short[4];
+	public short[] peerLatencies = new short[4];
 	private int playerCount;
 	private int spectatorCount;
 	private int hostSlot;
@@ -22,11 +22,11 @@ public class NetServer : NetworkServerBase
 	private GameMode gameMode;
 	private string infoRequestKey;
 	private byte[] serverId;
-	public int snapshotCounter;
+	public int latencyReportCount;
 	private void BroadcastProfileUpdate(int playerIndex)
 	{
-		ConnectRequest.Version = (byte)playerIndex;
-		base.SendToAllExcept(ConnectRequest, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
+		profileMessage.Version = (byte)playerIndex;
+		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
 	public void ToggleReady(int peer)
 	{
@@ -47,7 +47,7 @@ public class NetServer : NetworkServerBase
 			this.spectatorCount = value;
 		}
 	}
-	public override void SendRoomUpdate(ConnectionRequest request)
+	public override void OnConnectionRequest(ConnectionRequest request)
 	{
 		ConnectionResult result = ConnectionResult.Accepted;
 		string password = string.Empty;
@@ -138,8 +138,8 @@ public class NetServer : NetworkServerBase
 			if (this.peers[i] != null && i != oldHostIndex)
 			{
 				this.HostSlot = i;
-				NoteUpdate.HostId = i;
-				base.SendToHost(NoteUpdate, DeliveryMethod.ReliableOrdered, 0);
+				hostChangedMessage.HostId = i;
+				base.SendToAll(hostChangedMessage, DeliveryMethod.ReliableOrdered, 0);
 				return;
 			}
 		}
@@ -153,9 +153,9 @@ public class NetServer : NetworkServerBase
 	}
 	public void SendChat(int playerIndex, string message)
 	{
-		ScoreUpdate.Text = message;
-		ScoreUpdate.PlayerSlot = byte.MaxValue;
-		this.SendToPeer(ScoreUpdate, playerIndex, DeliveryMethod.ReliableOrdered, 0);
+		chatMessage.Text = message;
+		chatMessage.PlayerSlot = byte.MaxValue;
+		this.SendToPeer(chatMessage, playerIndex, DeliveryMethod.ReliableOrdered, 0);
 	}
 	public int GetPlayerIndex(NetPeer peer)
 	{
@@ -163,16 +163,16 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnReceiveReady()
 	{
-		Context.Send<NetMessage>(RoomUpdate);
+		Context.Read<NetMessage>(readyMessage);
 		int index = this.FindPeerIndex(Context.ActivePeer);
 		this.readyFlags[index] = !this.readyFlags[index];
 		if (!this.IsSpectator(Context.ActivePeer))
 		{
-			RoomUpdate.Version = (byte)index;
-			RoomUpdate.IsReady = this.readyFlags[index];
-			base.SendToAllExcept(RoomUpdate, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
+			readyMessage.Version = (byte)index;
+			readyMessage.IsReady = this.readyFlags[index];
+			base.SendToAllExcept(readyMessage, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 		}
-		this.CurrentState.HandleMessage(RoomUpdate);
+		this.CurrentState.HandleMessage(readyMessage);
 	}
 	public int FindPeerIndex(NetPeer peer)
 	{
@@ -180,7 +180,7 @@ public class NetServer : NetworkServerBase
 	}
 	protected override void RegisterHandlers()
 	{
-		this.Dispatcher.RegisterHandler(PacketKind.StateChange, new MessageHandler(this.SendReadyMessage));
+		this.Dispatcher.RegisterHandler(PacketKind.StateChange, new MessageHandler(this.OnSceneChange));
 		this.Dispatcher.RegisterHandler(PacketKind.Disconnect, new MessageHandler(this.OnDisconnectRequest));
 		this.Dispatcher.RegisterHandler(PacketKind.SongList, new MessageHandler(this.Registry.AddSongList));
 		this.Dispatcher.RegisterHandler(PacketKind.SongResults, new MessageHandler(this.Registry.RegisterResults));
@@ -190,28 +190,28 @@ public class NetServer : NetworkServerBase
 		this.Dispatcher.RegisterHandler(PacketKind.GameMode, new MessageHandler(this.OnReceiveGameMode));
 		this.Dispatcher.RegisterHandler(PacketKind.Relay, new MessageHandler(this.OnRelayMessage));
 	}
-	protected override void SendReadyMessage()
+	protected override void OnSceneChange()
 	{
 		if (!this.IsHost(this.Context.ActivePeer))
 		{
 			return;
 		}
-		base.SendReadyMessage();
-		if (base.TryChangeState(ReadyNotice.Scene))
+		base.OnSceneChange();
+		if (base.TryChangeState(stateMessage.Scene))
 		{
-			base.SendToHost(ReadyNotice, DeliveryMethod.ReliableOrdered, 0);
+			base.SendToAll(stateMessage, DeliveryMethod.ReliableOrdered, 0);
 			this.ResetReadyFlags();
 		}
 	}
-	public override void SendGameSettings(NetPeer peer)
+	public override void OnPeerConnected(NetPeer peer)
 	{
 		this.AddPeer(peer);
 	}
 	public void OnReceiveGameMode()
 	{
-		Context.Send<GameModeMessage>(PauseNotice);
-		this.gameMode = PauseNotice.Mode;
-		base.SendToHost(PauseNotice, DeliveryMethod.ReliableOrdered, 0);
+		Context.Read<GameModeMessage>(gameModeMessage);
+		this.gameMode = gameModeMessage.Mode;
+		base.SendToAll(gameModeMessage, DeliveryMethod.ReliableOrdered, 0);
 	}
 	public bool IsSpectator(int peer)
 	{
@@ -223,9 +223,9 @@ public class NetServer : NetworkServerBase
 	}
 	private void BroadcastProfile(int playerIndex)
 	{
-		ConnectRequest.Version = (byte)playerIndex;
-		ConnectRequest.Payload = (byte[])this.peers[playerIndex].Tag;
-		base.SendToAllExcept(ConnectRequest, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
+		profileMessage.Version = (byte)playerIndex;
+		profileMessage.Payload = (byte[])this.peers[playerIndex].Tag;
+		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void RemovePeer(NetPeer peer)
 	{
@@ -243,8 +243,8 @@ public class NetServer : NetworkServerBase
 		}
 		else
 		{
-			LobbyState.PlayerSlot = (byte)index;
-			base.SendToHost(LobbyState, DeliveryMethod.ReliableOrdered, 0);
+			playerLeftMessage.PlayerSlot = (byte)index;
+			base.SendToAll(playerLeftMessage, DeliveryMethod.ReliableOrdered, 0);
 			this.PlayerCount--;
 		}
 		if (this.ConnectedCount > 0)
@@ -265,7 +265,7 @@ public class NetServer : NetworkServerBase
 		{
 			this.Registry.RemoveSlot(index);
 		}
-		this.CurrentState.OnPlayerCountChanged(index);
+		this.CurrentState.OnPlayerLeft(index);
 	}
 	private void HandleCommand(string command)
 	{
@@ -369,9 +369,9 @@ public class NetServer : NetworkServerBase
 		}
 		if (!string.IsNullOrEmpty(reply))
 		{
-			ScoreUpdate.Text = reply;
-			ScoreUpdate.PlayerSlot = byte.MaxValue;
-			base.SendToPeer(ScoreUpdate, this.HostPeer, DeliveryMethod.ReliableOrdered, 0);
+			chatMessage.Text = reply;
+			chatMessage.PlayerSlot = byte.MaxValue;
+			base.SendToPeer(chatMessage, this.HostPeer, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
 	public bool AllPlayersReady()
@@ -414,28 +414,28 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnReceiveProfileUpdate()
 	{
-		base.Context.Send<ProfileMessage>(ConnectRequest);
+		base.Context.Read<ProfileMessage>(profileMessage);
 		int index = this.GetPlayerIndex(base.Context.ActivePeer);
 		if (index == -1)
 		{
 			Log.LogError("Received profile update from unconnected player!", "OnReceiveProfileUpdate", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 441);
 			return;
 		}
-		if (ConnectRequest.HasFullLayout)
+		if (profileMessage.HasFullLayout)
 		{
 			byte[] profile = (byte[])this.peers[index].Tag;
-			int count = Math.Min(ConnectRequest.Payload.Length, profile.Length);
+			int count = Math.Min(profileMessage.Payload.Length, profile.Length);
 			for (int i = 0; i < count; i++)
 			{
-				profile[i] = ConnectRequest.Payload[i];
+				profile[i] = profileMessage.Payload[i];
 			}
 			this.BroadcastProfileUpdate(index);
 			return;
 		}
-		this.peers[index].Tag = ConnectRequest.Payload;
+		this.peers[index].Tag = profileMessage.Payload;
 		this.BroadcastProfile(index);
 	}
-	public override void OnPeerJoined(NetPeer peer, int input)
+	public override void OnNetworkLatencyUpdate(NetPeer peer, int latency)
 	{
 		if (!this.acceptingConnections)
 		{
@@ -450,16 +450,16 @@ public class NetServer : NetworkServerBase
 		{
 			return;
 		}
-		this.peerInputs[index] = (short)input;
-		this.snapshotCounter++;
-		if (this.snapshotCounter >= this.PlayerCount)
+		this.peerLatencies[index] = (short)latency;
+		this.latencyReportCount++;
+		if (this.latencyReportCount >= this.PlayerCount)
 		{
-			this.snapshotCounter = 0;
-			SettingsUpdate.Samples = this.peerInputs;
-			base.SendToHost(SettingsUpdate, DeliveryMethod.ReliableOrdered, 0);
+			this.latencyReportCount = 0;
+			latencyMessage.Samples = this.peerLatencies;
+			base.SendToAll(latencyMessage, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
-	public override void ConnectToServer(IPEndPoint remoteEndPoint, NetworkAddress reader, UnconnectedMessageType messageType)
+	public override void OnNetworkReceiveUnconnected(IPEndPoint remoteEndPoint, NetworkAddress reader, UnconnectedMessageType messageType)
 	{
 		string key = string.Empty;
 		if (!reader.TryGetString(out key))
@@ -486,16 +486,16 @@ public class NetServer : NetworkServerBase
 	{
 		return peer == this.HostSlot;
 	}
-	public override void SetStatusText(string message)
+	public override void BroadcastChat(string message)
 	{
-		ScoreUpdate.Text = message;
-		ScoreUpdate.PlayerSlot = byte.MaxValue;
-		base.SendToHost(ScoreUpdate, DeliveryMethod.ReliableOrdered, 0);
+		chatMessage.Text = message;
+		chatMessage.PlayerSlot = byte.MaxValue;
+		base.SendToAll(chatMessage, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void OnRelayMessage()
 	{
-		Context.Send<RelayMessage>(ChartUpdate);
-		base.SendToAllExcept(ChartUpdate, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
+		Context.Read<RelayMessage>(relayMessage);
+		base.SendToAllExcept(relayMessage, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void SendExistingProfiles(NetPeer peer)
 	{
@@ -503,9 +503,9 @@ public class NetServer : NetworkServerBase
 		{
 			if (this.peers[(int)b] != null && this.peers[(int)b] != peer)
 			{
-				ConnectRequest.Version = b;
-				ConnectRequest.Payload = (byte[])this.peers[(int)b].Tag;
-				base.SendToPeer(ConnectRequest, peer, DeliveryMethod.ReliableOrdered, 0);
+				profileMessage.Version = b;
+				profileMessage.Payload = (byte[])this.peers[(int)b].Tag;
+				base.SendToPeer(profileMessage, peer, DeliveryMethod.ReliableOrdered, 0);
 			}
 		}
 	}
@@ -527,14 +527,14 @@ public class NetServer : NetworkServerBase
 		{
 			return;
 		}
-		Context.Send<ChatMessage>(ScoreUpdate);
-		if (this.IsHost(Context.ActivePeer) && ScoreUpdate.Text.Length >= 4 && ScoreUpdate.Text.StartsWith("\\"))
+		Context.Read<ChatMessage>(chatMessage);
+		if (this.IsHost(Context.ActivePeer) && chatMessage.Text.Length >= 4 && chatMessage.Text.StartsWith("\\"))
 		{
-			this.HandleCommand(ScoreUpdate.Text);
+			this.HandleCommand(chatMessage.Text);
 			return;
 		}
-		ScoreUpdate.PlayerSlot = (byte)this.GetPlayerIndex(Context.ActivePeer);
-		base.SendToHost(ScoreUpdate, DeliveryMethod.ReliableOrdered, 0);
+		chatMessage.PlayerSlot = (byte)this.GetPlayerIndex(Context.ActivePeer);
+		base.SendToAll(chatMessage, DeliveryMethod.ReliableOrdered, 0);
 	}
 	public int GetSpectatorIndex(NetPeer peer)
 	{
@@ -562,9 +562,9 @@ public class NetServer : NetworkServerBase
 			this.requestWindow = value;
 		}
 	}
-	public override void SendColoredMessage(string message, string details)
+	public override void LogChatBoxError(string message, string color)
 	{
-		this.SetStatusText("SERVER ERROR: " + message);
+		this.BroadcastChat("SERVER ERROR: " + message);
 		Log.LogFormatError<string>("SERVER ERROR: {0}", message, "LogChatBoxError", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 278);
 	}
 	public void ResetReadyFlags()
@@ -636,8 +636,8 @@ public class NetServer : NetworkServerBase
 	{
 		if (base.TryChangeState(state))
 		{
-			ReadyNotice.Scene = state;
-			base.SendToHost(ReadyNotice, DeliveryMethod.ReliableOrdered, 0);
+			stateMessage.Scene = state;
+			base.SendToAll(stateMessage, DeliveryMethod.ReliableOrdered, 0);
 			this.ResetReadyFlags();
 			return true;
 		}
@@ -649,8 +649,8 @@ public class NetServer : NetworkServerBase
 	}
 	private void BroadcastSpectatorCount()
 	{
-		VolumeChange.SpectatorTotal = this.SpectatorCount;
-		base.SendToHost(VolumeChange, DeliveryMethod.ReliableOrdered, 0);
+		spectatorCountMessage.SpectatorTotal = this.SpectatorCount;
+		base.SendToAll(spectatorCountMessage, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void AddPeer(NetPeer peer)
 	{
@@ -664,7 +664,7 @@ public class NetServer : NetworkServerBase
 		{
 			index = this.GetSpectatorIndex(null);
 			this.SpectatorCount++;
-			this.SetStatusText("Spectator " + (peer.Tag as string) + " joined!");
+			this.BroadcastChat("Spectator " + (peer.Tag as string) + " joined!");
 		}
 		else
 		{
@@ -677,11 +677,11 @@ public class NetServer : NetworkServerBase
 		{
 			this.HostSlot = index;
 		}
-		SongChoice.PlayerId = index;
-		SongChoice.ProtocolVersion = this.config.Score;
-		SongChoice.Token = this.HostSlot;
-		SongChoice.Mode = this.gameMode;
-		base.SendToPeer(SongChoice, peer, DeliveryMethod.ReliableOrdered, 0);
+		welcomeMessage.PlayerId = index;
+		welcomeMessage.ProtocolVersion = this.config.Score;
+		welcomeMessage.Token = this.HostSlot;
+		welcomeMessage.Mode = this.gameMode;
+		base.SendToPeer(welcomeMessage, peer, DeliveryMethod.ReliableOrdered, 0);
 		this.SendExistingProfiles(peer);
 		if (!this.IsSpectator(peer))
 		{
@@ -693,7 +693,7 @@ public class NetServer : NetworkServerBase
 		}
 		this.SendChat(index, "Connected to server: " + this.config.serverName);
 	}
-	public override void ForwardMessage(NetPeer peer, DisconnectInfo info)
+	public override void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
 	{
 		this.RemovePeer(peer);
 	}

@@ -44,7 +44,7 @@ public class RequestWindow {
       requestMessage.PlayerSlot = (byte)Numerics.Clamp(peerIndex, 0, 4);
       requestMessage.Hash = server.Registry.GetHash(peerIndex, request.RequestId);
       requestMessage.SongIndex = Numerics.Clamp(request.Priority, server.config.Rating, server.config.Level);
-      server.SendToHost(requestMessage, DeliveryMethod.ReliableOrdered, 0);
+      server.SendToAll(requestMessage, DeliveryMethod.ReliableOrdered, 0);
       ++requestCount;
    }
    public bool Rewind(bool toStart) {

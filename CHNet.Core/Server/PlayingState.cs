@@ -19,7 +19,7 @@ internal class PlayingState : ServiceBase
 		Dispatcher.RegisterHandler(PacketKind.Rewind, new MessageHandler(this.OnRewind));
 	}
 
-	public override void OnPlayerCountChanged(int playerIndex)
+	public override void OnPlayerLeft(int playerIndex)
 	{
 	}
 
@@ -27,7 +27,7 @@ internal class PlayingState : ServiceBase
 	{
 		bool isHost = this.Context.IsHost(this.RequestScope.ActivePeer);
 		// The message is read before any early return, so the incoming payload is always consumed.
-		this.RequestScope.Send<RewindMessage>(this.rewindMessage);
+		this.RequestScope.Read<RewindMessage>(this.rewindMessage);
 		// Spectators may rewind only if they are the host.
 		if (this.Context.IsSpectator(this.RequestScope.ActivePeer) && !isHost)
 		{
@@ -40,7 +40,7 @@ internal class PlayingState : ServiceBase
 		// A successful rewind is echoed to every player, the sender included.
 		if (this.Context.Writer.Rewind(this.rewindMessage.ShouldRemove))
 		{
-			this.Context.SendToHost(this.rewindMessage, DeliveryMethod.ReliableOrdered, 0);
+			this.Context.SendToAll(this.rewindMessage, DeliveryMethod.ReliableOrdered, 0);
 			return;
 		}
 		// If the rewind fails, only the host's request moves the session to Waiting; a client's is
@@ -62,7 +62,7 @@ internal class PlayingState : ServiceBase
 
 	private void OnPieceRequest()
 	{
-		this.RequestScope.Send<PieceRequest>(this.pieceRequest);
+		this.RequestScope.Read<PieceRequest>(this.pieceRequest);
 		this.requestWindow.RequestPiece(this.RequestScope.ActivePeer, this.pieceRequest);
 	}
 

@@ -25,7 +25,7 @@ internal class SongCompareModule : ServiceBase {
         return status == ComparisonStatus.Finished;
     }
 
-    public override void OnPlayerCountChanged(int elapsed) {
+    public override void OnPlayerLeft(int playerIndex) {
         HandleMessage(null);
     }
 
@@ -39,7 +39,7 @@ internal class SongCompareModule : ServiceBase {
     }
 
     private void OnCompareRequest() {
-        RequestScope.Send<SongCompareRequest>(request);
+        RequestScope.Read<SongCompareRequest>(request);
         // The sender's player index is stamped onto the request so the other players can tell who
         // asked.
         request.Version = (byte)Context.GetPlayerIndex(RequestScope.ActivePeer);

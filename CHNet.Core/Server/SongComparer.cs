@@ -28,7 +28,7 @@ public class SongComparer {
 		}
 
 		public void RegisterResults() {
-			registry.Send<SongResultMessage>(resultMessage);
+			registry.Read<SongResultMessage>(resultMessage);
 			containerProfileHash[mController.FindPeerIndex(registry.ActivePeer)].AddHashes(resultMessage.Hashes);
 			mContainerResolved = true;
 		}
@@ -78,8 +78,8 @@ public class SongComparer {
 				for (int u = 0; u < containerProfileHash.Length; u++) {
 					containerProfileHash[u]?.FillMarks(true);
 				}
-				mController.SetStatusText("servervalidationcomplete");
-				mController.SetStatusText(string.Format("%{0}%", championProfilesFound));
+				mController.BroadcastChat("servervalidationcomplete");
+				mController.BroadcastChat(string.Format("%{0}%", championProfilesFound));
 			}
 			// The flag is cleared before pending results go out, so this pass will not rerun until
 			// new data arrives.
@@ -94,7 +94,7 @@ public class SongComparer {
 		}
 
 		public void AddSongList() {
-			registry.Send<SongListMessage>(songList);
+			registry.Read<SongListMessage>(songList);
 			int index = mController.FindPeerIndex(registry.ActivePeer);
 			// Any new song list invalidates earlier matches, so the count restarts at zero.
 			championProfilesFound = 0;
@@ -111,7 +111,7 @@ public class SongComparer {
 			} else {
 				mContainerResolved = true;
 			}
-			mController.SetStatusText("servercomparingsongs");
+			mController.BroadcastChat("servercomparingsongs");
 		}
 
 		public void ClearSlots() {
@@ -126,7 +126,7 @@ public class SongComparer {
 			containerProfileHash[playerIndex] = null;
 			// The flag is set so the next pass compares the remaining players again.
 			mContainerResolved = true;
-			mController.SetStatusText("servercomparingsongs");
+			mController.BroadcastChat("servercomparingsongs");
 			championProfilesFound = 0;
 			for (int i = 0; i < containerProfileHash.Length; i++) {
 				containerProfileHash[i]?.Reset();

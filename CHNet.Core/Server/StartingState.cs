@@ -36,7 +36,7 @@ internal class StartingState : ServiceBase
 		// permitted.
 		if (this.Context.PlayerCount < this.Context.config.Duration)
 		{
-			this.Context.SetStatusText("noplayersnostart");
+			this.Context.BroadcastChat("noplayersnostart");
 			return false;
 		}
 		if (status == ComparisonStatus.Lobby)
@@ -50,7 +50,7 @@ internal class StartingState : ServiceBase
 		return false;
 	}
 
-	public override void OnPlayerCountChanged(int playerIndex)
+	public override void OnPlayerLeft(int playerIndex)
 	{
 	}
 }
