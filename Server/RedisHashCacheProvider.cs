@@ -9,7 +9,7 @@ namespace Server
     /// Hash cache that stores byte arrays as Redis string values. Connection failures are logged
     /// and leave IsConnected false, and no exception is thrown.
     /// </summary>
-    public class RedisHashCacheProvider : IHashCacheProvider
+    public class RedisHashCacheProvider : IKeyValueStore
     {
         private ConnectionMultiplexer redis;
         private IDatabase db;

@@ -15,7 +15,7 @@ namespace Server
     {
         public bool IsInit { get; private set; } = false;
 
-        protected List<CHNetServer> servers = new List<CHNetServer>();
+        protected List<NetServer> servers = new List<NetServer>();
 
         /// <summary>
         /// Loads the game-networking assembly and the settings file. It must run before
@@ -63,7 +63,7 @@ namespace Server
 
             Log.LogFormatInfo("Port: {0}", port);
 
-            IHashCacheProvider cacheProvider;
+            IKeyValueStore cacheProvider;
 
             // Each started server gets its own cache provider, so with Redis enabled every
             // instance opens its own connection.
@@ -82,7 +82,7 @@ namespace Server
             }
 
             //create server
-            CHNetServer newServer = new CHNetServer(lobbySettings, connectionSettings, cacheProvider);
+            NetServer newServer = new NetServer(lobbySettings, connectionSettings, cacheProvider);
 
             servers.Add(newServer);
 

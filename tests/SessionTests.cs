@@ -156,12 +156,12 @@ public class SessionTests : IDisposable
         P(() => Sc(b) == SceneId.Countdown);
         Ready(h, b, c);
         P(() => Sc(b) == SceneId.Gameplay);
-        Scene(h, SceneId.Stopped);
+        Scene(h, SceneId.SongCompare);
         P(() => Sc(b) == SceneId.SongCompare);
         Ready(h, b, c);
         P(() => Sc(b) == SceneId.Gameplay);
-        Scene(h, SceneId.Stopped);
-        Scene(h, SceneId.Ready);
+        Scene(h, SceneId.SongCompare);
+        Scene(h, SceneId.Lobby);
         P(() => Sc(b) == SceneId.Lobby);
         Assert.Equal(new[] { 1, 1, 2, 3, 4, 3, 4, 1 }, b.All<SceneChangeSync>().Select(x => (int)x.Scene));
     }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
 using StrikeCore.Logging;
+using LiteNetLib;
 
 public class MessageDispatcher
 {

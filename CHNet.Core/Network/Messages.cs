@@ -20,7 +20,7 @@ public delegate void MessageHandler();
 
 /// <summary>
 /// The kind byte of every message. Kinds below 17 go to the manager's dispatcher, the others to the
-/// current state's. The server's names for the same kinds follow the client's.
+/// current state's.
 /// </summary>
 public enum MessageType : byte
 {
@@ -49,30 +49,12 @@ public enum MessageType : byte
     EndSetlist,
     SongRequest,
     AddSong,
-    RemoveSong,
-
-    StateChange = SceneChange,
-    Disconnect = DisconnectRequest,
-    SongList = Checksum,
-    SongResults = ClientHashes,
-    Ready = ReadyStatus,
-    Relay = INISync,
-    Selection = GameplayUpdate,
-    Option = FirstMiss,
-    SongCompare = Stats,
-    CompareRequest = Stats,
-    Proceed = NextSong,
-    CompareConfirm = NextSong,
-    Start = EndSetlist,
-    PieceRequest = SongRequest,
-    Rewind = RemoveSong
+    RemoveSong
 }
 
 /// <summary>
 /// The session's states, sent as one byte. Five have a state of their own; NextSong re-enters
-/// Gameplay. The server's other names are these states: Waiting is StartScreen (connections open
-/// again until enough players are there), Stopped is SongCompare (the host ends the song pick),
-/// Ready is Lobby (a new round) and Finished is Gameplay (no song was picked, pick again).
+/// Gameplay.
 /// </summary>
 public enum SceneId : byte
 {
@@ -81,15 +63,7 @@ public enum SceneId : byte
     Countdown,
     Gameplay,
     SongCompare,
-    NextSong,
-
-    Starting = StartScreen,
-    Playing = Gameplay,
-    Continue = NextSong,
-    Waiting = StartScreen,
-    Stopped = SongCompare,
-    Ready = Lobby,
-    Finished = Gameplay
+    NextSong
 }
 
 /// <summary>

@@ -1,3 +1,5 @@
+using LiteNetLib;
+
 /// <summary>
 /// Countdown phase: relays song comparison requests and moves to Playing when everyone is ready.
 /// </summary>
@@ -22,33 +24,33 @@ internal class CountdownState : ServiceBase
 		{
 			return;
 		}
-		this.Context.TryChangeState(ComparisonStatus.Playing);
+		this.Context.TryChangeState(SceneId.Gameplay);
 	}
 
 	private void OnSongCompare()
 	{
-		this.RequestScope.Read<SongCompareRequest>(this.compareRequest);
+		this.RequestScope.Read<StatsSync>(this.compareRequest);
 		this.compareRequest.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.compareRequest, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 
 	protected override void RegisterHandlers()
 	{
-		Dispatcher.RegisterHandler(PacketKind.SongCompare, new MessageHandler(this.OnSongCompare));
-		Dispatcher.RegisterHandler(PacketKind.Proceed, new MessageHandler(this.OnProceed));
+		Dispatcher.RegisterHandler(MessageType.Stats, new MessageHandler(this.OnSongCompare));
+		Dispatcher.RegisterHandler(MessageType.NextSong, new MessageHandler(this.OnProceed));
 	}
 
 	public override void Update()
 	{
 	}
 
-	public override void HandleMessage(NetMessage message)
+	public override void HandleMessage(ReadyStatusSync message)
 	{
-		// An automatic start is skipped when the host is a spectator; then only the host's Proceed
+		// An automatic start is skipped when the host is a spectator; then only the host's NextSong
 		// starts play.
 		if (this.Context.AllPlayersReady() && !this.Context.IsHostSpectator)
 		{
-			this.Context.TryChangeState(ComparisonStatus.Playing);
+			this.Context.TryChangeState(SceneId.Gameplay);
 		}
 	}
 
@@ -56,14 +58,14 @@ internal class CountdownState : ServiceBase
 	{
 		if (this.Context.AllPlayersReady() && !this.Context.IsHostSpectator)
 		{
-			this.Context.TryChangeState(ComparisonStatus.Playing);
+			this.Context.TryChangeState(SceneId.Gameplay);
 		}
 	}
 
-	public override bool CanSwitchTo(ComparisonStatus status)
+	public override bool CanSwitchTo(SceneId status)
 	{
-		return status == ComparisonStatus.Lobby || status == ComparisonStatus.Playing;
+		return status == SceneId.Lobby || status == SceneId.Gameplay;
 	}
 
-	private SongCompareRequest compareRequest = new SongCompareRequest();
+	private StatsSync compareRequest = new StatsSync();
 }

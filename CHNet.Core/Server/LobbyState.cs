@@ -1,4 +1,5 @@
 using System;
+using LiteNetLib;
 
 /// <summary>
 /// Lobby phase: relays each player's selection, ready, profile and option messages to the other
@@ -12,12 +13,12 @@ internal class LobbyState : ServiceBase
 
 	protected override void RegisterHandlers()
 	{
-		Dispatcher.RegisterHandler(PacketKind.Selection, new MessageHandler(this.OnSelection));
-		Dispatcher.RegisterHandler(PacketKind.Ready, new MessageHandler(this.OnReady));
-		Dispatcher.RegisterHandler(PacketKind.Proceed, new MessageHandler(this.RequestCancel));
-		Dispatcher.RegisterHandler(PacketKind.Profile, new MessageHandler(this.OnProfile));
-		Dispatcher.RegisterHandler(PacketKind.Option, new MessageHandler(this.OnOption));
-		Dispatcher.RegisterHandler(PacketKind.Start, new MessageHandler(this.RequestStart));
+		Dispatcher.RegisterHandler(MessageType.GameplayUpdate, new MessageHandler(this.OnSelection));
+		Dispatcher.RegisterHandler(MessageType.ReadyStatus, new MessageHandler(this.OnReady));
+		Dispatcher.RegisterHandler(MessageType.NextSong, new MessageHandler(this.RequestCancel));
+		Dispatcher.RegisterHandler(MessageType.Profile, new MessageHandler(this.OnProfile));
+		Dispatcher.RegisterHandler(MessageType.FirstMiss, new MessageHandler(this.OnOption));
+		Dispatcher.RegisterHandler(MessageType.EndSetlist, new MessageHandler(this.RequestStart));
 	}
 
 	public override void OnPlayerLeft(int playerIndex)
@@ -33,14 +34,14 @@ internal class LobbyState : ServiceBase
 		this.readyToggled = false;
 	}
 
-	public override bool CanSwitchTo(ComparisonStatus status)
+	public override bool CanSwitchTo(SceneId status)
 	{
-		return status == ComparisonStatus.Countdown || status == ComparisonStatus.Playing || status == ComparisonStatus.Lobby || status == ComparisonStatus.Continue;
+		return status == SceneId.Countdown || status == SceneId.Gameplay || status == SceneId.Lobby || status == SceneId.NextSong;
 	}
 
 	private void OnReady()
 	{
-		this.RequestScope.Read<ReadyMessage>(this.readyMessage);
+		this.RequestScope.Read<ReadyStatusSync>(this.readyMessage);
 		// The sender's index is set by the server, overwriting whatever the client wrote, so peers
 		// see the true origin.
 		this.readyMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
@@ -50,13 +51,13 @@ internal class LobbyState : ServiceBase
 		this.Context.ToggleReady(this.readyMessage.Version);
 		if (this.Context.AllPlayersReady())
 		{
-			this.Context.TryChangeState(ComparisonStatus.Countdown);
+			this.Context.TryChangeState(SceneId.Countdown);
 		}
 	}
 
 	private void OnSelection()
 	{
-		this.RequestScope.Read<SelectionMessage>(this.selectionMessage);
+		this.RequestScope.Read<GameplayUpdateMessage>(this.selectionMessage);
 		// Sent unreliably: selections stream often and a lost one is replaced by the next.
 		this.selectionMessage.PlayerSlot = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.selectionMessage, this.RequestScope.ActivePeer, DeliveryMethod.Unreliable, 0);
@@ -73,12 +74,12 @@ internal class LobbyState : ServiceBase
 		}
 		this.Context.ResetReadyFlags();
 		this.Context.Writer.Clear();
-		this.Context.TryChangeState(ComparisonStatus.Lobby);
+		this.Context.TryChangeState(SceneId.Lobby);
 	}
 
 	/// <summary>
 	/// Host only. If the writer has nothing left, it resets to a fresh Lobby; otherwise it goes to
-	/// Continue.
+	/// NextSong.
 	/// </summary>
 	public void RequestCancel()
 	{
@@ -90,15 +91,15 @@ internal class LobbyState : ServiceBase
 		if (this.Context.Writer.IsExhausted)
 		{
 			this.Context.Writer.Clear();
-			this.Context.TryChangeState(ComparisonStatus.Lobby);
+			this.Context.TryChangeState(SceneId.Lobby);
 			return;
 		}
-		this.Context.TryChangeState(ComparisonStatus.Continue);
+		this.Context.TryChangeState(SceneId.NextSong);
 	}
 
 	private void OnProfile()
 	{
-		this.RequestScope.Read<ProfileMessage>(this.profileMessage);
+		this.RequestScope.Read<PlayerProfileSync>(this.profileMessage);
 		this.profileMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.profileMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
@@ -111,7 +112,7 @@ internal class LobbyState : ServiceBase
 	{
 	}
 
-	public override void HandleMessage(NetMessage message)
+	public override void HandleMessage(ReadyStatusSync message)
 	{
 		// A ready message handed on by the server is a toggle since entry.
 		this.readyToggled |= message != null;
@@ -121,7 +122,7 @@ internal class LobbyState : ServiceBase
 			// selection is broadcast instead of starting.
 			if (this.readyToggled)
 			{
-				this.Context.TryChangeState(ComparisonStatus.Countdown);
+				this.Context.TryChangeState(SceneId.Countdown);
 				return;
 			}
 			this.Context.ResetReadyFlags();
@@ -138,18 +139,18 @@ internal class LobbyState : ServiceBase
 
 	private void OnOption()
 	{
-		this.RequestScope.Read<OptionMessage>(this.optionMessage);
+		this.RequestScope.Read<FirstMissMessage>(this.optionMessage);
 		this.optionMessage.PlayerSlot = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.optionMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 
-	private SelectionMessage selectionMessage = new SelectionMessage();
+	private GameplayUpdateMessage selectionMessage = new GameplayUpdateMessage();
 
-	private ReadyMessage readyMessage = new ReadyMessage();
+	private ReadyStatusSync readyMessage = new ReadyStatusSync();
 
-	private ProfileMessage profileMessage = new ProfileMessage();
+	private PlayerProfileSync profileMessage = new PlayerProfileSync();
 
-	private OptionMessage optionMessage = new OptionMessage();
+	private FirstMissMessage optionMessage = new FirstMissMessage();
 
 	private bool readyToggled;
 }

@@ -2,10 +2,12 @@ using System;
 using System.Linq;
 using System.Net;
 using CHNet.Core;
+using CHNet.Server;
+using LiteNetLib;
 using Mono.Nat;
 using StrikeCore;
 using StrikeCore.Logging;
-public class NetServer : NetworkServerBase
+public class NetServer : GameManager
 {
 	public bool acceptingConnections = true;
 	private RequestWindow requestWindow;
@@ -17,8 +19,8 @@ public class NetServer : NetworkServerBase
 	private bool[] readyFlags;
 	private SongComparer registry;
 	private IKeyValueStore session;
-	public ServerConfig config;
-	protected ServerOptions Options;
+	public SongData config;
+	protected ConnectionSettings Options;
 	private GameMode gameMode;
 	private string infoRequestKey;
 	private byte[] serverId;
@@ -163,7 +165,7 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnReceiveReady()
 	{
-		Context.Read<NetMessage>(readyMessage);
+		Context.Read<ReadyStatusSync>(readyMessage);
 		int index = this.FindPeerIndex(Context.ActivePeer);
 		this.readyFlags[index] = !this.readyFlags[index];
 		if (!this.IsSpectator(Context.ActivePeer))
@@ -180,15 +182,15 @@ public class NetServer : NetworkServerBase
 	}
 	protected override void RegisterHandlers()
 	{
-		this.Dispatcher.RegisterHandler(PacketKind.StateChange, new MessageHandler(this.OnSceneChange));
-		this.Dispatcher.RegisterHandler(PacketKind.Disconnect, new MessageHandler(this.OnDisconnectRequest));
-		this.Dispatcher.RegisterHandler(PacketKind.SongList, new MessageHandler(this.Registry.AddSongList));
-		this.Dispatcher.RegisterHandler(PacketKind.SongResults, new MessageHandler(this.Registry.RegisterResults));
-		this.Dispatcher.RegisterHandler(PacketKind.Ready, new MessageHandler(this.OnReceiveReady));
-		this.Dispatcher.RegisterHandler(PacketKind.Profile, new MessageHandler(this.OnReceiveProfileUpdate));
-		this.Dispatcher.RegisterHandler(PacketKind.Chat, new MessageHandler(this.OnReceiveChat));
-		this.Dispatcher.RegisterHandler(PacketKind.GameMode, new MessageHandler(this.OnReceiveGameMode));
-		this.Dispatcher.RegisterHandler(PacketKind.Relay, new MessageHandler(this.OnRelayMessage));
+		this.Dispatcher.RegisterHandler(MessageType.SceneChange, new MessageHandler(this.OnSceneChange));
+		this.Dispatcher.RegisterHandler(MessageType.DisconnectRequest, new MessageHandler(this.OnDisconnectRequest));
+		this.Dispatcher.RegisterHandler(MessageType.Checksum, new MessageHandler(this.Registry.AddSongList));
+		this.Dispatcher.RegisterHandler(MessageType.ClientHashes, new MessageHandler(this.Registry.RegisterResults));
+		this.Dispatcher.RegisterHandler(MessageType.ReadyStatus, new MessageHandler(this.OnReceiveReady));
+		this.Dispatcher.RegisterHandler(MessageType.Profile, new MessageHandler(this.OnReceiveProfileUpdate));
+		this.Dispatcher.RegisterHandler(MessageType.Chat, new MessageHandler(this.OnReceiveChat));
+		this.Dispatcher.RegisterHandler(MessageType.GameMode, new MessageHandler(this.OnReceiveGameMode));
+		this.Dispatcher.RegisterHandler(MessageType.INISync, new MessageHandler(this.OnRelayMessage));
 	}
 	protected override void OnSceneChange()
 	{
@@ -414,7 +416,7 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnReceiveProfileUpdate()
 	{
-		base.Context.Read<ProfileMessage>(profileMessage);
+		base.Context.Read<PlayerProfileSync>(profileMessage);
 		int index = this.GetPlayerIndex(base.Context.ActivePeer);
 		if (index == -1)
 		{
@@ -494,7 +496,7 @@ public class NetServer : NetworkServerBase
 	}
 	private void OnRelayMessage()
 	{
-		Context.Read<RelayMessage>(relayMessage);
+		Context.Read<IniSyncMessage>(relayMessage);
 		base.SendToAllExcept(relayMessage, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 	private void SendExistingProfiles(NetPeer peer)
@@ -509,7 +511,7 @@ public class NetServer : NetworkServerBase
 			}
 		}
 	}
-	public NetServer(ServerConfig config, ServerOptions options, IKeyValueStore session)
+	public NetServer(SongData config, ConnectionSettings options, IKeyValueStore session)
 	{
 		this.config = config;
 		this.Options = options;
@@ -615,11 +617,11 @@ public class NetServer : NetworkServerBase
 	}
 	protected override void InitializeStates()
 	{
-		this.States.Add(ComparisonStatus.Starting, new StartingState(this));
-		this.States.Add(ComparisonStatus.Playing, new PlayingState(this.Writer, this));
-		this.States.Add(ComparisonStatus.Countdown, new CountdownState(this));
-		this.States.Add(ComparisonStatus.Lobby, new LobbyState(this));
-		this.States.Add(ComparisonStatus.SongCompare, new SongCompareModule(this));
+		this.States.Add(SceneId.StartScreen, new StartingState(this));
+		this.States.Add(SceneId.Gameplay, new PlayingState(this.Writer, this));
+		this.States.Add(SceneId.Countdown, new CountdownState(this));
+		this.States.Add(SceneId.Lobby, new LobbyState(this));
+		this.States.Add(SceneId.SongCompare, new SongCompareModule(this));
 	}
 	public int PlayerCount
 	{
@@ -632,7 +634,7 @@ public class NetServer : NetworkServerBase
 			this.playerCount = value;
 		}
 	}
-	public override bool TryChangeState(ComparisonStatus state)
+	public override bool TryChangeState(SceneId state)
 	{
 		if (base.TryChangeState(state))
 		{

@@ -2,13 +2,14 @@ using StrikeCore;
 using StrikeCore.Logging;
 using System;
 using System.IO;
+using LiteNetLib;
 public class RequestWindow {
    int[] requestedPeers;
    const byte MaxRequests = 100;
    int requestCount;
    int completedCount;
    NetServer server;
-   PieceRequestMessage requestMessage = new PieceRequestMessage();
+   AddSongMessage requestMessage = new AddSongMessage();
    public RequestWindow(NetServer server) {
       this.server = server;
       requestedPeers = new int[MaxRequests];
@@ -31,7 +32,7 @@ public class RequestWindow {
       }
       return requests < server.config.Difficulty;
    }
-   public void RequestPiece(NetPeer peer, PieceRequest request) {
+   public void RequestPiece(NetPeer peer, SongRequestSync request) {
       int peerIndex = server.FindPeerIndex(peer);
       if(!CanRequestFrom(peerIndex)) {
          return;
@@ -140,7 +141,7 @@ internal class PeerChecksum {
       ReceivedCount += received.Length;
       if(IsComplete) Save();
    }
-   public PeerChecksum(SongListMessage message, int peerIndex, NetServer server) {
+   public PeerChecksum(ChecksumMessage message, int peerIndex, NetServer server) {
       this.server = server;
       cache = server.Session;
       listHash = message.Hash;
@@ -204,7 +205,7 @@ internal class PeerChecksum {
          marks = value;
       }
    }
-   public void SendPending(ComparisonOptions message) {
+   public void SendPending(AvailableSongsMessage message) {
       message.Reset();
       int count = 0;
       while(sendIndex < Hashes.Length) {

@@ -1,3 +1,5 @@
+using LiteNetLib;
+
 /// <summary>
 /// Play phase: serves song piece requests and handles rewinds.
 /// </summary>
@@ -8,15 +10,15 @@ internal class PlayingState : ServiceBase
 		this.requestWindow = requestWindow;
 	}
 
-	public override bool CanSwitchTo(ComparisonStatus status)
+	public override bool CanSwitchTo(SceneId status)
 	{
-		return status == ComparisonStatus.Waiting || status == ComparisonStatus.Stopped;
+		return status == SceneId.StartScreen || status == SceneId.SongCompare;
 	}
 
 	protected override void RegisterHandlers()
 	{
-		Dispatcher.RegisterHandler(PacketKind.PieceRequest, new MessageHandler(this.OnPieceRequest));
-		Dispatcher.RegisterHandler(PacketKind.Rewind, new MessageHandler(this.OnRewind));
+		Dispatcher.RegisterHandler(MessageType.SongRequest, new MessageHandler(this.OnPieceRequest));
+		Dispatcher.RegisterHandler(MessageType.RemoveSong, new MessageHandler(this.OnRewind));
 	}
 
 	public override void OnPlayerLeft(int playerIndex)
@@ -27,7 +29,7 @@ internal class PlayingState : ServiceBase
 	{
 		bool isHost = this.Context.IsHost(this.RequestScope.ActivePeer);
 		// The message is read before any early return, so the incoming payload is always consumed.
-		this.RequestScope.Read<RewindMessage>(this.rewindMessage);
+		this.RequestScope.Read<RemoveSongSync>(this.rewindMessage);
 		// Spectators may rewind only if they are the host.
 		if (this.Context.IsSpectator(this.RequestScope.ActivePeer) && !isHost)
 		{
@@ -43,15 +45,15 @@ internal class PlayingState : ServiceBase
 			this.Context.SendToAll(this.rewindMessage, DeliveryMethod.ReliableOrdered, 0);
 			return;
 		}
-		// If the rewind fails, only the host's request moves the session to Waiting; a client's is
-		// dropped.
+		// If the rewind fails, only the host's request moves the session to StartScreen; a client's
+		// is dropped.
 		if (isHost)
 		{
-			this.Context.TryChangeState(ComparisonStatus.Waiting);
+			this.Context.TryChangeState(SceneId.StartScreen);
 		}
 	}
 
-	public override void HandleMessage(NetMessage message)
+	public override void HandleMessage(ReadyStatusSync message)
 	{
 	}
 
@@ -62,7 +64,7 @@ internal class PlayingState : ServiceBase
 
 	private void OnPieceRequest()
 	{
-		this.RequestScope.Read<PieceRequest>(this.pieceRequest);
+		this.RequestScope.Read<SongRequestSync>(this.pieceRequest);
 		this.requestWindow.RequestPiece(this.RequestScope.ActivePeer, this.pieceRequest);
 	}
 
@@ -76,7 +78,7 @@ internal class PlayingState : ServiceBase
 
 	private RequestWindow requestWindow;
 
-	private RewindMessage rewindMessage = new RewindMessage();
+	private RemoveSongSync rewindMessage = new RemoveSongSync();
 
-	private PieceRequest pieceRequest = new PieceRequest();
+	private SongRequestSync pieceRequest = new SongRequestSync();
 }

@@ -1,13 +1,13 @@
 /// 
 ///  Server provider base class
 ///
-public abstract class ServiceBase : PacketHandler {
+public abstract class ServiceBase : GameState {
    protected NetServer Context;
    public ServiceBase(NetServer server) {
       this.Context = server;
    }
 
-   protected override PacketRegistry RequestScope {
+   protected override NetworkContext RequestScope {
       get {
          return Context.Context;
       }

@@ -1,28 +1,30 @@
+using LiteNetLib;
+
 /// <summary>
 /// Relays song-comparison requests between players and moves the session state on when all players
 /// are ready.
 /// </summary>
 internal class SongCompareModule : ServiceBase {
 
-    private SongCompareRequest request = new SongCompareRequest();
+    private StatsSync request = new StatsSync();
 
     public SongCompareModule(NetServer context) : base(context) {
     }
 
     protected override void RegisterHandlers() {
-        Dispatcher.RegisterHandler(PacketKind.CompareRequest, new MessageHandler(OnCompareRequest));
-        Dispatcher.RegisterHandler(PacketKind.CompareConfirm, new MessageHandler(OnCompareConfirm));
+        Dispatcher.RegisterHandler(MessageType.Stats, new MessageHandler(OnCompareRequest));
+        Dispatcher.RegisterHandler(MessageType.NextSong, new MessageHandler(OnCompareConfirm));
     }
 
-    public override bool CanSwitchTo(ComparisonStatus status) {
-        // Ready and Waiting both reset the writer and report the command handled; Finished is
+    public override bool CanSwitchTo(SceneId status) {
+        // Lobby and StartScreen both reset the writer and report the command handled; Gameplay is
         // handled without a reset.
-        if (status == ComparisonStatus.Ready || status == ComparisonStatus.Waiting) {
+        if (status == SceneId.Lobby || status == SceneId.StartScreen) {
             Context.Writer.Clear();
             Context.Writer.Rewind(true);
             return true;
         }
-        return status == ComparisonStatus.Finished;
+        return status == SceneId.Gameplay;
     }
 
     public override void OnPlayerLeft(int playerIndex) {
@@ -39,7 +41,7 @@ internal class SongCompareModule : ServiceBase {
     }
 
     private void OnCompareRequest() {
-        RequestScope.Read<SongCompareRequest>(request);
+        RequestScope.Read<StatsSync>(request);
         // The sender's player index is stamped onto the request so the other players can tell who
         // asked.
         request.Version = (byte)Context.GetPlayerIndex(RequestScope.ActivePeer);
@@ -52,30 +54,30 @@ internal class SongCompareModule : ServiceBase {
         if (!Context.IsHost(RequestScope.ActivePeer) || !Context.AllPlayersReady()) {
             return;
         }
-        // Pending writer data sends the session back to Ready and clears that data instead of
+        // Pending writer data sends the session back to Lobby and clears that data instead of
         // finishing.
         if (Context.Writer.HasRequests) {
             Context.Writer.Clear();
-            Context.TryChangeState(ComparisonStatus.Ready);
+            Context.TryChangeState(SceneId.Lobby);
             return;
         }
-        Context.TryChangeState(ComparisonStatus.Finished);
+        Context.TryChangeState(SceneId.Gameplay);
     }
 
-    public override void HandleMessage(NetMessage message) {
+    public override void HandleMessage(ReadyStatusSync message) {
         if (!Context.AllPlayersReady() || Context.IsHostSpectator) {
             return;
         }
         // Below the configured minimum player count the session waits, even when all present
         // players are ready.
         if (Context.PlayerCount < Context.config.Duration) {
-            Context.TryChangeState(ComparisonStatus.Waiting);
+            Context.TryChangeState(SceneId.StartScreen);
             return;
         }
         if (Context.Writer.HasRequests) {
-            Context.TryChangeState(ComparisonStatus.Ready);
+            Context.TryChangeState(SceneId.Lobby);
             return;
         }
-        Context.TryChangeState(ComparisonStatus.Finished);
+        Context.TryChangeState(SceneId.Gameplay);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using LiteNetLib;
 
 /// <summary>
 /// Keeps one checksum slot per possible player, indexed by peer index, and marks the host songs
@@ -7,7 +8,7 @@ using System;
 public class SongComparer {
 		private bool mContainerResolved;
 
-		private PacketRegistry registry;
+		private NetworkContext registry;
 
 		private PeerChecksum[] containerProfileHash;
 
@@ -15,20 +16,20 @@ public class SongComparer {
 
 		private int championProfilesFound;
 
-		private ComparisonOptions options = new ComparisonOptions();
+		private AvailableSongsMessage options = new AvailableSongsMessage();
 
-		private SongListMessage songList = new SongListMessage();
+		private ChecksumMessage songList = new ChecksumMessage();
 
-		private SongResultMessage resultMessage = new SongResultMessage();
+		private ClientHashSync resultMessage = new ClientHashSync();
 
-		public SongComparer(PacketRegistry registry, NetServer server) {
+		public SongComparer(NetworkContext registry, NetServer server) {
 			mController = server;
 			this.registry = registry;
 			containerProfileHash = new PeerChecksum[server.config.StartTime];
 		}
 
 		public void RegisterResults() {
-			registry.Read<SongResultMessage>(resultMessage);
+			registry.Read<ClientHashSync>(resultMessage);
 			containerProfileHash[mController.FindPeerIndex(registry.ActivePeer)].AddHashes(resultMessage.Hashes);
 			mContainerResolved = true;
 		}
@@ -94,7 +95,7 @@ public class SongComparer {
 		}
 
 		public void AddSongList() {
-			registry.Read<SongListMessage>(songList);
+			registry.Read<ChecksumMessage>(songList);
 			int index = mController.FindPeerIndex(registry.ActivePeer);
 			// Any new song list invalidates earlier matches, so the count restarts at zero.
 			championProfilesFound = 0;

@@ -7,7 +7,7 @@ internal class StartingState : ServiceBase
 	{
 	}
 
-	public override void HandleMessage(NetMessage message)
+	public override void HandleMessage(ReadyStatusSync message)
 	{
 	}
 
@@ -30,7 +30,7 @@ internal class StartingState : ServiceBase
 		this.Context.acceptingConnections = true;
 	}
 
-	public override bool CanSwitchTo(ComparisonStatus status)
+	public override bool CanSwitchTo(SceneId status)
 	{
 		// Refused while too few players are connected, with a chat notice; no other target is
 		// permitted.
@@ -39,7 +39,7 @@ internal class StartingState : ServiceBase
 			this.Context.BroadcastChat("noplayersnostart");
 			return false;
 		}
-		if (status == ComparisonStatus.Lobby)
+		if (status == SceneId.Lobby)
 		{
 			// New connections are closed and the writer is rewound to the start before entering
 			// Lobby.
