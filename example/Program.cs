@@ -92,10 +92,10 @@ public class ExampleManager : GameManager
 
     protected override void RegisterHandlers()
     {
-        Dispatcher.RegisterHandler(MessageType.Connect, () => Print(welcomeMessage, () => $"welcome: index {welcomeMessage.PlayerId}, tick rate {welcomeMessage.ProtocolVersion}, host {welcomeMessage.Token}, mode {welcomeMessage.Mode}"));
+        Dispatcher.RegisterHandler(MessageType.Connect, () => Print(welcomeMessage, () => $"welcome: index {welcomeMessage.PlayerIndex}, tick rate {welcomeMessage.TickRate}, host {welcomeMessage.HostIndex}, mode {welcomeMessage.Mode}"));
         Dispatcher.RegisterHandler(MessageType.Chat, () => Print(chatMessage, () => $"chat [{chatMessage.PlayerSlot}] {chatMessage.Text}"));
         Dispatcher.RegisterHandler(MessageType.Profile, OnProfile);
-        Dispatcher.RegisterHandler(MessageType.ReadyStatus, () => Print(readyMessage, () => $"ready [{readyMessage.Version}] {readyMessage.IsReady}"));
+        Dispatcher.RegisterHandler(MessageType.ReadyStatus, () => Print(readyMessage, () => $"ready [{readyMessage.PlayerIndex}] {readyMessage.IsReady}"));
         Dispatcher.RegisterHandler(MessageType.SceneChange, () => Print(stateMessage, () => $"state {stateMessage.Scene}: changed {TryChangeState(stateMessage.Scene)}"));
         Dispatcher.RegisterHandler(MessageType.GameMode, () => Print(gameModeMessage, () => $"game mode {gameModeMessage.Mode}"));
         Dispatcher.RegisterHandler(MessageType.PeerDisconnect, () => Print(playerLeftMessage, () => $"player left [{playerLeftMessage.PlayerSlot}]"));
@@ -116,7 +116,7 @@ public class ExampleManager : GameManager
         Context.Read(profileMessage);
         BasePlayerProfile other = new BasePlayerProfile();
         profileMessage.ApplyProfile(other, false);
-        Console.WriteLine($"profile [{profileMessage.Version}] {other.instrument} {other.difficulty}");
+        Console.WriteLine($"profile [{profileMessage.PlayerIndex}] {other.instrument} {other.difficulty}");
     }
 
     public override void BroadcastChat(string message) { Console.WriteLine(message); }
@@ -146,7 +146,7 @@ public class ExampleState : GameState
         Dispatcher.RegisterHandler(MessageType.AddSong, () =>
         {
             RequestScope.Read(addSong);
-            Console.WriteLine($"add song [{addSong.PlayerSlot}] {addSong.Hash} speed {addSong.SongIndex}");
+            Console.WriteLine($"add song [{addSong.PlayerSlot}] {addSong.Hash} speed {addSong.Speed}");
         });
     }
 

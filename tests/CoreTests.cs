@@ -44,15 +44,15 @@ public class CoreTests
 		var s = new PlayerStats { sectionNotesInfo = Enumerable.Range(1, n).Select(i => new SectionNotesInfo { numberOfHitNotes = i, numberOfTotalNotes = 9 }).ToArray() };
 		int k = 9;
 		foreach (var f in typeof(PlayerStats).GetFields().Where(f => f.FieldType == typeof(int))) f.SetValue(s, k++);
-		return new StatsSync { Version = 4, StatsSnapshot = s };
+		return new StatsSync { PlayerIndex = 4, StatsSnapshot = s };
 	}
 	[Fact] // job 18: messages carry their fields
 	public void MessagesRoundTrip()
 	{
-		RT(new AddSongMessage { Hash = H(1), SongIndex = 300, PlayerSlot = 2 });
+		RT(new AddSongMessage { Hash = H(1), Speed = 300, PlayerSlot = 2 });
 		RT(new ChatMessage { PlayerSlot = 255, Text = "hé" });
-		RT(new ChecksumMessage { Hash = H(9), Length = 70000 });
-		RT(new ConnectMessage { ProtocolVersion = 30, PlayerId = 2, Token = 1, Mode = GameMode.Battle });
+		RT(new ChecksumMessage { Hash = H(9), SongCount = 70000 });
+		RT(new ConnectMessage { TickRate = 30, PlayerIndex = 2, HostIndex = 1, Mode = GameMode.Battle });
 		RT(new DisconnectRequestMessage()); RT(new NextSongMessage()); RT(new EndSetlistMessage());
 		RT(new FirstMissMessage { PlayerSlot = 3 });
 		RT(new GameModeMessage { Mode = GameMode.Battle });
@@ -64,11 +64,11 @@ public class CoreTests
 		RT(new LatencyMessage { Samples = new short[] { 10, -1, 300 } });
 		RT(new ClientHashSync { HashCount = 2, Hashes = new[] { H(1), H(40) } });
 		Rd<ClientHashSync>(W(new ClientHashSync { HashCount = 1 }));
-		RT(new PlayerProfileSync { Version = 2, Payload = new byte[] { 1, 2, 3 } });
-		RT(new ReadyStatusSync { Version = 3, IsReady = true });
-		RT(new RemoveSongSync { ShouldRemove = true });
+		RT(new PlayerProfileSync { PlayerIndex = 2, Payload = new byte[] { 1, 2, 3 } });
+		RT(new ReadyStatusSync { PlayerIndex = 3, IsReady = true });
+		RT(new RemoveSongSync { RemoveAll = true });
 		RT(new SceneChangeSync { Scene = SceneId.SongCompare });
-		RT(new SongRequestSync { RequestId = -7, Priority = 65000 });
+		RT(new SongRequestSync { SongIndex = -7, Speed = 65000 });
 		RT(new SpectatorCountSync { SpectatorTotal = 6 });
 		RT(new SoloSync { SoloType = 1, SoloSource = 2 });
 		RT(new SoloSync { SoloType = 1, SoloSource = 2, HasSoloBonus = true, SoloBonus = 900, SoloNotes = 40, SoloMultiplier = 1.5f });
@@ -163,7 +163,7 @@ public class CoreTests
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(TestServer).TypeHandle);
 		Settings.InitSettings();
 		var d = OnlineSettings.CreateSnapshot();
-		Assert.Equal((4, 4, 8, 30, 250, 50, 1, false, false, 1), (d.StartTime, d.Delay, d.TotalTime, (int)d.Score, (int)d.Level, (int)d.Rating, (int)d.Difficulty, d.IsEnabled, d.IsStarted, d.Duration));
+		Assert.Equal((4, 4, 8, 30, 250, 50, 1, false, false, 1), (d.MaxPlayers, d.MaxSpectators, d.MaxConnections, (int)d.TickRate, (int)d.MaxSongSpeed, (int)d.LowSongSpeed, (int)d.SongsPerClient, d.ClientRemoveSongs, d.OnlyHostChoosesSongs, d.MinRequiredPlayers));
 		var path = Settings.RegisterConfigFileName("coretest", $"ct{Guid.NewGuid()}.ini");
 		var k = Settings.RegisterSection("coretest", "sec");
 		IntGameSetting I(string n) => new(k, n, 5, 1, 50, 1);

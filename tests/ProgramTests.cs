@@ -31,7 +31,7 @@ public class ProgramTests
         return c;
     }
 
-    static int Tick(TestClient c) => c.Last<ConnectMessage>()?.ProtocolVersion ?? 0;
+    static int Tick(TestClient c) => c.Last<ConnectMessage>()?.TickRate ?? 0;
 
     static string[] FileLines(ServerProcess p)
     {

@@ -29,7 +29,7 @@ public class SessionTests : IDisposable
 
     static void Say(TestClient c, string t) => c.Send(new ChatMessage { Text = t });
     static void Scene(TestClient c, SceneId x) => c.Send(new SceneChangeSync { Scene = x });
-    static void Ready(params TestClient[] cs) { foreach (var c in cs) c.Send(new ReadyStatusSync { Version = 9, IsReady = true }); }
+    static void Ready(params TestClient[] cs) { foreach (var c in cs) c.Send(new ReadyStatusSync { PlayerIndex = 9, IsReady = true }); }
     static SceneId? Sc(TestClient c) => c.Last<SceneChangeSync>()?.Scene;
 
     public void Dispose() { foreach (var c in cs) c.Dispose(); s?.Dispose(); }
@@ -37,21 +37,21 @@ public class SessionTests : IDisposable
     [Fact] // job 7
     public void JoinWelcomesOrRefusesWithReason()
     {
-        Go(c => { c.StartTime = 2; c.Delay = 1; c.serverPassword = "pw"; });
+        Go(c => { c.MaxPlayers = 2; c.MaxSpectators = 1; c.serverPassword = "pw"; });
         var a = J(prof: new byte[] { 1, 2, 3 }, pw: "pw");
         var w = a.Last<ConnectMessage>();
-        Assert.Equal((0, 0, s.config.Score, GameMode.Standard), (w.PlayerId, w.Token, w.ProtocolVersion, w.Mode));
+        Assert.Equal((0, 0, s.config.TickRate, GameMode.Standard), (w.PlayerIndex, w.HostIndex, w.TickRate, w.Mode));
         Assert.Contains("Connected to server: Test", a.Chats);
         var b = J(pw: "pw");
-        Assert.Equal((1, 0), (b.Last<ConnectMessage>().PlayerId, b.Last<ConnectMessage>().Token));
-        Assert.Equal(0, b.Last<PlayerProfileSync>().Version);
+        Assert.Equal((1, 0), (b.Last<ConnectMessage>().PlayerIndex, b.Last<ConnectMessage>().HostIndex));
+        Assert.Equal(0, b.Last<PlayerProfileSync>().PlayerIndex);
         Assert.Equal(new byte[] { 1, 2, 3 }, b.Last<PlayerProfileSync>().Payload);
         var v = J("Viewer", pw: "pw");
-        Assert.Equal(2, v.Last<ConnectMessage>().PlayerId);
-        Assert.Equal(new[] { 0, 1 }, v.All<PlayerProfileSync>().Select(x => (int)x.Version));
+        Assert.Equal(2, v.Last<ConnectMessage>().PlayerIndex);
+        Assert.Equal(new[] { 0, 1 }, v.All<PlayerProfileSync>().Select(x => (int)x.PlayerIndex));
         P(() => a.Chats.Contains("Spectator Viewer joined!") && a.Last<SpectatorCountSync>() != null && a.Last<PlayerProfileSync>() != null);
         Assert.Equal(1, a.Last<SpectatorCountSync>().SpectatorTotal);
-        Assert.Equal(1, a.Last<PlayerProfileSync>().Version);
+        Assert.Equal(1, a.Last<PlayerProfileSync>().PlayerIndex);
         Assert.Equal(255, a.All<ChatMessage>().Last().PlayerSlot);
         byte? R(string pw, string spec = null, string key = TestServer.Key) => J(spec, null, pw, key).RejectReason;
         Assert.Equal((byte)ConnectionResult.VersionMismatch, R("pw", key: "X"));
@@ -89,7 +89,7 @@ public class SessionTests : IDisposable
         }
         Say(h, "\\kick player 9");
         P(() => h.Chats.Count(t => t == "netwrongparameters") == 2);
-        Assert.Equal(("X", (byte)3, (ushort)300, (ushort)40), (s.config.serverPassword, s.config.Difficulty, s.config.Level, s.config.Rating));
+        Assert.Equal(("X", (byte)3, (ushort)300, (ushort)40), (s.config.serverPassword, s.config.SongsPerClient, s.config.MaxSongSpeed, s.config.LowSongSpeed));
         Assert.All(h.All<ChatMessage>().Where(m => m.Text.StartsWith("net")), m => Assert.Equal(255, m.PlayerSlot));
         Assert.DoesNotContain(b.Chats.Concat(v.Chats), t => t.StartsWith("net"));
         Assert.DoesNotContain("spec", cs.SelectMany(c => c.Chats));
@@ -104,7 +104,7 @@ public class SessionTests : IDisposable
     [Fact] // job 9
     public void HostStateChangeFollowsStateRules()
     {
-        Go(c => c.Duration = 2);
+        Go(c => c.MinRequiredPlayers = 2);
         var h = J();
         Scene(h, SceneId.Lobby);
         P(() => h.Chats.Contains("noplayersnostart"));
@@ -136,14 +136,14 @@ public class SessionTests : IDisposable
         P(() => b.All<SceneChangeSync>().Count() == 2);
         b.Send(new GameplayUpdateMessage { PlayerSlot = 9, Combo = 5 }, DeliveryMethod.Unreliable);
         b.Send(new FirstMissMessage { PlayerSlot = 9 });
-        b.Send(new PlayerProfileSync { Version = 9, Payload = new byte[7] });
+        b.Send(new PlayerProfileSync { PlayerIndex = 9, Payload = new byte[7] });
         Ready(b);
         var o = new[] { h, c };
         P(() => o.All(x => x.Last<ReadyStatusSync>() != null && x.Last<FirstMissMessage>() != null && x.Last<PlayerProfileSync>().Payload.Length == 7 && x.Last<GameplayUpdateMessage>() != null));
         foreach (var x in o)
         {
             var (g, r) = (x.Last<GameplayUpdateMessage>(), x.Last<ReadyStatusSync>());
-            Assert.Equal("1 5 1 1 1 True", $"{g.PlayerSlot} {g.Combo} {x.Last<FirstMissMessage>().PlayerSlot} {x.Last<PlayerProfileSync>().Version} {r.Version} {r.IsReady}");
+            Assert.Equal("1 5 1 1 1 True", $"{g.PlayerSlot} {g.Combo} {x.Last<FirstMissMessage>().PlayerSlot} {x.Last<PlayerProfileSync>().PlayerIndex} {r.PlayerIndex} {r.IsReady}");
         }
         Assert.Null(b.Last<GameplayUpdateMessage>());
         Assert.Null(b.Last<ReadyStatusSync>());
@@ -193,9 +193,9 @@ public class SessionTests : IDisposable
         var b = J();
         h.Send(new PlayerProfileSync { Payload = new byte[] { 9, 9, 9, 9, 9, 9 } });
         P(() => b.Last<PlayerProfileSync>().Payload.Length == 6);
-        Assert.Equal(0, b.Last<PlayerProfileSync>().Version);
+        Assert.Equal(0, b.Last<PlayerProfileSync>().PlayerIndex);
         var c = J();
-        Assert.Equal(new byte[] { 9, 9, 9, 9, 9, 9, 7, 8 }, c.All<PlayerProfileSync>().First(x => x.Version == 0).Payload);
+        Assert.Equal(new byte[] { 9, 9, 9, 9, 9, 9, 7, 8 }, c.All<PlayerProfileSync>().First(x => x.PlayerIndex == 0).Payload);
     }
 
     [Fact] // job 13
@@ -227,13 +227,13 @@ public class SessionTests : IDisposable
         Assert.Equal(1, b.Last<HostMigrationMessage>().HostId);
         Scene(b, SceneId.Lobby);
         P(() => St == "LobbyState");
-        (s.config.serverPassword, s.config.Level, s.config.Rating, s.config.Difficulty) = ("x", 300, 40, 3);
+        (s.config.serverPassword, s.config.MaxSongSpeed, s.config.LowSongSpeed, s.config.SongsPerClient) = ("x", 300, 40, 3);
         b.Dispose();
         P(() => s.PlayerCount == 0);
         Assert.Equal("StartingState", St);
-        Assert.Equal(("", (ushort)250, (ushort)50, (byte)1), (s.config.serverPassword, s.config.Level, s.config.Rating, s.config.Difficulty));
+        Assert.Equal(("", (ushort)250, (ushort)50, (byte)1), (s.config.serverPassword, s.config.MaxSongSpeed, s.config.LowSongSpeed, s.config.SongsPerClient));
         var n = J().Last<ConnectMessage>();
-        Assert.Equal((0, 0), (n.PlayerId, n.Token));
+        Assert.Equal((0, 0), (n.PlayerIndex, n.HostIndex));
     }
 
     public class Device : System.Reflection.DispatchProxy

@@ -22,9 +22,9 @@ public class SongTests
         TestServer.Pump(s, () => c.Last<ConnectMessage>() != null, c);
         return c;
     }
-    static void Sum(TestClient c, SongHash k, int n) => c.Send(new ChecksumMessage { Hash = k, Length = n });
+    static void Sum(TestClient c, SongHash k, int n) => c.Send(new ChecksumMessage { Hash = k, SongCount = n });
     static void Send(TestClient c, params SongHash[] h) => c.Send(new ClientHashSync { HashCount = (byte)h.Length, Hashes = h });
-    static SongRequestSync Req(int i, ushort sp) => new SongRequestSync { RequestId = i, Priority = sp };
+    static SongRequestSync Req(int i, ushort sp) => new SongRequestSync { SongIndex = i, Speed = sp };
     static string Bits(TestClient c) => string.Concat(c.All<AvailableSongsMessage>().SelectMany(m => Enumerable.Range(0, m.BitCount).Select(_ => m.ReadBit() ? '1' : '0').ToArray()));
     static int N<T>(TestClient c) where T : IMessage, new() => c.All<T>().Count();
 
@@ -127,7 +127,7 @@ public class SongTests
     [Fact]
     public void SetlistAddsAndRemovesSongs()
     {
-        var (s, h, p, l) = Play(c => { c.Difficulty = 2; c.Rating = 100; c.Level = 200; });
+        var (s, h, p, l) = Play(c => { c.SongsPerClient = 2; c.LowSongSpeed = 100; c.MaxSongSpeed = 200; });
         p.Send(Req(0, 50));
         TestServer.Pump(s, () => N<AddSongMessage>(h) == 1, h, p);
         h.Send(Req(0, 150)); h.Send(Req(1, 999)); h.Send(Req(2, 150)); h.Send(Req(4, 150));
@@ -135,7 +135,7 @@ public class SongTests
         TestServer.Settle(s, h, p);
         var e = new[] { (1, l[1][0], 100), (0, l[0][1], 200), (0, l[0][2], 150) };
         foreach (var c in new[] { h, p })
-            Assert.Equal(e, c.All<AddSongMessage>().Select(m => ((int)m.PlayerSlot, m.Hash, (int)m.SongIndex)));
+            Assert.Equal(e, c.All<AddSongMessage>().Select(m => ((int)m.PlayerSlot, m.Hash, (int)m.Speed)));
 
         p.Send(new RemoveSongSync());
         h.Send(new RemoveSongSync());
@@ -143,9 +143,9 @@ public class SongTests
         h.Send(Req(4, 150));
         TestServer.Pump(s, () => N<AddSongMessage>(p) == 4, h, p);
         Assert.Equal(l[0][4], p.Last<AddSongMessage>().Hash);
-        h.Send(new RemoveSongSync { ShouldRemove = true });
+        h.Send(new RemoveSongSync { RemoveAll = true });
         TestServer.Pump(s, () => N<RemoveSongSync>(p) == 2, h, p);
-        Assert.True(p.Last<RemoveSongSync>().ShouldRemove);
+        Assert.True(p.Last<RemoveSongSync>().RemoveAll);
         h.Send(new RemoveSongSync());
         TestServer.Pump(s, () => p.Last<SceneChangeSync>().Scene == SceneId.StartScreen, h, p);
         Assert.Equal(2, N<RemoveSongSync>(h));
@@ -155,7 +155,7 @@ public class SongTests
     [Fact]
     public void SetlistHostOnlyAndClientRemoval()
     {
-        var (s, h, p, l) = Play(c => { c.IsStarted = true; c.IsEnabled = true; });
+        var (s, h, p, l) = Play(c => { c.OnlyHostChoosesSongs = true; c.ClientRemoveSongs = true; });
         p.Send(Req(0, 100)); h.Send(Req(1, 100));
         TestServer.Pump(s, () => N<AddSongMessage>(p) == 1, h, p);
         TestServer.Settle(s, h, p);
@@ -172,7 +172,7 @@ public class SongTests
     [Fact]
     public void DiscoveryListsServersOnce()
     {
-        var a = Start(out var pa, c => { c.serverName = "A"; c.serverPassword = "pw"; c.StartTime = 3; c.Delay = 2; });
+        var a = Start(out var pa, c => { c.serverName = "A"; c.serverPassword = "pw"; c.MaxPlayers = 3; c.MaxSpectators = 2; });
         var b = Start(out var pb, c => c.serverName = "B");
         var j = Join(b, pb); var sp = Join(b, pb, "spec");
         var d = new ServerDiscovery();

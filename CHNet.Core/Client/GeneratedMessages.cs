@@ -1,7 +1,7 @@
 public class AddSongMessage : IMessage
 {
 	public SongHash Hash;
-	public ushort SongIndex;
+	public ushort Speed;
 	public byte PlayerSlot;
 
 	public AddSongMessage()
@@ -13,7 +13,7 @@ public class AddSongMessage : IMessage
 	/// </summary>
 	public void Write(NetworkWriter writer)
 	{
-		writer.Write(SongIndex);
+		writer.Write(Speed);
 		writer.Write(PlayerSlot);
 		writer.Write(Hash.ToArray());
 	}
@@ -28,7 +28,7 @@ public class AddSongMessage : IMessage
 
 	public void Read(NetReader reader)
 	{
-		SongIndex = reader.ReadUInt16();
+		Speed = reader.ReadUInt16();
 		PlayerSlot = reader.ReadByte();
 		// The hash is always 16 bytes on the wire and has no length prefix.
 		byte[] data = new byte[16];
@@ -170,12 +170,12 @@ public class ChatMessage : IMessage
 public class ChecksumMessage : IMessage
 {
 	public SongHash Hash;
-	public int Length;
+	public int SongCount;
 
 	public void Read(NetReader reader)
 	{
 		// The length is written before the hash, so Read takes it first.
-		Length = reader.ReadInt32();
+		SongCount = reader.ReadInt32();
 		byte[] data = new byte[16];
 		reader.ReadBytes(data, 16);
 		Hash.SetData(data);
@@ -183,7 +183,7 @@ public class ChecksumMessage : IMessage
 
 	public void Write(NetworkWriter writer)
 	{
-		writer.Write(Length);
+		writer.Write(SongCount);
 		writer.Write(Hash.ToArray());
 	}
 
@@ -198,9 +198,9 @@ public class ChecksumMessage : IMessage
 
 public class ConnectMessage : IMessage
 {
-	public ushort ProtocolVersion;
-	public int PlayerId;
-	public int Token;
+	public ushort TickRate;
+	public int PlayerIndex;
+	public int HostIndex;
 	public StrikeCore.GameMode Mode;
 
 	public MessageType Kind
@@ -213,9 +213,9 @@ public class ConnectMessage : IMessage
 
 	public void Write(NetworkWriter writer)
 	{
-		writer.Write(ProtocolVersion);
-		writer.Write(PlayerId);
-		writer.Write(Token);
+		writer.Write(TickRate);
+		writer.Write(PlayerIndex);
+		writer.Write(HostIndex);
 		// The mode is sent as one byte, so its enum values must stay within 0 to 255 for the cast
 		// back to match.
 		writer.Write((byte)Mode);
@@ -223,9 +223,9 @@ public class ConnectMessage : IMessage
 
 	public void Read(NetReader reader)
 	{
-		ProtocolVersion = reader.ReadUInt16();
-		PlayerId = reader.ReadInt32();
-		Token = reader.ReadInt32();
+		TickRate = reader.ReadUInt16();
+		PlayerIndex = reader.ReadInt32();
+		HostIndex = reader.ReadInt32();
 		Mode = (StrikeCore.GameMode)reader.ReadByte();
 	}
 }

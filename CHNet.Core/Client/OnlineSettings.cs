@@ -34,19 +34,17 @@ public static class OnlineSettings
     /// </summary>
     public static SongData CreateSnapshot()
     {
-        // Fields are reused by position, not by meaning: SongsPerClient goes to Difficulty,
-        // MaxSongSpeed to Level, and so on, so readers must decode them in this same mapping.
         return new SongData
         {
-            Difficulty = (byte)((NumericGameSetting<int>)SongsPerClient).CurrentValue,
-            IsEnabled = (bool)ClientRemoveSongs,
-            Level = (ushort)((NumericGameSetting<int>)MaxSongSpeed).CurrentValue,
-            Rating = (ushort)((NumericGameSetting<int>)LowSongSpeed).CurrentValue,
-            Score = (ushort)((NumericGameSetting<int>)ServerTickRate).CurrentValue,
-            Delay = (int)(IntGameSetting)MaxSpectators,
-            IsStarted = (bool)OnlyHostChoosesSongs,
-            StartTime = (int)(IntGameSetting)MaxPlayers,
-            Duration = (int)(IntGameSetting)MinRequiredPlayers
+            SongsPerClient = (byte)((NumericGameSetting<int>)SongsPerClient).CurrentValue,
+            ClientRemoveSongs = (bool)ClientRemoveSongs,
+            MaxSongSpeed = (ushort)((NumericGameSetting<int>)MaxSongSpeed).CurrentValue,
+            LowSongSpeed = (ushort)((NumericGameSetting<int>)LowSongSpeed).CurrentValue,
+            TickRate = (ushort)((NumericGameSetting<int>)ServerTickRate).CurrentValue,
+            MaxSpectators = (int)(IntGameSetting)MaxSpectators,
+            OnlyHostChoosesSongs = (bool)OnlyHostChoosesSongs,
+            MaxPlayers = (int)(IntGameSetting)MaxPlayers,
+            MinRequiredPlayers = (int)(IntGameSetting)MinRequiredPlayers
         };
     }
 

@@ -7,17 +7,17 @@ using System.IO;
 /// </summary>
 public class PlayerProfileSync : IMessage
 {
-    public byte Version;
+    public byte PlayerIndex;
     public byte[] Payload;
-    public bool HasFullLayout;
+    public bool IsPartial;
 
-    private const int FullLayoutSize = 12;
+    private const int PartialSize = 12;
 
     #region Methods
 
     public void Write(NetworkWriter writer)
     {
-        writer.Write(Version);
+        writer.Write(PlayerIndex);
         writer.WriteByteArray(Payload);
     }
 
@@ -61,10 +61,10 @@ public class PlayerProfileSync : IMessage
 
     public void Read(NetReader reader)
     {
-        Version = reader.ReadByte();
+        PlayerIndex = reader.ReadByte();
         Payload = reader.ReadByteArray();
         // Set only when the whole message is exactly 12 bytes; any other size reads as false.
-        HasFullLayout = (reader.Size == FullLayoutSize);
+        IsPartial = (reader.Size == PartialSize);
     }
 
     public MessageType Kind

@@ -1,25 +1,25 @@
 using StrikeCore;
 
 /// <summary>
-/// Shares one player's ready flag; version byte is written first.
+/// Shares one player's ready flag; the player's index is written first.
 /// </summary>
 public class ReadyStatusSync : IMessage
 {
-    public byte Version;
+    public byte PlayerIndex;
     public bool IsReady;
 
     #region Methods
 
     public void Write(NetworkWriter writer)
     {
-        writer.Write(Version);
+        writer.Write(PlayerIndex);
         writer.Write(IsReady);
     }
 
     public void Read(NetReader reader)
     {
         // Field order must mirror Write.
-        Version = reader.ReadByte();
+        PlayerIndex = reader.ReadByte();
         IsReady = reader.ReadBoolean();
     }
 

@@ -5,7 +5,7 @@ using StrikeCore;
 /// </summary>
 public class RemoveSongSync : IMessage
 {
-    public bool ShouldRemove;
+    public bool RemoveAll;
 
     #region Methods
 
@@ -16,12 +16,12 @@ public class RemoveSongSync : IMessage
 
     public void Write(NetworkWriter writer)
     {
-        writer.Write(ShouldRemove);
+        writer.Write(RemoveAll);
     }
 
     public void Read(NetReader reader)
     {
-        ShouldRemove = reader.ReadBoolean();
+        RemoveAll = reader.ReadBoolean();
     }
 
     #endregion

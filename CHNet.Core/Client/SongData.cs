@@ -7,44 +7,44 @@ public class SongData
 
 	private string artist;
 	private string album;
-	private ushort level;
-	private ushort rating;
-	private byte difficulty;
-	private bool isEnabled;
-	private ushort score;
+	private ushort maxSongSpeed;
+	private ushort lowSongSpeed;
+	private byte songsPerClient;
+	private bool clientRemoveSongs;
+	private ushort tickRate;
 
-	private int startTime;
-	private int duration;
+	private int maxPlayers;
+	private int minRequiredPlayers;
 
 	private string songTitle;
-    private int delay;
+    private int maxSpectators;
 
-    private bool isStarted;
+    private bool onlyHostChoosesSongs;
     private bool isComplete;
 
-	public bool IsStarted { get { return isStarted; } set { isStarted = value; } }
-    public bool IsEnabled { get { return isEnabled; } set { isEnabled = value; } }
-    public int Delay { get { return delay; } set { delay = value; } }
+	public bool OnlyHostChoosesSongs { get { return onlyHostChoosesSongs; } set { onlyHostChoosesSongs = value; } }
+    public bool ClientRemoveSongs { get { return clientRemoveSongs; } set { clientRemoveSongs = value; } }
+    public int MaxSpectators { get { return maxSpectators; } set { maxSpectators = value; } }
     
-    public int StartTime { get { return startTime; } set { startTime = value; } }
-    public int Duration { get { return  duration; } set {  duration = value; } }
+    public int MaxPlayers { get { return maxPlayers; } set { maxPlayers = value; } }
+    public int MinRequiredPlayers { get { return  minRequiredPlayers; } set {  minRequiredPlayers = value; } }
     public string SongTitle { get { return songTitle; } set { songTitle = value; } }
-    public ushort Rating { get { return rating; } set { rating = value; } }
-    public ushort Level { get { return level; } set { level = value; } }
+    public ushort LowSongSpeed { get { return lowSongSpeed; } set { lowSongSpeed = value; } }
+    public ushort MaxSongSpeed { get { return maxSongSpeed; } set { maxSongSpeed = value; } }
     /// <summary>
     /// There is no setter, so this stays false unless code inside the class sets it.
     /// </summary>
     public bool IsComplete { get { return isComplete; } }
     /// <summary>
-    /// Score is a ushort, so it holds 0 to 65535.
+    /// TickRate is a ushort, so it holds 0 to 65535.
     /// </summary>
-    public ushort Score { get { return score; } set { score = value; } }
+    public ushort TickRate { get { return tickRate; } set { tickRate = value; } }
     public string Artist { get { return artist; } set { artist = value; } }
-    public byte Difficulty { get { return difficulty; } set { difficulty = value; } }
+    public byte SongsPerClient { get { return songsPerClient; } set { songsPerClient = value; } }
     /// <summary>
-    /// Derived from StartTime and Delay, not Duration: StartTime 1000 with Delay 250 gives 1250. It
-    /// is not stored and follows any change to either value.
+    /// Derived from MaxPlayers and MaxSpectators: 4 players with 4 spectators give 8. It is not
+    /// stored and follows any change to either value.
     /// </summary>
-    public int TotalTime { get { return StartTime + Delay; } }
+    public int MaxConnections { get { return MaxPlayers + MaxSpectators; } }
     public string Album { get { return album; } set { album = value; } }
 }

@@ -1,23 +1,23 @@
 /// <summary>
-/// Song request: a 4-byte id followed by a 2-byte priority.
+/// Song request: a 4-byte song index followed by a 2-byte speed.
 /// </summary>
 public class SongRequestSync : IMessage
 {
-    public int RequestId;
-    public ushort Priority;
+    public int SongIndex;
+    public ushort Speed;
 
     #region Methods
 
     public void Write(NetworkWriter writer)
     {
-        writer.Write(RequestId);
-        writer.Write(Priority);
+        writer.Write(SongIndex);
+        writer.Write(Speed);
     }
 
     public void Read(NetReader reader)
     {
-        RequestId = reader.ReadInt32();
-        Priority = reader.ReadUInt16();
+        SongIndex = reader.ReadInt32();
+        Speed = reader.ReadUInt16();
     }
 
     public MessageType Kind

@@ -2,12 +2,12 @@ using StrikeCore;
 using System.IO;
 
 /// <summary>
-/// End-of-song statistics: a version byte, 20 int32 fields, then a length-prefixed list of section
+/// End-of-song statistics: the player's index byte, 20 int32 fields, then a length-prefixed list of section
 /// hit and total counts.
 /// </summary>
 public class StatsSync : IMessage
 {
-    public byte Version;
+    public byte PlayerIndex;
     public PlayerStats StatsSnapshot;
 
     #region Methods
@@ -22,7 +22,7 @@ public class StatsSync : IMessage
     /// </summary>
     public void Write(NetworkWriter writer)
     {
-        writer.Write(Version);
+        writer.Write(PlayerIndex);
         writer.Write(StatsSnapshot.score);
         writer.Write(StatsSnapshot.soloScore);
         writer.Write(StatsSnapshot.combo);
@@ -54,7 +54,7 @@ public class StatsSync : IMessage
 
     public void Read(NetReader reader)
     {
-        Version = reader.ReadByte();
+        PlayerIndex = reader.ReadByte();
         // Initializer members are evaluated in the order written, which keeps the reads in wire
         // order.
         StatsSnapshot = new PlayerStats

@@ -30,7 +30,7 @@ internal class CountdownState : ServiceBase
 	private void OnSongCompare()
 	{
 		this.RequestScope.Read<StatsSync>(this.compareRequest);
-		this.compareRequest.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.compareRequest.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.compareRequest, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 

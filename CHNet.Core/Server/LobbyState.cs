@@ -44,11 +44,11 @@ internal class LobbyState : ServiceBase
 		this.RequestScope.Read<ReadyStatusSync>(this.readyMessage);
 		// The sender's index is set by the server, overwriting whatever the client wrote, so peers
 		// see the true origin.
-		this.readyMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.readyMessage.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.readyMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 		this.readyToggled = true;
 		// Toggles rather than sets, so a second Ready from the same player withdraws it.
-		this.Context.ToggleReady(this.readyMessage.Version);
+		this.Context.ToggleReady(this.readyMessage.PlayerIndex);
 		if (this.Context.AllPlayersReady())
 		{
 			this.Context.TryChangeState(SceneId.Countdown);
@@ -100,7 +100,7 @@ internal class LobbyState : ServiceBase
 	private void OnProfile()
 	{
 		this.RequestScope.Read<PlayerProfileSync>(this.profileMessage);
-		this.profileMessage.Version = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
+		this.profileMessage.PlayerIndex = (byte)this.Context.GetPlayerIndex(this.RequestScope.ActivePeer);
 		this.Context.SendToAllExcept(this.profileMessage, this.RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 	}
 

@@ -27,7 +27,7 @@ public class NetServer : GameManager
 	public int latencyReportCount;
 	private void BroadcastProfileUpdate(int playerIndex)
 	{
-		profileMessage.Version = (byte)playerIndex;
+		profileMessage.PlayerIndex = (byte)playerIndex;
 		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
 	public void ToggleReady(int peer)
@@ -82,12 +82,12 @@ public class NetServer : GameManager
 			}
 			else if (isSpectator)
 			{
-				if (this.SpectatorCount == this.config.Delay)
+				if (this.SpectatorCount == this.config.MaxSpectators)
 				{
 					result = ConnectionResult.SpectatorsFull;
 				}
 			}
-			else if (this.PlayerCount == this.config.StartTime)
+			else if (this.PlayerCount == this.config.MaxPlayers)
 			{
 				result = ConnectionResult.ServerFull;
 			}
@@ -161,7 +161,7 @@ public class NetServer : GameManager
 	}
 	public int GetPlayerIndex(NetPeer peer)
 	{
-		return Array.IndexOf<NetPeer>(this.peers, peer, 0, this.config.StartTime);
+		return Array.IndexOf<NetPeer>(this.peers, peer, 0, this.config.MaxPlayers);
 	}
 	private void OnReceiveReady()
 	{
@@ -170,7 +170,7 @@ public class NetServer : GameManager
 		this.readyFlags[index] = !this.readyFlags[index];
 		if (!this.IsSpectator(Context.ActivePeer))
 		{
-			readyMessage.Version = (byte)index;
+			readyMessage.PlayerIndex = (byte)index;
 			readyMessage.IsReady = this.readyFlags[index];
 			base.SendToAllExcept(readyMessage, Context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 		}
@@ -225,7 +225,7 @@ public class NetServer : GameManager
 	}
 	private void BroadcastProfile(int playerIndex)
 	{
-		profileMessage.Version = (byte)playerIndex;
+		profileMessage.PlayerIndex = (byte)playerIndex;
 		profileMessage.Payload = (byte[])this.peers[playerIndex].Tag;
 		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
@@ -263,7 +263,7 @@ public class NetServer : GameManager
 		}
 		this.peers[index] = null;
 		this.readyFlags[index] = false;
-		if (index < this.config.StartTime)
+		if (index < this.config.MaxPlayers)
 		{
 			this.Registry.RemoveSlot(index);
 		}
@@ -303,7 +303,7 @@ public class NetServer : GameManager
 				else
 				{
 					byte playerNumber;
-					if (!(args[1] != "player") && byte.TryParse(args[2], out playerNumber) && playerNumber != 0 && playerNumber <= this.config.StartTime)
+					if (!(args[1] != "player") && byte.TryParse(args[2], out playerNumber) && playerNumber != 0 && playerNumber <= this.config.MaxPlayers)
 					{
 						this.KickRange((int)(playerNumber - 1), (int)playerNumber);
 					}
@@ -321,10 +321,10 @@ public class NetServer : GameManager
 					this.KickRange(0, this.peers.Length);
 					break;
 				case "players":
-					this.KickRange(0, this.config.StartTime);
+					this.KickRange(0, this.config.MaxPlayers);
 					break;
 				case "spectators":
-					this.KickRange(this.config.StartTime, this.peers.Length);
+					this.KickRange(this.config.MaxPlayers, this.peers.Length);
 					break;
 				default:
 					reply = "netwrongparameters";
@@ -339,7 +339,7 @@ public class NetServer : GameManager
 			}
 			else
 			{
-				this.config.Difficulty = Math.Max((byte)1, songCount);
+				this.config.SongsPerClient = Math.Max((byte)1, songCount);
 				reply = "netsongcountchanged";
 			}
 			break;
@@ -350,7 +350,7 @@ public class NetServer : GameManager
 			}
 			else
 			{
-				this.config.Level = Math.Max(maxSpeed, this.config.Rating);
+				this.config.MaxSongSpeed = Math.Max(maxSpeed, this.config.LowSongSpeed);
 				reply = "netmaxspeedchanged";
 			}
 			break;
@@ -361,7 +361,7 @@ public class NetServer : GameManager
 			}
 			else
 			{
-				this.config.Rating = Math.Min(lowSpeed, this.config.Level);
+				this.config.LowSongSpeed = Math.Min(lowSpeed, this.config.MaxSongSpeed);
 				reply = "netlowspeedchanged";
 			}
 			break;
@@ -394,7 +394,7 @@ public class NetServer : GameManager
 		{
 			return false;
 		}
-		this.peers = new NetPeer[this.config.TotalTime];
+		this.peers = new NetPeer[this.config.MaxConnections];
 		this.readyFlags = new bool[this.peers.Length];
 		this.Registry = new SongComparer(base.Context, this);
 		this.gameMode = default(GameMode);
@@ -423,7 +423,7 @@ public class NetServer : GameManager
 			Log.LogError("Received profile update from unconnected player!", "OnReceiveProfileUpdate", "/Users/solvetix/Documents/2guitargame/Assets/Scripts/Networking/Server/CHNetServer.cs", 441);
 			return;
 		}
-		if (profileMessage.HasFullLayout)
+		if (profileMessage.IsPartial)
 		{
 			byte[] profile = (byte[])this.peers[index].Tag;
 			int count = Math.Min(profileMessage.Payload.Length, profile.Length);
@@ -477,9 +477,9 @@ public class NetServer : GameManager
 		base.Writer.Put(this.config.serverName);
 		base.Writer.Put(!string.IsNullOrEmpty(this.config.serverPassword));
 		base.Writer.Put((byte)this.PlayerCount);
-		base.Writer.Put((byte)this.config.StartTime);
+		base.Writer.Put((byte)this.config.MaxPlayers);
 		base.Writer.Put((short)this.SpectatorCount);
-		base.Writer.Put((short)this.config.Delay);
+		base.Writer.Put((short)this.config.MaxSpectators);
 		base.Writer.Put((byte)this.gameMode);
 		base.Writer.Put(this.acceptingConnections);
 		Host.SendUnconnectedMessage(base.Writer, remoteEndPoint);
@@ -501,11 +501,11 @@ public class NetServer : GameManager
 	}
 	private void SendExistingProfiles(NetPeer peer)
 	{
-		for (byte b = 0; b < this.config.StartTime; b += 1)
+		for (byte b = 0; b < this.config.MaxPlayers; b += 1)
 		{
 			if (this.peers[(int)b] != null && this.peers[(int)b] != peer)
 			{
-				profileMessage.Version = b;
+				profileMessage.PlayerIndex = b;
 				profileMessage.Payload = (byte[])this.peers[(int)b].Tag;
 				base.SendToPeer(profileMessage, peer, DeliveryMethod.ReliableOrdered, 0);
 			}
@@ -517,7 +517,7 @@ public class NetServer : GameManager
 		this.Options = options;
 		this.Writer = new RequestWindow(this);
 		this.infoRequestKey = this.config.networkKey + " ixbedex has googly eyes";
-		Host.UpdateTime = 1000 / this.config.Score;
+		Host.UpdateTime = 1000 / this.config.TickRate;
 		Host.UnconnectedMessagesEnabled = true;
 		Host.BroadcastReceiveEnabled = true;
 		this.Session = session;
@@ -540,7 +540,7 @@ public class NetServer : GameManager
 	}
 	public int GetSpectatorIndex(NetPeer peer)
 	{
-		return Array.IndexOf<NetPeer>(this.peers, peer, this.config.StartTime);
+		return Array.IndexOf<NetPeer>(this.peers, peer, this.config.MaxPlayers);
 	}
 	private void KickRange(int start, int end)
 	{
@@ -679,9 +679,9 @@ public class NetServer : GameManager
 		{
 			this.HostSlot = index;
 		}
-		welcomeMessage.PlayerId = index;
-		welcomeMessage.ProtocolVersion = this.config.Score;
-		welcomeMessage.Token = this.HostSlot;
+		welcomeMessage.PlayerIndex = index;
+		welcomeMessage.TickRate = this.config.TickRate;
+		welcomeMessage.HostIndex = this.HostSlot;
 		welcomeMessage.Mode = this.gameMode;
 		base.SendToPeer(welcomeMessage, peer, DeliveryMethod.ReliableOrdered, 0);
 		this.SendExistingProfiles(peer);
@@ -708,10 +708,10 @@ public class NetServer : GameManager
 		this.ResetReadyFlags();
 		if (this.config.allowReset)
 		{
-			this.config.Level = 250;
-			this.config.Rating = 50;
+			this.config.MaxSongSpeed = 250;
+			this.config.LowSongSpeed = 50;
 			this.config.serverPassword = "";
-			this.config.Difficulty = 1;
+			this.config.SongsPerClient = 1;
 		}
 	}
 }

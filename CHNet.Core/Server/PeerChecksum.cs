@@ -18,7 +18,7 @@ public class RequestWindow {
       if(requestCount == MaxRequests) {
          return false;
       }
-      if(server.config.IsStarted) {
+      if(server.config.OnlyHostChoosesSongs) {
          return server.IsHost(peerIndex);
       }
       if(server.IsSpectator(peerIndex)) {
@@ -30,21 +30,21 @@ public class RequestWindow {
             requests++;
          }
       }
-      return requests < server.config.Difficulty;
+      return requests < server.config.SongsPerClient;
    }
    public void RequestPiece(NetPeer peer, SongRequestSync request) {
       int peerIndex = server.FindPeerIndex(peer);
       if(!CanRequestFrom(peerIndex)) {
          return;
       }
-      var hasSong = server.Registry.IsMatched(peerIndex, request.RequestId);
+      var hasSong = server.Registry.IsMatched(peerIndex, request.SongIndex);
       if(!hasSong) {
          return;
       }
       requestedPeers[requestCount] = peerIndex;
       requestMessage.PlayerSlot = (byte)Numerics.Clamp(peerIndex, 0, 4);
-      requestMessage.Hash = server.Registry.GetHash(peerIndex, request.RequestId);
-      requestMessage.SongIndex = Numerics.Clamp(request.Priority, server.config.Rating, server.config.Level);
+      requestMessage.Hash = server.Registry.GetHash(peerIndex, request.SongIndex);
+      requestMessage.Speed = Numerics.Clamp(request.Speed, server.config.LowSongSpeed, server.config.MaxSongSpeed);
       server.SendToAll(requestMessage, DeliveryMethod.ReliableOrdered, 0);
       ++requestCount;
    }
@@ -147,8 +147,8 @@ internal class PeerChecksum {
       listHash = message.Hash;
       cacheKey = listHash.ToString();
       PeerId = peerIndex;
-      Marks = new sbyte[message.Length];
-      Hashes = new SongHash[message.Length];
+      Marks = new sbyte[message.SongCount];
+      Hashes = new SongHash[message.SongCount];
       TryLoad();
    }
    static byte[] Serialize(SongHash[] source) {

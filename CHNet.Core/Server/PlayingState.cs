@@ -35,12 +35,12 @@ internal class PlayingState : ServiceBase
 		{
 			return;
 		}
-		if (!isHost && !this.Context.config.IsEnabled)
+		if (!isHost && !this.Context.config.ClientRemoveSongs)
 		{
 			return;
 		}
 		// A successful rewind is echoed to every player, the sender included.
-		if (this.Context.Writer.Rewind(this.rewindMessage.ShouldRemove))
+		if (this.Context.Writer.Rewind(this.rewindMessage.RemoveAll))
 		{
 			this.Context.SendToAll(this.rewindMessage, DeliveryMethod.ReliableOrdered, 0);
 			return;

@@ -44,7 +44,7 @@ internal class SongCompareModule : ServiceBase {
         RequestScope.Read<StatsSync>(request);
         // The sender's player index is stamped onto the request so the other players can tell who
         // asked.
-        request.Version = (byte)Context.GetPlayerIndex(RequestScope.ActivePeer);
+        request.PlayerIndex = (byte)Context.GetPlayerIndex(RequestScope.ActivePeer);
         Context.SendToAllExcept(request, RequestScope.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
     }
 
@@ -70,7 +70,7 @@ internal class SongCompareModule : ServiceBase {
         }
         // Below the configured minimum player count the session waits, even when all present
         // players are ready.
-        if (Context.PlayerCount < Context.config.Duration) {
+        if (Context.PlayerCount < Context.config.MinRequiredPlayers) {
             Context.TryChangeState(SceneId.StartScreen);
             return;
         }

@@ -25,7 +25,7 @@ public class SongComparer {
 		public SongComparer(NetworkContext registry, NetServer server) {
 			mController = server;
 			this.registry = registry;
-			containerProfileHash = new PeerChecksum[server.config.StartTime];
+			containerProfileHash = new PeerChecksum[server.config.MaxPlayers];
 		}
 
 		public void RegisterResults() {

@@ -34,7 +34,7 @@ internal class StartingState : ServiceBase
 	{
 		// Refused while too few players are connected, with a chat notice; no other target is
 		// permitted.
-		if (this.Context.PlayerCount < this.Context.config.Duration)
+		if (this.Context.PlayerCount < this.Context.config.MinRequiredPlayers)
 		{
 			this.Context.BroadcastChat("noplayersnostart");
 			return false;
