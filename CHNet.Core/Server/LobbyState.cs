@@ -64,7 +64,7 @@ internal class LobbyState : ServiceBase
 	}
 
 	/// <summary>
-	/// Host only. Clears ready flags and the writer, then re-enters Lobby for a fresh round.
+	/// Host only. Clears ready flags and the setlist, then re-enters Lobby for a fresh round.
 	/// </summary>
 	public void RequestStart()
 	{
@@ -73,12 +73,12 @@ internal class LobbyState : ServiceBase
 			return;
 		}
 		this.Context.ResetReadyFlags();
-		this.Context.Writer.Clear();
+		this.Context.Setlist.Clear();
 		this.Context.TryChangeState(SceneId.Lobby);
 	}
 
 	/// <summary>
-	/// Host only. If the writer has nothing left, it resets to a fresh Lobby; otherwise it goes to
+	/// Host only. If the setlist is played through, it resets to a fresh Lobby; otherwise it goes to
 	/// NextSong.
 	/// </summary>
 	public void RequestCancel()
@@ -88,9 +88,9 @@ internal class LobbyState : ServiceBase
 			return;
 		}
 		this.Context.ResetReadyFlags();
-		if (this.Context.Writer.IsExhausted)
+		if (this.Context.Setlist.IsExhausted)
 		{
-			this.Context.Writer.Clear();
+			this.Context.Setlist.Clear();
 			this.Context.TryChangeState(SceneId.Lobby);
 			return;
 		}

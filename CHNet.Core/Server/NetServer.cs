@@ -17,8 +17,8 @@ public class NetServer : GameManager
 	private int spectatorCount;
 	private int hostSlot;
 	private bool[] readyFlags;
-	private SongComparer registry;
-	private IKeyValueStore session;
+	private SongComparer songComparer;
+	private IKeyValueStore hashCache;
 	public SongData config;
 	protected ConnectionSettings Options;
 	private GameMode gameMode;
@@ -122,15 +122,15 @@ public class NetServer : GameManager
 			}
 		}
 	}
-	public IKeyValueStore Session
+	public IKeyValueStore HashCache
 	{
 		get
 		{
-			return this.session;
+			return this.hashCache;
 		}
 		private set
 		{
-			this.session = value;
+			this.hashCache = value;
 		}
 	}
 	private void MigrateHost(int oldHostIndex)
@@ -184,8 +184,8 @@ public class NetServer : GameManager
 	{
 		this.Dispatcher.RegisterHandler(MessageType.SceneChange, new MessageHandler(this.OnSceneChange));
 		this.Dispatcher.RegisterHandler(MessageType.DisconnectRequest, new MessageHandler(this.OnDisconnectRequest));
-		this.Dispatcher.RegisterHandler(MessageType.Checksum, new MessageHandler(this.Registry.AddSongList));
-		this.Dispatcher.RegisterHandler(MessageType.ClientHashes, new MessageHandler(this.Registry.RegisterResults));
+		this.Dispatcher.RegisterHandler(MessageType.Checksum, new MessageHandler(this.SongComparer.AddSongList));
+		this.Dispatcher.RegisterHandler(MessageType.ClientHashes, new MessageHandler(this.SongComparer.RegisterResults));
 		this.Dispatcher.RegisterHandler(MessageType.ReadyStatus, new MessageHandler(this.OnReceiveReady));
 		this.Dispatcher.RegisterHandler(MessageType.Profile, new MessageHandler(this.OnReceiveProfileUpdate));
 		this.Dispatcher.RegisterHandler(MessageType.Chat, new MessageHandler(this.OnReceiveChat));
@@ -265,7 +265,7 @@ public class NetServer : GameManager
 		this.readyFlags[index] = false;
 		if (index < this.config.MaxPlayers)
 		{
-			this.Registry.RemoveSlot(index);
+			this.SongComparer.RemoveSlot(index);
 		}
 		this.CurrentState.OnPlayerLeft(index);
 	}
@@ -396,22 +396,22 @@ public class NetServer : GameManager
 		}
 		this.peers = new NetPeer[this.config.MaxConnections];
 		this.readyFlags = new bool[this.peers.Length];
-		this.Registry = new SongComparer(base.Context, this);
+		this.SongComparer = new SongComparer(base.Context, this);
 		this.gameMode = default(GameMode);
 		NatUtility.StartDiscovery(new NatProtocol[0]);
 		NatUtility.DeviceFound += new EventHandler<DeviceEventArgs>(this.OnDeviceFound);
 		base.EnterInitialState();
 		return true;
 	}
-	public SongComparer Registry
+	public SongComparer SongComparer
 	{
 		get
 		{
-			return this.registry;
+			return this.songComparer;
 		}
 		private set
 		{
-			this.registry = value;
+			this.songComparer = value;
 		}
 	}
 	private void OnReceiveProfileUpdate()
@@ -511,16 +511,16 @@ public class NetServer : GameManager
 			}
 		}
 	}
-	public NetServer(SongData config, ConnectionSettings options, IKeyValueStore session)
+	public NetServer(SongData config, ConnectionSettings options, IKeyValueStore hashCache)
 	{
 		this.config = config;
 		this.Options = options;
-		this.Writer = new RequestWindow(this);
+		this.Setlist = new RequestWindow(this);
 		this.infoRequestKey = this.config.networkKey + " ixbedex has googly eyes";
 		Host.UpdateTime = 1000 / this.config.TickRate;
 		Host.UnconnectedMessagesEnabled = true;
 		Host.BroadcastReceiveEnabled = true;
-		this.Session = session;
+		this.HashCache = hashCache;
 		this.serverId = Guid.NewGuid().ToByteArray();
 	}
 	private void OnReceiveChat()
@@ -553,7 +553,7 @@ public class NetServer : GameManager
 			start++;
 		}
 	}
-	public RequestWindow Writer
+	public RequestWindow Setlist
 	{
 		get
 		{
@@ -579,7 +579,7 @@ public class NetServer : GameManager
 	public override void Update()
 	{
 		base.Update();
-		this.Registry.ComputeMatches();
+		this.SongComparer.ComputeMatches();
 	}
 	public int HostSlot
 	{
@@ -618,7 +618,7 @@ public class NetServer : GameManager
 	protected override void InitializeStates()
 	{
 		this.States.Add(SceneId.StartScreen, new StartingState(this));
-		this.States.Add(SceneId.Gameplay, new PlayingState(this.Writer, this));
+		this.States.Add(SceneId.Gameplay, new PlayingState(this.Setlist, this));
 		this.States.Add(SceneId.Countdown, new CountdownState(this));
 		this.States.Add(SceneId.Lobby, new LobbyState(this));
 		this.States.Add(SceneId.SongCompare, new SongCompareModule(this));
@@ -702,8 +702,8 @@ public class NetServer : GameManager
 	private void ResetServer()
 	{
 		Array.Clear(this.peers, 0, this.peers.Length);
-		this.Writer.Clear();
-		this.Registry.ClearSlots();
+		this.Setlist.Clear();
+		this.SongComparer.ClearSlots();
 		base.ResetStates();
 		this.ResetReadyFlags();
 		if (this.config.allowReset)

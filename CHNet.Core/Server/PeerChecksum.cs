@@ -4,17 +4,17 @@ using System;
 using System.IO;
 using LiteNetLib;
 public class RequestWindow {
-   int[] requestedPeers;
+   int[] songOwners;
    const byte MaxRequests = 100;
    int requestCount;
    int completedCount;
    NetServer server;
-   AddSongMessage requestMessage = new AddSongMessage();
+   AddSongMessage addSongMessage = new AddSongMessage();
    public RequestWindow(NetServer server) {
       this.server = server;
-      requestedPeers = new int[MaxRequests];
+      songOwners = new int[MaxRequests];
    }
-   bool CanRequestFrom(int peerIndex) {
+   bool CanAddSong(int peerIndex) {
       if(requestCount == MaxRequests) {
          return false;
       }
@@ -26,33 +26,33 @@ public class RequestWindow {
       }
       int requests = 0;
       for(int i = 0; i < requestCount; ++i) {
-         if(requestedPeers[i] == peerIndex) {
+         if(songOwners[i] == peerIndex) {
             requests++;
          }
       }
       return requests < server.config.SongsPerClient;
    }
-   public void RequestPiece(NetPeer peer, SongRequestSync request) {
+   public void AddSong(NetPeer peer, SongRequestSync request) {
       int peerIndex = server.FindPeerIndex(peer);
-      if(!CanRequestFrom(peerIndex)) {
+      if(!CanAddSong(peerIndex)) {
          return;
       }
-      var hasSong = server.Registry.IsMatched(peerIndex, request.SongIndex);
+      var hasSong = server.SongComparer.IsMatched(peerIndex, request.SongIndex);
       if(!hasSong) {
          return;
       }
-      requestedPeers[requestCount] = peerIndex;
-      requestMessage.PlayerSlot = (byte)Numerics.Clamp(peerIndex, 0, 4);
-      requestMessage.Hash = server.Registry.GetHash(peerIndex, request.SongIndex);
-      requestMessage.Speed = Numerics.Clamp(request.Speed, server.config.LowSongSpeed, server.config.MaxSongSpeed);
-      server.SendToAll(requestMessage, DeliveryMethod.ReliableOrdered, 0);
+      songOwners[requestCount] = peerIndex;
+      addSongMessage.PlayerSlot = (byte)Numerics.Clamp(peerIndex, 0, 4);
+      addSongMessage.Hash = server.SongComparer.GetHash(peerIndex, request.SongIndex);
+      addSongMessage.Speed = Numerics.Clamp(request.Speed, server.config.LowSongSpeed, server.config.MaxSongSpeed);
+      server.SendToAll(addSongMessage, DeliveryMethod.ReliableOrdered, 0);
       ++requestCount;
    }
-   public bool Rewind(bool toStart) {
-      if(!toStart && !HasRequests) {
+   public bool RemoveSong(bool all) {
+      if(!all && !HasRequests) {
          return false;
       }
-      requestCount = toStart ? 0 : requestCount -1;
+      requestCount = all ? 0 : requestCount -1;
       return true;
    }
    public bool HasRequests {
@@ -68,7 +68,7 @@ public class RequestWindow {
    public void Clear() {
       requestCount = 0;
       completedCount = 0;
-      Array.Clear(requestedPeers, 0, requestedPeers.Length);
+      Array.Clear(songOwners, 0, songOwners.Length);
    }
 }
 /// 
@@ -143,7 +143,7 @@ internal class PeerChecksum {
    }
    public PeerChecksum(ChecksumMessage message, int peerIndex, NetServer server) {
       this.server = server;
-      cache = server.Session;
+      cache = server.HashCache;
       listHash = message.Hash;
       cacheKey = listHash.ToString();
       PeerId = peerIndex;

@@ -1,7 +1,7 @@
 using LiteNetLib;
 
 /// <summary>
-/// Play phase: serves song piece requests and handles rewinds.
+/// Song pick phase: adds the requested songs to the setlist and removes them again.
 /// </summary>
 internal class PlayingState : ServiceBase
 {
@@ -17,20 +17,20 @@ internal class PlayingState : ServiceBase
 
 	protected override void RegisterHandlers()
 	{
-		Dispatcher.RegisterHandler(MessageType.SongRequest, new MessageHandler(this.OnPieceRequest));
-		Dispatcher.RegisterHandler(MessageType.RemoveSong, new MessageHandler(this.OnRewind));
+		Dispatcher.RegisterHandler(MessageType.SongRequest, new MessageHandler(this.OnSongRequest));
+		Dispatcher.RegisterHandler(MessageType.RemoveSong, new MessageHandler(this.OnRemoveSong));
 	}
 
 	public override void OnPlayerLeft(int playerIndex)
 	{
 	}
 
-	private void OnRewind()
+	private void OnRemoveSong()
 	{
 		bool isHost = this.Context.IsHost(this.RequestScope.ActivePeer);
 		// The message is read before any early return, so the incoming payload is always consumed.
-		this.RequestScope.Read<RemoveSongSync>(this.rewindMessage);
-		// Spectators may rewind only if they are the host.
+		this.RequestScope.Read<RemoveSongSync>(this.removeSongMessage);
+		// Spectators may remove songs only if they are the host.
 		if (this.Context.IsSpectator(this.RequestScope.ActivePeer) && !isHost)
 		{
 			return;
@@ -39,13 +39,13 @@ internal class PlayingState : ServiceBase
 		{
 			return;
 		}
-		// A successful rewind is echoed to every player, the sender included.
-		if (this.Context.Writer.Rewind(this.rewindMessage.RemoveAll))
+		// A successful removal is echoed to every player, the sender included.
+		if (this.Context.Setlist.RemoveSong(this.removeSongMessage.RemoveAll))
 		{
-			this.Context.SendToAll(this.rewindMessage, DeliveryMethod.ReliableOrdered, 0);
+			this.Context.SendToAll(this.removeSongMessage, DeliveryMethod.ReliableOrdered, 0);
 			return;
 		}
-		// If the rewind fails, only the host's request moves the session to StartScreen; a client's
+		// If the removal fails, only the host's request moves the session to StartScreen; a client's
 		// is dropped.
 		if (isHost)
 		{
@@ -59,13 +59,13 @@ internal class PlayingState : ServiceBase
 
 	public override void OnLevelFinished()
 	{
-		this.Context.Registry.ClearSlots();
+		this.Context.SongComparer.ClearSlots();
 	}
 
-	private void OnPieceRequest()
+	private void OnSongRequest()
 	{
-		this.RequestScope.Read<SongRequestSync>(this.pieceRequest);
-		this.requestWindow.RequestPiece(this.RequestScope.ActivePeer, this.pieceRequest);
+		this.RequestScope.Read<SongRequestSync>(this.songRequest);
+		this.requestWindow.AddSong(this.RequestScope.ActivePeer, this.songRequest);
 	}
 
 	public override void Update()
@@ -78,7 +78,7 @@ internal class PlayingState : ServiceBase
 
 	private RequestWindow requestWindow;
 
-	private RemoveSongSync rewindMessage = new RemoveSongSync();
+	private RemoveSongSync removeSongMessage = new RemoveSongSync();
 
-	private SongRequestSync pieceRequest = new SongRequestSync();
+	private SongRequestSync songRequest = new SongRequestSync();
 }

@@ -17,11 +17,11 @@ internal class SongCompareModule : ServiceBase {
     }
 
     public override bool CanSwitchTo(SceneId status) {
-        // Lobby and StartScreen both reset the writer and report the command handled; Gameplay is
+        // Lobby and StartScreen both empty the setlist and report the command handled; Gameplay is
         // handled without a reset.
         if (status == SceneId.Lobby || status == SceneId.StartScreen) {
-            Context.Writer.Clear();
-            Context.Writer.Rewind(true);
+            Context.Setlist.Clear();
+            Context.Setlist.RemoveSong(true);
             return true;
         }
         return status == SceneId.Gameplay;
@@ -54,10 +54,10 @@ internal class SongCompareModule : ServiceBase {
         if (!Context.IsHost(RequestScope.ActivePeer) || !Context.AllPlayersReady()) {
             return;
         }
-        // Pending writer data sends the session back to Lobby and clears that data instead of
+        // A setlist with songs in it sends the session back to Lobby and is emptied instead of
         // finishing.
-        if (Context.Writer.HasRequests) {
-            Context.Writer.Clear();
+        if (Context.Setlist.HasRequests) {
+            Context.Setlist.Clear();
             Context.TryChangeState(SceneId.Lobby);
             return;
         }
@@ -74,7 +74,7 @@ internal class SongCompareModule : ServiceBase {
             Context.TryChangeState(SceneId.StartScreen);
             return;
         }
-        if (Context.Writer.HasRequests) {
+        if (Context.Setlist.HasRequests) {
             Context.TryChangeState(SceneId.Lobby);
             return;
         }

@@ -6,41 +6,41 @@ using LiteNetLib;
 /// that every connected player owns.
 /// </summary>
 public class SongComparer {
-		private bool mContainerResolved;
+		private bool comparePending;
 
-		private NetworkContext registry;
+		private NetworkContext context;
 
-		private PeerChecksum[] containerProfileHash;
+		private PeerChecksum[] checksums;
 
-		private NetServer mController;
+		private NetServer server;
 
-		private int championProfilesFound;
+		private int sharedSongCount;
 
-		private AvailableSongsMessage options = new AvailableSongsMessage();
+		private AvailableSongsMessage availableSongs = new AvailableSongsMessage();
 
 		private ChecksumMessage songList = new ChecksumMessage();
 
 		private ClientHashSync resultMessage = new ClientHashSync();
 
-		public SongComparer(NetworkContext registry, NetServer server) {
-			mController = server;
-			this.registry = registry;
-			containerProfileHash = new PeerChecksum[server.config.MaxPlayers];
+		public SongComparer(NetworkContext context, NetServer server) {
+			this.server = server;
+			this.context = context;
+			checksums = new PeerChecksum[server.config.MaxPlayers];
 		}
 
 		public void RegisterResults() {
-			registry.Read<ClientHashSync>(resultMessage);
-			containerProfileHash[mController.FindPeerIndex(registry.ActivePeer)].AddHashes(resultMessage.Hashes);
-			mContainerResolved = true;
+			context.Read<ClientHashSync>(resultMessage);
+			checksums[server.FindPeerIndex(context.ActivePeer)].AddHashes(resultMessage.Hashes);
+			comparePending = true;
 		}
 
 		public void ComputeMatches() {
-			if (!mContainerResolved) {
+			if (!comparePending) {
 				return;
 			}
-			PeerChecksum hostChecksum = containerProfileHash[mController.HostSlot];
+			PeerChecksum hostChecksum = checksums[server.HostSlot];
 			if (hostChecksum == null) {
-				mContainerResolved = false;
+				comparePending = false;
 				return;
 			}
 			// Scanning resumes at the host's mark index, so songs before it are not compared
@@ -53,11 +53,11 @@ public class SongComparer {
 				hostChecksum.ExpectedCount = i;
 				// The search stops at the first player missing this song, so found equals the
 				// player count only when every non-empty slot has it; spectators send no song list.
-				for (int o = 0; o < containerProfileHash.Length; o++) {
-					if (o == hostChecksum.PeerId || containerProfileHash[o] == null) {
+				for (int j = 0; j < checksums.Length; j++) {
+					if (j == hostChecksum.PeerId || checksums[j] == null) {
 						continue;
 					}
-					PeerChecksum peer = containerProfileHash[o];
+					PeerChecksum peer = checksums[j];
 					int index = Array.FindIndex<SongHash>(peer.Hashes, peer.MarkIndex, peer.ReceivedCount - peer.MarkIndex, t => t.Equals(hostChecksum.Hashes[i]));
 					if (index == -1) {
 						break;
@@ -66,78 +66,78 @@ public class SongComparer {
 					found++;
 				}
 				// The count starts at one for the host itself.
-				if (found == mController.PlayerCount) {
-					for (int s = 0; s < containerProfileHash.Length; s++) {
-						containerProfileHash[s]?.SetMark(1);
+				if (found == server.PlayerCount) {
+					for (int j = 0; j < checksums.Length; j++) {
+						checksums[j]?.SetMark(1);
 					}
-					championProfilesFound++;
+					sharedSongCount++;
 				}
 			}
 			// When every filled slot is complete, all marks are filled and the shared-song total
 			// is announced once.
 			if (AllComplete) {
-				for (int u = 0; u < containerProfileHash.Length; u++) {
-					containerProfileHash[u]?.FillMarks(true);
+				for (int i = 0; i < checksums.Length; i++) {
+					checksums[i]?.FillMarks(true);
 				}
-				mController.BroadcastChat("servervalidationcomplete");
-				mController.BroadcastChat(string.Format("%{0}%", championProfilesFound));
+				server.BroadcastChat("servervalidationcomplete");
+				server.BroadcastChat(string.Format("%{0}%", sharedSongCount));
 			}
 			// The flag is cleared before pending results go out, so this pass will not rerun until
 			// new data arrives.
-			mContainerResolved = false;
-			for (int v = 0; v < containerProfileHash.Length; v++) {
-				containerProfileHash[v]?.SendPending(options);
+			comparePending = false;
+			for (int i = 0; i < checksums.Length; i++) {
+				checksums[i]?.SendPending(availableSongs);
 			}
 		}
 
 		public SongHash GetHash(int playerIndex, int songIndex) {
-			return containerProfileHash[playerIndex].Hashes[songIndex];
+			return checksums[playerIndex].Hashes[songIndex];
 		}
 
 		public void AddSongList() {
-			registry.Read<ChecksumMessage>(songList);
-			int index = mController.FindPeerIndex(registry.ActivePeer);
+			context.Read<ChecksumMessage>(songList);
+			int index = server.FindPeerIndex(context.ActivePeer);
 			// Any new song list invalidates earlier matches, so the count restarts at zero.
-			championProfilesFound = 0;
-			containerProfileHash[index] = new PeerChecksum(songList, index, mController);
+			sharedSongCount = 0;
+			checksums[index] = new PeerChecksum(songList, index, server);
 			// With only one connected player nothing is reset, because there is nothing to compare
 			// against.
-			if (mController.ConnectedCount > 1) {
-				for (int n = 0; n < containerProfileHash.Length; n++) {
-					containerProfileHash[n]?.Reset();
+			if (server.ConnectedCount > 1) {
+				for (int i = 0; i < checksums.Length; i++) {
+					checksums[i]?.Reset();
 				}
 			}
-			if (!containerProfileHash[index].IsComplete) {
-				mController.SendToPeer(songList, registry.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
+			if (!checksums[index].IsComplete) {
+				server.SendToPeer(songList, context.ActivePeer, DeliveryMethod.ReliableOrdered, 0);
 			} else {
-				mContainerResolved = true;
+				comparePending = true;
 			}
-			mController.BroadcastChat("servercomparingsongs");
+			server.BroadcastChat("servercomparingsongs");
 		}
 
 		public void ClearSlots() {
-			Array.Clear(containerProfileHash, 0, containerProfileHash.Length);
+			Array.Clear(checksums, 0, checksums.Length);
 		}
 
 		public bool IsMatched(int playerIndex, int songIndex) {
-			return containerProfileHash[playerIndex].Marks[songIndex] == 1;
+			return checksums[playerIndex].Marks[songIndex] == 1;
 		}
 
 		public void RemoveSlot(int playerIndex) {
-			containerProfileHash[playerIndex] = null;
+			checksums[playerIndex] = null;
 			// The flag is set so the next pass compares the remaining players again.
-			mContainerResolved = true;
-			mController.BroadcastChat("servercomparingsongs");
-			championProfilesFound = 0;
-			for (int i = 0; i < containerProfileHash.Length; i++) {
-				containerProfileHash[i]?.Reset();
+			comparePending = true;
+			server.BroadcastChat("servercomparingsongs");
+			sharedSongCount = 0;
+			for (int i = 0; i < checksums.Length; i++) {
+				checksums[i]?.Reset();
 			}
 		}
 
 		private bool AllComplete {
 			get {
-				for (int i = 0; i < containerProfileHash.Length; i++) {
-					if (containerProfileHash[i] != null && !containerProfileHash[i].IsComplete) {
+				for (int i = 0; i < checksums.Length; i++) {
+					if (checksums[i] != null && !checksums[i].IsComplete) {
 						return false;
 					}
 				}

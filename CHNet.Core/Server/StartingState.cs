@@ -21,8 +21,8 @@ internal class StartingState : ServiceBase
 
 	public override void OnLevelFinished()
 	{
-		// Registry state is cleared before the lobby begins.
-		this.Context.Registry.ClearSlots();
+		// The song comparison is cleared before the lobby begins.
+		this.Context.SongComparer.ClearSlots();
 	}
 
 	public override void Enter()
@@ -41,10 +41,10 @@ internal class StartingState : ServiceBase
 		}
 		if (status == SceneId.Lobby)
 		{
-			// New connections are closed and the writer is rewound to the start before entering
+			// New connections are closed and the setlist is emptied before entering
 			// Lobby.
 			this.Context.acceptingConnections = false;
-			this.Context.Writer.Rewind(true);
+			this.Context.Setlist.RemoveSong(true);
 			return true;
 		}
 		return false;
