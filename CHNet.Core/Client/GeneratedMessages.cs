@@ -53,10 +53,8 @@ public class AvailableSongsMessage : IMessage
 	public bool ReadBit()
 	{
 		bool bit = (words[wordIndex] >> bitIndex & 1) == 1;
-		AvailableSongsMessage current = this;
-		bitIndex = current.bitIndex + 1;
-		bool flag = bitIndex == 32;
-		if (flag)
+		bitIndex++;
+		if (bitIndex == 32)
 		{
 			wordIndex++;
 			bitIndex = 0;
@@ -71,8 +69,7 @@ public class AvailableSongsMessage : IMessage
 	public void WriteBit(sbyte value)
 	{
 		int mask = 1 << bitIndex;
-		bool flag = value == 1;
-		if (flag)
+		if (value == 1)
 		{
 			words[wordIndex] |= mask;
 		}
@@ -81,10 +78,8 @@ public class AvailableSongsMessage : IMessage
 			words[wordIndex] &= ~mask;
 		}
 		writtenBitCount++;
-		AvailableSongsMessage current = this;
-		bitIndex = current.bitIndex + 1;
-		bool flag2 = bitIndex == 32;
-		if (flag2)
+		bitIndex++;
+		if (bitIndex == 32)
 		{
 			wordIndex++;
 			bitIndex = 0;
@@ -327,20 +322,14 @@ public class GameplayUpdateMessage : IMessage
 	/// </summary>
 	public bool HasChanged()
 	{
-		bool flag = lastCombo != Combo || lastTime != Time || HitCount != lastHitCount;
-		bool result;
-		if (flag)
+		if (lastCombo != Combo || lastTime != Time || HitCount != lastHitCount)
 		{
 			lastCombo = Combo;
 			lastTime = Time;
 			lastHitCount = HitCount;
-			result = true;
+			return true;
 		}
-		else
-		{
-			result = false;
-		}
-		return result;
+		return false;
 	}
 
 	public MessageType Kind

@@ -30,9 +30,9 @@ public class NetServer : GameManager
 		profileMessage.PlayerIndex = (byte)playerIndex;
 		base.SendToAllExcept(profileMessage, this.peers[playerIndex], DeliveryMethod.ReliableOrdered, 0);
 	}
-	public void ToggleReady(int peer)
+	public void ToggleReady(int index)
 	{
-		this.readyFlags[peer] = !this.readyFlags[peer];
+		this.readyFlags[index] = !this.readyFlags[index];
 	}
 	public void SendToPeer(IMessage message, int playerIndex, DeliveryMethod method = DeliveryMethod.ReliableOrdered, byte channel = 0)
 	{
@@ -215,9 +215,9 @@ public class NetServer : GameManager
 		this.gameMode = gameModeMessage.Mode;
 		base.SendToAll(gameModeMessage, DeliveryMethod.ReliableOrdered, 0);
 	}
-	public bool IsSpectator(int peer)
+	public bool IsSpectator(int index)
 	{
-		return this.peers[peer].Tag is string;
+		return this.peers[index].Tag is string;
 	}
 	private void OnDisconnectRequest()
 	{
@@ -303,9 +303,9 @@ public class NetServer : GameManager
 				else
 				{
 					byte playerNumber;
-					if (!(args[1] != "player") && byte.TryParse(args[2], out playerNumber) && playerNumber != 0 && playerNumber <= this.config.MaxPlayers)
+					if (args[1] == "player" && byte.TryParse(args[2], out playerNumber) && playerNumber != 0 && playerNumber <= this.config.MaxPlayers)
 					{
-						this.KickRange((int)(playerNumber - 1), (int)playerNumber);
+						this.KickRange(playerNumber - 1, playerNumber);
 					}
 					else
 					{
@@ -484,9 +484,9 @@ public class NetServer : GameManager
 		base.Writer.Put(this.acceptingConnections);
 		Host.SendUnconnectedMessage(base.Writer, remoteEndPoint);
 	}
-	public bool IsHost(int peer)
+	public bool IsHost(int index)
 	{
-		return peer == this.HostSlot;
+		return index == this.HostSlot;
 	}
 	public override void BroadcastChat(string message)
 	{
@@ -503,10 +503,10 @@ public class NetServer : GameManager
 	{
 		for (byte b = 0; b < this.config.MaxPlayers; b += 1)
 		{
-			if (this.peers[(int)b] != null && this.peers[(int)b] != peer)
+			if (this.peers[b] != null && this.peers[b] != peer)
 			{
 				profileMessage.PlayerIndex = b;
-				profileMessage.Payload = (byte[])this.peers[(int)b].Tag;
+				profileMessage.Payload = (byte[])this.peers[b].Tag;
 				base.SendToPeer(profileMessage, peer, DeliveryMethod.ReliableOrdered, 0);
 			}
 		}
