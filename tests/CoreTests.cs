@@ -46,7 +46,7 @@ public class CoreTests
 		foreach (var f in typeof(PlayerStats).GetFields().Where(f => f.FieldType == typeof(int))) f.SetValue(s, k++);
 		return new StatsSync { PlayerIndex = 4, StatsSnapshot = s };
 	}
-	[Fact] // job 18: messages carry their fields
+	[Fact] // Messages carry their fields
 	public void MessagesRoundTrip()
 	{
 		RT(new AddSongMessage { Hash = H(1), Speed = 300, PlayerSlot = 2 });
@@ -78,7 +78,7 @@ public class CoreTests
 		Assert.Equal(40, a2.BitCount);
 		for (int i = 0; i < 40; i++) Assert.Equal(i % 3 == 0, a2.ReadBit());
 	}
-	[Fact] // job 18: stats section-count check
+	[Fact] // Stats section-count check
 	public void StatsSectionCount()
 	{
 		RT(Stats(2));
@@ -89,7 +89,7 @@ public class CoreTests
 			Assert.Throws<InvalidDataException>(() => Rd<StatsSync>(b));
 		}
 	}
-	[Fact] // job 18: profile payloads, both layouts
+	[Fact] // Profile payloads, both layouts
 	public void ProfilePayloads()
 	{
 		var p = new BasePlayerProfile { noteModifier = (Modifier)7, instrument = Instrument.Drums, difficulty = Difficulty.Hard };
@@ -138,7 +138,7 @@ public class CoreTests
 		public override void HandleMessage(ReadyStatusSync r) { }
 		public override void OnLevelFinished() { }
 	}
-	[Fact] // job 18: dispatch by kind; state changes
+	[Fact] // Dispatch by kind; state changes
 	public void DispatchAndStates()
 	{
 		var m = new M();
@@ -157,7 +157,7 @@ public class CoreTests
 		Assert.Same(gp, m.CurrentState);
 		Assert.Equal(2, gp.E);
 	}
-	[Fact] // jobs 6, 18: settings snapshot and ini load
+	[Fact] // Settings snapshot and ini load
 	public void SettingsSnapshotAndLoad()
 	{
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(TestServer).TypeHandle);
@@ -176,7 +176,7 @@ public class CoreTests
 		Assert.Equal((42, 50, 5, 5), ((int)n, (int)hi, (int)bad, (int)miss));
 		Assert.Equal((true, false, true, "a b"), ((bool)f, (bool)g, (bool)fb, s.CurrentValue));
 	}
-	[Fact] // job 5: level filter, line formats, named logger
+	[Fact] // Level filter, line formats, named logger
 	public void Logging()
 	{
 		Log.LogInfo("ctm~ drop");

@@ -39,7 +39,7 @@ public class ProgramTests
         return r.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
 
-    [Fact] // job 1
+    [Fact]
     public void HelpAndArgumentErrorsPrintAndExitZero()
     {
         using var p = new ServerProcess();
@@ -57,7 +57,7 @@ public class ProgramTests
         Assert.DoesNotContain("Starting server", p.Text);
     }
 
-    [Fact] // jobs 2 and 5
+    [Fact]
     public void DefaultsStartServerLogsColoredAndToFileAndAnswers()
     {
         using var p = new ServerProcess().Run("-d -n Dflt -np");
@@ -76,7 +76,7 @@ public class ProgramTests
         Assert.Equal(30, Tick(c));
     }
 
-    [Fact] // job 5
+    [Fact]
     public void LogLevelTwoDropsInfoKeepsErrors()
     {
         using var p = new ServerProcess();
@@ -90,7 +90,7 @@ public class ProgramTests
         Assert.Contains(FileLines(p), l => l.Contains("[Error]"));
     }
 
-    [Fact] // job 3
+    [Fact]
     public void PromptsRejectBadInputAndAskAgain()
     {
         using var p = new ServerProcess().Run("");
@@ -114,7 +114,7 @@ public class ProgramTests
         Assert.Contains("Connected to server: Prompted", Join(16102).Chats);
     }
 
-    [Fact] // job 4
+    [Fact]
     public void PortRangeStartsNumberedServers()
     {
         using var p = new ServerProcess().Run("-pr 16104-16106 -i 5 -n Multi -np -a 127.0.0.1");
@@ -127,7 +127,7 @@ public class ProgramTests
         Assert.DoesNotContain("Multi 4", p.Text);
     }
 
-    [Fact] // job 6
+    [Fact]
     public void SettingsFileSetsMaxPlayersAndTickRate()
     {
         using var p = new ServerProcess();
@@ -140,7 +140,7 @@ public class ProgramTests
         Assert.Equal((byte)ConnectionResult.ServerFull, c2.RejectReason);
     }
 
-    [Fact] // job 2: a port in use stops the program
+    [Fact] // A port in use stops the program
     public void PortInUseStops()
     {
         using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 16108));
@@ -151,7 +151,7 @@ public class ProgramTests
         Assert.DoesNotContain("Server running...", p.Text);
     }
 
-    [Fact] // job 17
+    [Fact]
     public void SigIntLogsExitingAndRemovesTempFolder()
     {
         using var p = new ServerProcess().Run("-n Quit -np -a 127.0.0.1 -p 16109");

@@ -34,7 +34,7 @@ public class SessionTests : IDisposable
 
     public void Dispose() { foreach (var c in cs) c.Dispose(); s?.Dispose(); }
 
-    [Fact] // job 7
+    [Fact]
     public void JoinWelcomesOrRefusesWithReason()
     {
         Go(c => { c.MaxPlayers = 2; c.MaxSpectators = 1; c.serverPassword = "pw"; });
@@ -71,7 +71,7 @@ public class SessionTests : IDisposable
         Assert.Equal((int)ConnectionResult.Rejected, r);
     }
 
-    [Fact] // job 8
+    [Fact]
     public void ChatRelayedAndHostCommandsApplied()
     {
         Go();
@@ -101,7 +101,7 @@ public class SessionTests : IDisposable
         Assert.Null(h.Disconnected);
     }
 
-    [Fact] // job 9
+    [Fact]
     public void HostStateChangeFollowsStateRules()
     {
         Go(c => c.MinRequiredPlayers = 2);
@@ -124,7 +124,7 @@ public class SessionTests : IDisposable
         Assert.Single(b.All<SceneChangeSync>());
     }
 
-    [Fact] // job 9
+    [Fact]
     public void LobbyRelaysStampedAndReadyDrivesRound()
     {
         Go();
@@ -166,7 +166,7 @@ public class SessionTests : IDisposable
         Assert.Equal(new[] { 1, 1, 2, 3, 4, 3, 4, 1 }, b.All<SceneChangeSync>().Select(x => (int)x.Scene));
     }
 
-    [Fact] // job 9
+    [Fact]
     public void SpectatorHostProceedsCountdown()
     {
         Go();
@@ -185,7 +185,7 @@ public class SessionTests : IDisposable
         Assert.Equal("PlayingState", St);
     }
 
-    [Fact] // job 9
+    [Fact]
     public void SettingsProfileUpdatePatchesStoredProfile()
     {
         Go();
@@ -198,7 +198,7 @@ public class SessionTests : IDisposable
         Assert.Equal(new byte[] { 9, 9, 9, 9, 9, 9, 7, 8 }, c.All<PlayerProfileSync>().First(x => x.PlayerIndex == 0).Payload);
     }
 
-    [Fact] // job 13
+    [Fact]
     public void LatencyRelayAndGameModeReachOthers()
     {
         Go();
@@ -213,7 +213,7 @@ public class SessionTests : IDisposable
         Assert.Equal(GameMode.Battle, J().Last<ConnectMessage>().Mode);
     }
 
-    [Fact] // job 14
+    [Fact]
     public void LeavingBroadcastsMigratesAndResets()
     {
         Go(c => c.allowReset = true);
@@ -246,7 +246,7 @@ public class SessionTests : IDisposable
         }
     }
 
-    [Fact] // job 16: a router found gets a UDP mapping of the server's port
+    [Fact] // A router found gets a UDP mapping of the server's port
     public void FoundRouterGetsPortMapping()
     {
         Go();

@@ -57,7 +57,7 @@ public class SongTests
         return (s, h, p, l);
     }
 
-    // Job 10: two players sharing 3 of 5 songs get their bitmasks and the chats.
+    // Two players sharing 3 of 5 songs get their bitmasks and the chats.
     [Fact]
     public void ComparisonMarksSharedSongs()
     {
@@ -67,7 +67,7 @@ public class SongTests
         Assert.Equal(new[] { "servercomparingsongs", "servercomparingsongs", "servervalidationcomplete", "%3%" }, p.Chats.Skip(1));
     }
 
-    // Job 10: hashes sent in batches that interleave between players still mark only shared songs.
+    // Hashes sent in batches that interleave between players still mark only shared songs.
     [Fact]
     public void ComparisonOfBatchedListsMarksOnlySharedSongs()
     {
@@ -77,7 +77,7 @@ public class SongTests
         Assert.Contains("%3%", p.Chats);
     }
 
-    // Job 11: a list is stored under its list hash on disk or in Redis and reused; a missing Redis fails softly.
+    // A list is stored under its list hash on disk or in Redis and reused; a missing Redis fails softly.
     [Fact]
     public void HashCacheOnDiskAndInRedis()
     {
@@ -123,7 +123,7 @@ public class SongTests
         finally { ServerConfig.RedisServerHost.CurrentValue = old; }
     }
 
-    // Job 12: requests add shared songs with slot, hash and clamped speed, within the limit; host removals.
+    // Requests add shared songs with slot, hash and clamped speed, within the limit; host removals.
     [Fact]
     public void SetlistAddsAndRemovesSongs()
     {
@@ -151,7 +151,7 @@ public class SongTests
         Assert.Equal(2, N<RemoveSongSync>(h));
     }
 
-    // Job 12: host-only song choice and client removal.
+    // Host-only song choice and client removal.
     [Fact]
     public void SetlistHostOnlyAndClientRemoval()
     {
@@ -168,7 +168,7 @@ public class SongTests
         Assert.Equal(SceneId.Gameplay, h.Last<SceneChangeSync>().Scene);
     }
 
-    // Job 15: LAN discovery lists each server once with its info; a bad address line is logged.
+    // LAN discovery lists each server once with its info; a bad address line is logged.
     [Fact]
     public void DiscoveryListsServersOnce()
     {

@@ -256,8 +256,8 @@ abstract public class GameManager : NetworkBehaviour
         Context.ActivePeer = peer;
         MessageType messageType = (MessageType) source.PeekByte();
         // The first byte is the message type; PeekByte reads it without moving and GetByte then
-        // consumes it, so handlers start at the payload. Types below GameplayUpdate go to the manager-wide
-        // dispatcher, all others to the current state's own table.
+        // consumes it, so handlers start at the payload. Types below GameplayUpdate go to the
+        // manager-wide dispatcher, all others to the current state's own table.
         MessageHandler handler = source.GetByte() < (byte)MessageType.GameplayUpdate ? Dispatcher.GetHandler(messageType) : CurrentState.GetHandler(messageType);
         // An unregistered type is dropped silently.
         if (handler == null)
