@@ -122,7 +122,7 @@ public class ExampleManager : GameManager
     public override void BroadcastChat(string message) { Console.WriteLine(message); }
     public override void LogChatBoxError(string message, string color) { Console.WriteLine(message); }
     public override void OnConnectionRequest(ConnectionRequest request) { request.Reject(); }
-    public override void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind) { }
+    public override void OnNetworkReceiveUnconnected(IPEndPoint endPoint, PacketReader source, UnconnectedMessageType kind) { }
     public override void OnPeerConnected(LiteNetLib.NetPeer peer) { Console.WriteLine("connected to " + peer); }
 
     public override void OnPeerDisconnected(LiteNetLib.NetPeer peer, DisconnectInfo info)

@@ -115,13 +115,13 @@ public class CoreTests
 	{
 		public List<string> L = new();
 		public M() => EnterInitialState();
-		public void In(byte k) { var a = new NetworkAddress(); a.SetSource(new[] { k, (byte)42 }); OnNetworkReceive(null, a, 0); }
+		public void In(byte k) { var a = new PacketReader(); a.SetSource(new[] { k, (byte)42 }); OnNetworkReceive(null, a, 0); }
 		protected override void RegisterHandlers() => Reg(Dispatcher, this, "m");
 		protected override void InitializeStates() { for (var s = SceneId.StartScreen; s < SceneId.NextSong; s++) States[s] = new S(this, s); }
 		public override void BroadcastChat(string t) { }
 		public override void LogChatBoxError(string t, string c) { }
 		public override void OnConnectionRequest(ConnectionRequest r) { }
-		public override void OnNetworkReceiveUnconnected(System.Net.IPEndPoint e, NetworkAddress s, UnconnectedMessageType k) { }
+		public override void OnNetworkReceiveUnconnected(System.Net.IPEndPoint e, PacketReader s, UnconnectedMessageType k) { }
 		public override void OnPeerConnected(LiteNetLib.NetPeer p) { }
 		public override void OnPeerDisconnected(LiteNetLib.NetPeer p, DisconnectInfo i) { }
 	}

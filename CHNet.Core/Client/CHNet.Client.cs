@@ -52,7 +52,7 @@ abstract public class GameManager : NetworkBehaviour
     abstract public void BroadcastChat( string message );
     abstract public void LogChatBoxError( string message, string color );
     abstract public void OnConnectionRequest( ConnectionRequest request );
-    abstract public void OnNetworkReceiveUnconnected( IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind );
+    abstract public void OnNetworkReceiveUnconnected( IPEndPoint endPoint, PacketReader source, UnconnectedMessageType kind );
     abstract public void OnPeerConnected( NetPeer peer );
     abstract public void OnPeerDisconnected( NetPeer peer, DisconnectInfo info );
 
@@ -248,7 +248,7 @@ abstract public class GameManager : NetworkBehaviour
     {
     }
 
-    public virtual void OnNetworkReceive( NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode )
+    public virtual void OnNetworkReceive( NetPeer peer, PacketReader source, DeliveryMethod deliveryMode )
     {
         // Handlers take no arguments and read the sender and payload from Context, so both must be
         // set before the handler runs.

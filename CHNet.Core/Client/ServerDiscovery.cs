@@ -29,7 +29,7 @@ public class ServerDiscovery
 	/// A server is kept only the first time its identifier is seen, so repeated replies to later
 	/// broadcasts add no duplicates.
 	/// </summary>
-	private void OnReceive(IPEndPoint sender, NetworkAddress reader, UnconnectedMessageType message)
+	private void OnReceive(IPEndPoint sender, PacketReader reader, UnconnectedMessageType message)
 	{
 		byte[] guid = reader.GetGuid().ToByteArray();
 

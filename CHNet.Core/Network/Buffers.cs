@@ -63,7 +63,7 @@ public class NetReader : NetDataReader
 /// <summary>
 /// The reader of a received packet: it reads the packet's bytes while its event is handled.
 /// </summary>
-public class NetworkAddress : NetReader
+public class PacketReader : NetReader
 {
     public void SetPacket(NetDataReader packet)
     {

@@ -12,19 +12,19 @@ public interface NetworkBehaviour
     void OnConnectionRequest(ConnectionRequest request);
     void OnPeerConnected(NetPeer peer);
     void OnPeerDisconnected(NetPeer peer, DisconnectInfo info);
-    void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind);
+    void OnNetworkReceiveUnconnected(IPEndPoint endPoint, PacketReader source, UnconnectedMessageType kind);
     void OnNetworkLatencyUpdate(NetPeer peer, int latency);
     void OnNetworkError(IPEndPoint endPoint, SocketError socketError);
-    void OnNetworkReceive(NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode);
+    void OnNetworkReceive(NetPeer peer, PacketReader source, DeliveryMethod deliveryMode);
 }
 
 /// <summary>
-/// Hands a NetManager's events on to a NetworkBehaviour, with the packet in a NetworkAddress reader.
+/// Hands a NetManager's events on to a NetworkBehaviour, with the packet in a PacketReader.
 /// </summary>
 public class NetworkListener : INetEventListener
 {
     private readonly NetworkBehaviour behaviour;
-    private readonly NetworkAddress source = new NetworkAddress();
+    private readonly PacketReader source = new PacketReader();
 
     public NetworkListener(NetworkBehaviour behaviour) { this.behaviour = behaviour; }
 
@@ -58,11 +58,11 @@ public class PeerSocket : NetworkBehaviour
 {
     private bool listening;
 
-    public event Action<IPEndPoint, NetworkAddress, UnconnectedMessageType> NetworkReceiveUnconnectedEvent;
+    public event Action<IPEndPoint, PacketReader, UnconnectedMessageType> NetworkReceiveUnconnectedEvent;
 
     public void StartListening() { listening = true; }
 
-    public void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetworkAddress source, UnconnectedMessageType kind)
+    public void OnNetworkReceiveUnconnected(IPEndPoint endPoint, PacketReader source, UnconnectedMessageType kind)
     {
         if (listening)
         {
@@ -75,5 +75,5 @@ public class PeerSocket : NetworkBehaviour
     public void OnPeerDisconnected(NetPeer peer, DisconnectInfo info) { }
     public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { }
     public void OnNetworkError(IPEndPoint endPoint, SocketError socketError) { }
-    public void OnNetworkReceive(NetPeer peer, NetworkAddress source, DeliveryMethod deliveryMode) { }
+    public void OnNetworkReceive(NetPeer peer, PacketReader source, DeliveryMethod deliveryMode) { }
 }

@@ -461,7 +461,7 @@ public class NetServer : GameManager
 			base.SendToAll(latencyMessage, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
-	public override void OnNetworkReceiveUnconnected(IPEndPoint remoteEndPoint, NetworkAddress reader, UnconnectedMessageType messageType)
+	public override void OnNetworkReceiveUnconnected(IPEndPoint remoteEndPoint, PacketReader reader, UnconnectedMessageType messageType)
 	{
 		string key = string.Empty;
 		if (!reader.TryGetString(out key))
