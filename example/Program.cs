@@ -30,7 +30,7 @@ public static class Program
             manager.Update();
             while (lines.TryDequeue(out string line))
             {
-                manager.SendReliable(new ChatMessage { Text = line });
+                manager.SendToServer(new ChatMessage { Text = line });
             }
             Thread.Sleep(15);
         }

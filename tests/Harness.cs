@@ -23,7 +23,7 @@ public class TestClient : ExampleManager
         Join("127.0.0.1", port, key, password, spectatorName, profile);
     }
 
-    public void Send(IMessage message, DeliveryMethod delivery = DeliveryMethod.ReliableOrdered) => SendReliable(message, delivery);
+    public void Send(IMessage message, DeliveryMethod delivery = DeliveryMethod.ReliableOrdered) => SendToServer(message, delivery);
 
     public IEnumerable<T> All<T>() where T : IMessage, new()
     {

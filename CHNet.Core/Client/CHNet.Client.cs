@@ -205,7 +205,7 @@ abstract public class GameManager : NetworkBehaviour
         peer.Send(Writer, channel, deliveryMode);
     }
 
-    public void SendReliable( IMessage message, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
+    public void SendToServer( IMessage message, DeliveryMethod deliveryMode = DeliveryMethod.ReliableOrdered, byte channel = 0 )
     {
         SendToPeer(message, Host.FirstPeer, deliveryMode, channel);
     }
